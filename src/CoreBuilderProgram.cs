@@ -116,7 +116,7 @@ namespace GHChinese
             
             // 窗体设置
             this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None; // Mono 下按字体缩放会把按钮压到 21px，按钮文字不再显示
             this.ClientSize = new System.Drawing.Size(605, 390);
             this.Controls.Add(this.txtLog);
             this.Controls.Add(this.btnBuild);

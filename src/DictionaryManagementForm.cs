@@ -1121,7 +1121,7 @@ namespace GHChinese
         /// <summary>
         /// 检查核心服务是否可用
         /// </summary>
-        private bool IsCoreServiceAvailable()
+        internal static bool IsCoreServiceAvailable()
         {
             try
             {
@@ -3908,7 +3908,7 @@ namespace GHChinese
         /// <summary>
         /// 解析键值对格式词库 - 严格按照English==中文格式解析
         /// </summary>
-        private Dictionary<string, string> ParseKeyValueFormat(string content)
+        internal static Dictionary<string, string> ParseKeyValueFormat(string content)
         {
             try
             {

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Windows.Forms;
 using Grasshopper.Kernel;
 using Rhino;
-using Grasshopper.Instances;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI.Ribbon;
 using System.Runtime.InteropServices;

@@ -575,7 +575,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 client.DefaultRequestHeaders.Add("Pragma", "no-cache");
                 
                 WriteLog($"正在从{serverName}获取词库: {url}");
-                string jsonContent = await client.GetStringAsync(url);
+                string jsonContent = await client.GetStringAsync(GHChinese.ServerSettings.Resolve(url));
                 WriteLog($"{serverName}响应长度: {jsonContent?.Length ?? 0} 字符");
                 
                 if (string.IsNullOrEmpty(jsonContent))

@@ -314,9 +314,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                 if (!string.IsNullOrEmpty(item.ToolTipText) && translations.TryGetValue(item.ToolTipText, out translatedText))
                 {
                     // 保存原始文本
-                    if (!originalTexts.ContainsKey(item))
+                    if (!originalTexts.ContainsKey("ToolTip_" + item.GetHashCode()))
                     {
-                        originalTexts[item] = item.ToolTipText;
+                        originalTexts["ToolTip_" + item.GetHashCode()] = item.ToolTipText;
                     }
                     
                     item.ToolTipText = translatedText;
@@ -327,7 +327,7 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
             {
                 // 还原为原文
                 string originalText;
-                if (originalTexts.TryGetValue(item, out originalText))
+                if (originalTexts.TryGetValue("ToolTip_" + item.GetHashCode(), out originalText))
                 {
                     item.ToolTipText = originalText;
                     WriteLog("还原工具栏项工具提示: " + item.ToolTipText + " -> " + originalText);

@@ -58,7 +58,52 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     /// </summary>
     static Dictionary<Form, DateTime> lastTranslateTime = new Dictionary<Form, DateTime>();
 
-    private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+    internal delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+
+    /// <summary>
+    /// 翻译词库：英文 -> "中文"（纯中文）或 "中文 | English"（双语），null 表示未加载
+    /// </summary>
+    static Dictionary<string, string> translations;
+
+    static UserAuthService authService => UserAuthService.Instance;
+
+    // 登录与汉化菜单项（CreatePluginMenu 中创建）
+    ToolStripMenuItem loginStatusMenu;
+    ToolStripMenuItem loginMenu;
+    ToolStripMenuItem userInfoMenu;
+    ToolStripMenuItem logoutMenu;
+    ToolStripMenuItem enableMenu;
+
+    // 工具栏汉化模式按钮
+    ToolStripButton loginButton;
+    ToolStripButton chineseModeButton;
+    ToolStripButton bilingualModeButton;
+    ToolStripButton englishModeButton;
+
+    /// <summary>
+    /// Grasshopper 创建的插件实例（静态方法经它调用实例方法）
+    /// </summary>
+    static GHChineseMenu instance;
+
+    /// <summary>
+    /// 菜单与工具栏是否已创建
+    /// </summary>
+    static bool isMenuCreated = false;
+
+    /// <summary>
+    /// 启动时的更新检查任务
+    /// </summary>
+    static Task updateCheckTask = Task.CompletedTask;
+
+    /// <summary>
+    /// 统一定时器：汉化模式下翻译之后打开的窗口、菜单与画布新组件
+    /// </summary>
+    static System.Windows.Forms.Timer unifiedTimer;
+
+    /// <summary>
+    /// 登录令牌（注销时本地会话先被清除，服务器注销使用此前记下的令牌）
+    /// </summary>
+    static string sessionToken;
 
     private void SwitchToEnglishMode()
     {

@@ -42,7 +42,7 @@ namespace GHChinese
         /// <summary>
         /// 生成机器码（MD5(CPU ID + 主板 ID + 硬盘 ID)）
         /// </summary>
-        private static string GenerateMachineCode()
+        public static string GenerateMachineCode()
         {
             string cpuId = GetCpuId();
             string boardId = GetMotherboardId();
@@ -145,7 +145,7 @@ namespace GHChinese
         /// <summary>
         /// 获取设备信息
         /// </summary>
-        private static string GetDeviceInfo()
+        public static string GetDeviceInfo()
         {
             try
             {

@@ -881,9 +881,10 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
                 
                 // 不管登录是否成功，都不阻止插件加载
-                if (loginForm.IsLoginSuccessful)
+                if (loginForm.IsLoginSuccessful && authService.IsVip)
                 {
                     // 登录成功后，自动切换到纯中文汉化模式
+                    isChinese = true;
                     ApplyTranslation(true);
                     WriteLog("自动登录成功，已自动切换到汉化模式");
                 }

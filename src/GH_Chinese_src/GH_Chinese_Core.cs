@@ -60,6 +60,7 @@ namespace GHChinese.Core
         public bool IsUserVip => _authService.IsVip;
         public string CurrentUsername => _authService.CurrentUsername;
         public string CurrentDisplayName => _authService.CurrentDisplayName;
+        public CoreUserData CurrentUser => _authService.CurrentUser;
         
         internal void TriggerForceOffline(string reason, bool forceLogout = true, bool networkError = false)
         {

@@ -110,8 +110,8 @@ namespace GHChinese.Core
         {
             try
             {
-                var machineCode = CoreMachineCodeGenerator.GenerateMachineCode();
-                var deviceInfo = CoreMachineCodeGenerator.GetDeviceInfo();
+                var machineCode = MachineCodeGenerator.GenerateMachineCode();
+                var deviceInfo = MachineCodeGenerator.GetDeviceInfo();
 
                 var request = new LoginRequest
                 {
@@ -126,7 +126,7 @@ namespace GHChinese.Core
                     var json = JsonConvert.SerializeObject(request);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
                     
-                    var response = await client.PostAsync(API_BASE_URL + "?act=login", content);
+                    var response = await client.PostAsync(GHChinese.ServerSettings.Resolve(API_BASE_URL + "?act=login"), content);
                     
                     if (response.IsSuccessStatusCode)
                     {
@@ -328,7 +328,7 @@ namespace GHChinese.Core
                 {
                     client.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
                     
-                    var response = await client.GetAsync(API_BASE_URL + "?act=get_user_info");
+                    var response = await client.GetAsync(GHChinese.ServerSettings.Resolve(API_BASE_URL + "?act=get_user_info"));
                     if (response.IsSuccessStatusCode)
                     {
                         var responseContent = await response.Content.ReadAsStringAsync();

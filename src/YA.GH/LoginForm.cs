@@ -29,8 +29,11 @@ namespace GHChinese
         private PictureBox pbLogo;
         private bool _disableAutoLogin = false;
 
-        public bool LoginSuccess { get; private set; }
+        public bool IsLoginSuccessful { get; private set; }
         public string Username { get; private set; } = "";
+
+        // 获取输入的密码（供登录后再次调用核心登录）
+        public string GetPassword() => txtPassword.Text;
 
         // 检查是否有自动登录设置（静态方法，用于启动时检查）
         public static bool HasAutoLoginSettings()
@@ -768,7 +771,7 @@ namespace GHChinese
                     }
                     
                     await Task.Delay(500); // 延迟让用户看到成功消息
-                    LoginSuccess = true;
+                    IsLoginSuccessful = true;
                     Username = txtUsername.Text.Trim();
                     DialogResult = DialogResult.OK;
                     Close();

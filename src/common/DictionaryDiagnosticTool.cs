@@ -431,4 +431,12 @@ namespace GHChinese
             }
         }
     }
+
+    /// <summary>
+    /// 词库自动修复 - 即诊断对话框（其中提供自动修复）
+    /// </summary>
+    public static class AutoFixDictionary
+    {
+        public static void ShowAutoFixDialog() => DictionaryDiagnosticTool.ShowDiagnosticDialog();
+    }
 }

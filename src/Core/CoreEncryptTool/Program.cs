@@ -19,7 +19,7 @@ namespace CoreEncryptTool
                 Console.WriteLine("当前目录: " + currentDir);
                 
                 // 源代码目录
-                string baseDir = "F:\\CursorAPP\\GH汉化\\GHChinese";
+                string baseDir = args.Length > 0 ? args[0] : "F:\\CursorAPP\\GH汉化\\GHChinese";
                 string coreDir = Path.Combine(baseDir, "Core");
                 Console.WriteLine("项目根目录: " + baseDir);
                 Console.WriteLine("核心代码目录: " + coreDir);
@@ -82,7 +82,7 @@ namespace CoreEncryptTool
             }
             
             Console.WriteLine("\n按任意键退出...");
-            Console.ReadKey();
+            if (args.Length == 0) Console.ReadKey(); // 给出目录参数时(脚本/测试)不等待按键
         }
         
         static byte[] EncryptData(byte[] data)

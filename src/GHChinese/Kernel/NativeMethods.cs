@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace GHChinese
 {
@@ -15,6 +16,19 @@ namespace GHChinese
         // 窗口置顶相关 - SetWindowPos
         [DllImport("user32.dll")]
         public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
+
+        // 顶级窗口枚举与窗口文本 - EnumWindows / GetClassName / GetWindowText / SetWindowText
+        [DllImport("user32.dll")]
+        public static extern bool EnumWindows(global::GHChineseMenu.EnumWindowsProc lpEnumFunc, IntPtr lParam);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern bool SetWindowText(IntPtr hWnd, string lpString);
 
         // 常量定义
         public const int WM_NCLBUTTONDOWN = 0xA1;

@@ -79,7 +79,7 @@ namespace GHChinese.Patches
         /// <summary>
         /// 从显示名称中提取原始英文名称
         /// </summary>
-        private static string ExtractOriginalEnglishName(string displayName)
+        internal static string ExtractOriginalEnglishName(string displayName)
         {
             if (string.IsNullOrEmpty(displayName)) 
                 return displayName;

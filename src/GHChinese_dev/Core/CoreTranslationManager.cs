@@ -16,7 +16,7 @@ namespace GHChinese.Core
 
     public class CoreTranslationManager
     {
-        private CoreEncryptedDictionaryManager _encryptedDictionaryManager;
+        private EncryptedDictionaryManager _encryptedDictionaryManager;
         private Dictionary<string, string> _translations = new Dictionary<string, string>();
         private Dictionary<object, string> _originalTexts = new Dictionary<object, string>();
 
@@ -30,7 +30,7 @@ namespace GHChinese.Core
 
         public CoreTranslationManager()
         {
-            _encryptedDictionaryManager = new CoreEncryptedDictionaryManager();
+            _encryptedDictionaryManager = EncryptedDictionaryManager.Instance;
         }
 
         public void LoadTranslations(bool bilingual = false)
@@ -70,7 +70,7 @@ namespace GHChinese.Core
                 {
                     try
                     {
-                        var response = await client.GetAsync(url);
+                        var response = await client.GetAsync(GHChinese.ServerSettings.Resolve(url));
                         if (response.IsSuccessStatusCode)
                         {
                             var json = await response.Content.ReadAsStringAsync();

@@ -24,7 +24,7 @@ namespace GHChinese.Core
                         app_name = "GHChinese"
                     }), Encoding.UTF8, "application/json");
 
-                    var response = await client.PostAsync(UPDATE_CHECK_URL, content);
+                    var response = await client.PostAsync(GHChinese.ServerSettings.Resolve(UPDATE_CHECK_URL), content);
                     if (response.IsSuccessStatusCode)
                     {
                         var json = await response.Content.ReadAsStringAsync();

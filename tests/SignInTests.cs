@@ -1,0 +1,227 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace GHChinese.Tests
+{
+    /// <summary>
+    /// 登录：登录窗口、VIP 状态、管理员、注销、设备冲突（对进程内替身服务器）
+    /// </summary>
+    public class SignInTests
+    {
+        private static readonly UserAuthService Auth = UserAuthService.Instance;
+        private static readonly string ConfigFile = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GHChinese", "user_config.json");
+
+        public SignInTests()
+        {
+            TestServer.Start();
+            Auth.Logout();
+            LoginForm.ClearAutoLoginSettings();
+        }
+
+        [Fact]
+        public void LoginWindowSignsInAndAutoLoginsNextTime()
+        {
+            var (success, status) = SignIn("test", "test123", autoLogin: true);
+            Assert.True(success, status);
+            Assert.True(Auth.IsLoggedIn);
+            Assert.Equal("测试用户", Auth.CurrentDisplayName);
+            Assert.True(File.Exists(ConfigFile));
+            Assert.True(LoginForm.HasAutoLoginSettings());
+
+            // 下次打开登录窗口：记住的账号自动登录
+            Auth.Logout();
+            bool autoSuccess = false;
+            OnUiThread(() =>
+            {
+                var form = new LoginForm();
+                form.Show();
+                Pump(() => form.IsDisposed, 15000);
+                autoSuccess = form.IsLoginSuccessful;
+            });
+            Assert.True(autoSuccess);
+            Assert.True(Auth.IsLoggedIn);
+        }
+
+        [Fact]
+        public void LoginWindowRefusesWrongPasswordAndEmptyFields()
+        {
+            var (success, status) = SignIn("test", "wrong");
+            Assert.False(success);
+            Assert.Equal("用户名或密码错误", status);
+            Assert.False(Auth.IsLoggedIn);
+
+            Assert.Equal("请输入用户名", SignIn("", "test123").status);
+            Assert.Equal("请输入密码", SignIn("test", "").status);
+            Assert.False(Auth.IsLoggedIn);
+        }
+
+        [Fact]
+        public async Task VipStatusTextForPaidAndUnpaidUser()
+        {
+            Assert.True((await Auth.LoginAsync("demo", "demo123")).success);
+            Assert.False(Auth.IsVip);
+            Assert.Equal("免费用户", Auth.GetVipStatusText());
+
+            TestServer.Server.SetVip("demo", true);
+            try
+            {
+                Assert.True((await Auth.LoginAsync("demo", "demo123")).success);
+                Assert.True(Auth.IsVip);
+                Assert.StartsWith("年度会员 ", Auth.GetVipStatusText());
+                Assert.EndsWith("(365天)", Auth.GetVipStatusText());
+            }
+            finally
+            {
+                TestServer.Server.SetVip("demo", false);
+            }
+        }
+
+        [Fact]
+        public async Task AdminComesFromRole()
+        {
+            await Auth.LoginAsync("admin", "admin123");
+            Assert.True(Auth.IsAdmin());
+            await Auth.LoginAsync("test", "test123");
+            Assert.False(Auth.IsAdmin());
+        }
+
+        [Fact]
+        public void LogoutClearsSessionAndAutoLogin()
+        {
+            Assert.True(SignIn("test", "test123", autoLogin: true).success);
+            Assert.True(LoginForm.HasAutoLoginSettings());
+
+            // 与菜单“注销”相同的调用
+            Auth.Logout();
+            LoginForm.ClearAutoLoginSettings();
+
+            Assert.False(Auth.IsLoggedIn);
+            Assert.Equal("未登录", Auth.GetVipStatusText());
+            Assert.False(File.Exists(ConfigFile));
+            Assert.False(LoginForm.HasAutoLoginSettings());
+        }
+
+        [Fact]
+        public async Task DeviceConflictForcesUserOffline()
+        {
+            Assert.True((await Auth.LoginAsync("test", "test123")).success);
+            Assert.True((await Auth.GetUserInfoAsync()).success);
+
+            // 同一账号在另一台设备登录
+            using (var client = new HttpClient())
+            {
+                var body = new StringContent("{\"username\":\"test\",\"password\":\"test123\",\"machine_code\":\"OTHER-DEVICE\"}", Encoding.UTF8, "application/json");
+                (await client.PostAsync(TestServer.Url + "/api/user-verify-api.php?act=login", body)).EnsureSuccessStatusCode();
+            }
+
+            var info = await Auth.GetUserInfoAsync();
+            Assert.False(info.success);
+            Assert.Contains("其他设备", info.message);
+            Assert.True(Auth.IsForceOffline);
+            Assert.False(Auth.IsNetworkError);
+            Assert.False(Auth.IsLoggedIn);
+
+            // 重新登录后恢复
+            Assert.True((await Auth.LoginAsync("test", "test123")).success);
+            Assert.False(Auth.IsForceOffline);
+            Assert.True(Auth.IsLoggedIn);
+        }
+
+        [Fact]
+        public async Task NetworkFailureGoesOfflineUntilServerAnswers()
+        {
+            Assert.True((await Auth.LoginAsync("test", "test123")).success);
+
+            Environment.SetEnvironmentVariable("GHCHINESE_SERVER", "http://127.0.0.1:1");
+            Assert.False((await Auth.GetUserInfoAsync()).success);
+            Assert.True(Auth.IsNetworkError);
+            Assert.False(Auth.IsLoggedIn);
+
+            TestServer.Start();
+            Assert.True((await Auth.GetUserInfoAsync()).success);
+            Assert.False(Auth.IsNetworkError);
+            Assert.True(Auth.IsLoggedIn);
+        }
+
+        /// <summary>
+        /// 打开登录窗口，填入账号并点击“登录”，等到窗口关闭或显示错误
+        /// </summary>
+        private static (bool success, string status) SignIn(string username, string password, bool autoLogin = false)
+        {
+            bool success = false;
+            string status = null;
+            OnUiThread(() =>
+            {
+                var form = new LoginForm(true);
+                form.Show();
+                SynchronizationContext.SetSynchronizationContext(context);
+                Field<TextBox>(form, "txtUsername").Text = username;
+                Field<TextBox>(form, "txtPassword").Text = password;
+                Field<CheckBox>(form, "chkRememberMe").Checked = autoLogin;
+                Field<CheckBox>(form, "chkAutoLogin").Checked = autoLogin;
+                var lblStatus = Field<Label>(form, "lblStatus");
+                Field<Button>(form, "btnLogin").PerformClick();
+                Pump(() => form.IsDisposed || lblStatus.ForeColor == Color.Red, 15000);
+                success = form.IsLoginSuccessful;
+                status = lblStatus.Text;
+                if (!form.IsDisposed) form.Close();
+            });
+            return (success, status);
+        }
+
+        private static T Field<T>(LoginForm form, string name) =>
+            (T)typeof(LoginForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+        // 窗口在自己的界面线程上运行，await 之后的续体由 Pump 在该线程执行（与插件的 ShowLoginDialog 一样用 DoEvents 等待）
+        private static void OnUiThread(Action body)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    context = new PumpContext();
+                    SynchronizationContext.SetSynchronizationContext(context);
+                    body();
+                }
+                catch (Exception ex) { error = ex; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (error != null) throw error;
+        }
+
+        private static void Pump(Func<bool> done, int timeoutMs)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!done() && DateTime.Now < deadline)
+            {
+                SynchronizationContext.SetSynchronizationContext(context); // 显示窗体时 WinForms 会换上自己的上下文
+                while (context.Queue.TryDequeue(out var item)) item.Key(item.Value);
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        [ThreadStatic] private static PumpContext context;
+
+        // Mono 的 WindowsFormsSynchronizationContext 把续体发往进程中第一个使用它的线程，测试线程各自排队
+        private sealed class PumpContext : SynchronizationContext
+        {
+            public readonly ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>> Queue = new ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>>();
+            public override void Post(SendOrPostCallback d, object state) => Queue.Enqueue(new KeyValuePair<SendOrPostCallback, object>(d, state));
+        }
+    }
+}
