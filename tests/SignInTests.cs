@@ -16,7 +16,7 @@ namespace GHChinese.Tests
     /// <summary>
     /// 登录：登录窗口、VIP 状态、管理员、注销、设备冲突（对进程内替身服务器）
     /// </summary>
-    public class SignInTests
+    public class SignInTests : IDisposable
     {
         private static readonly UserAuthService Auth = UserAuthService.Instance;
         private static readonly string ConfigFile = Path.Combine(
@@ -25,6 +25,13 @@ namespace GHChinese.Tests
         public SignInTests()
         {
             TestServer.Start();
+            Auth.Logout();
+            LoginForm.ClearAutoLoginSettings();
+        }
+
+        // 不给其他测试留下会话和自动登录设置
+        public void Dispose()
+        {
             Auth.Logout();
             LoginForm.ClearAutoLoginSettings();
         }

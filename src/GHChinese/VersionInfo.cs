@@ -5,7 +5,8 @@ namespace GHChinese
     /// </summary>
     public static class VersionInfo
     {
-        public const string Version = "2.1.2";
+        // 版本号取自程序集（Directory.Build.props 的 Version）
+        public static string Version => typeof(VersionInfo).Assembly.GetName().Version.ToString(3);
         public const string ProductName = "GHChinese For Rhino7/8/9";
 
         // 菜单显示名称

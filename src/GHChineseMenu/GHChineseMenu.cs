@@ -487,13 +487,17 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             
             try
             {
+                if (isChinese)
+                {
+                    ApplyTranslation(false); // 先恢复原始文本（还原需用旧词库反查）
+                }
+                
                 // 重新加载词库
                 translations = null;
                 LoadTranslations(); // 刷新词库
                 
                 if (isChinese)
                 {
-                    ApplyTranslation(false); // 先恢复原始文本
                     ApplyTranslation(true);  // 重新应用翻译
                 }
                 

@@ -719,7 +719,7 @@ namespace BoundaryHighResImage.Patches
                     if (NameFull != null)
                     {
                         string currentTabName = NameFull.GetValue(tab)?.ToString();
-                        if (!string.IsNullOrEmpty(currentTabName) && !originalRibbonTexts.ContainsKey(tab))
+                        if (!string.IsNullOrEmpty(currentTabName) && !originalRibbonTexts.ContainsKey(tab) && !ContainsChinese(currentTabName))
                         {
                             originalRibbonTexts[tab] = currentTabName;
                         }
@@ -731,7 +731,7 @@ namespace BoundaryHighResImage.Patches
                     foreach (GH_RibbonPanel panel in tab.Panels)
                     {
                         string currentPanelName = panel.Name;
-                        if (!string.IsNullOrEmpty(currentPanelName) && !originalRibbonTexts.ContainsKey(panel))
+                        if (!string.IsNullOrEmpty(currentPanelName) && !originalRibbonTexts.ContainsKey(panel) && !ContainsChinese(currentPanelName))
                         {
                             originalRibbonTexts[panel] = currentPanelName;
                         }
