@@ -45,6 +45,12 @@ namespace GHChinese.Tests
             thread.Start();
             ready.Wait(TimeSpan.FromSeconds(60));
             Editor = editor;
+            // 测试结束时在界面线程上释放窗口并退出消息循环（否则 Mono 在卸载时于终结器中崩溃）
+            AppDomain.CurrentDomain.DomainUnload += (s, e) =>
+            {
+                try { editor.Invoke(new Action(() => { editor.Dispose(); Application.ExitThread(); })); thread.Join(5000); }
+                catch { }
+            };
             WaitUntil(() => Invoke(() => Editor.MainMenuStrip.Items.ContainsKey("GHChineseMenu")));
         }
 

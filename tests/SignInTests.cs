@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -172,7 +171,6 @@ namespace GHChinese.Tests
             {
                 var form = new LoginForm(true);
                 form.Show();
-                SynchronizationContext.SetSynchronizationContext(context);
                 Field<TextBox>(form, "txtUsername").Text = username;
                 Field<TextBox>(form, "txtPassword").Text = password;
                 Field<CheckBox>(form, "chkRememberMe").Checked = autoLogin;
@@ -190,24 +188,11 @@ namespace GHChinese.Tests
         private static T Field<T>(LoginForm form, string name) =>
             (T)typeof(LoginForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
-        // 窗口在自己的界面线程上运行，await 之后的续体由 Pump 在该线程执行（与插件的 ShowLoginDialog 一样用 DoEvents 等待）
+        // 窗口在插件宿主的界面线程上运行，await 之后的续体由 DoEvents 执行（与插件的 ShowLoginDialog 一样）
         private static void OnUiThread(Action body)
         {
-            Exception error = null;
-            var thread = new Thread(() =>
-            {
-                try
-                {
-                    context = new PumpContext();
-                    SynchronizationContext.SetSynchronizationContext(context);
-                    body();
-                }
-                catch (Exception ex) { error = ex; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (error != null) throw error;
+            PluginHost.Start();
+            PluginHost.Invoke(body);
         }
 
         private static void Pump(Func<bool> done, int timeoutMs)
@@ -215,20 +200,9 @@ namespace GHChinese.Tests
             var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
             while (!done() && DateTime.Now < deadline)
             {
-                SynchronizationContext.SetSynchronizationContext(context); // 显示窗体时 WinForms 会换上自己的上下文
-                while (context.Queue.TryDequeue(out var item)) item.Key(item.Value);
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
-        }
-
-        [ThreadStatic] private static PumpContext context;
-
-        // Mono 的 WindowsFormsSynchronizationContext 把续体发往进程中第一个使用它的线程，测试线程各自排队
-        private sealed class PumpContext : SynchronizationContext
-        {
-            public readonly ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>> Queue = new ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>>();
-            public override void Post(SendOrPostCallback d, object state) => Queue.Enqueue(new KeyValuePair<SendOrPostCallback, object>(d, state));
         }
     }
 }
