@@ -37,6 +37,7 @@ namespace GHChinese
         private CancellationTokenSource currentSearchCancellation; // 当前搜索取消令牌
         private static Dictionary<string, string> cachedDictionary; // 预加载的词典
         private bool isDescendingSort = false;  // 排序方向：false=降序（默认），true=升序
+        private Timer placementClickTimer; // 单击后等过双击时间再进入放置模式
 
         /// <summary>
         /// 构造函数
@@ -222,10 +223,7 @@ namespace GHChinese
         {
             try
             {
-                if (cachedDictionary == null)
-                {
-                    cachedDictionary = EncryptedDictionaryManager.Instance.GetCurrentDictionary();
-                }
+                cachedDictionary = EncryptedDictionaryManager.Instance.GetCurrentDictionary();
             }
             catch (Exception)
             {
@@ -395,6 +393,7 @@ namespace GHChinese
                 if (searchCache.ContainsKey(searchText))
                 {
                     searchResults = new List<ComponentSearchResult>(searchCache[searchText]);
+                    ApplySortToCurrentResults();
                     UpdateResultsList();
                     lblStatus.Text = $"找到 {searchResults.Count} 个组件 (缓存)";
                     lblStatus.ForeColor = Color.Green;
@@ -472,7 +471,7 @@ namespace GHChinese
 
                 // 按相关性排序（根据当前排序方向）
                 var sorted = isDescendingSort
-                    ? matchingComponents.OrderBy(r => r.Relevance)
+                    ? matchingComponents.OrderByDescending(r => r.Relevance).Take(30).OrderBy(r => r.Relevance)
                     : matchingComponents.OrderByDescending(r => r.Relevance);
                 return sorted
                     .Take(30)
@@ -747,7 +746,9 @@ namespace GHChinese
         {
             try
             {
-                return proxy.Desc?.Name ?? "未知组件";
+                // 汉化模式下功能区翻译会改写代理名称，取回英文原名
+                var name = proxy.Desc?.Name;
+                return GHChineseMenu.IsChinese && GHChineseMenu.TryGetOriginalEnglish(name, out string english) ? english : name ?? "未知组件";
             }
             catch
             {
@@ -823,7 +824,7 @@ namespace GHChinese
             {
                 foreach (var result in searchResults)
                 {
-                    result.Dispose();
+                    if (!searchCache.Values.Any(cached => cached.Contains(result))) result.Dispose();
                 }
             }
             
@@ -967,6 +968,7 @@ namespace GHChinese
                     return;
                 }
                 
+                placementClickTimer?.Stop();
                 if (lstResults.SelectedIndex >= 0 && lstResults.SelectedIndex < searchResults.Count)
                 {
 
@@ -1026,8 +1028,11 @@ namespace GHChinese
 
                     var selectedResult = searchResults[selectedIndex];
                     
-                    // 进入组件放置模式
-                    EnterPlacementMode(selectedResult);
+                    // 进入组件放置模式（等过双击时间，双击时由双击添加到中心）
+                    placementClickTimer?.Dispose();
+                    placementClickTimer = new Timer { Interval = SystemInformation.DoubleClickTime };
+                    placementClickTimer.Tick += (s, args) => { placementClickTimer.Stop(); EnterPlacementMode(selectedResult); };
+                    placementClickTimer.Start();
                 }
             }
             catch (Exception)
@@ -1722,7 +1727,7 @@ namespace GHChinese
                         var applyTranslationMethod = ghChineseMenuType.GetMethod("ApplyTranslation",
                             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 
-                        if (applyTranslationMethod != null)
+                        if (applyTranslationMethod != null && GHChineseMenu.IsChinese)
                         {
                             applyTranslationMethod.Invoke(null, new object[] { true }); // 强制翻译
                         }
@@ -1817,6 +1822,7 @@ namespace GHChinese
             // 停止定时器
             searchTimer?.Stop();
             searchTimer?.Dispose();
+            placementClickTimer?.Dispose();
 
             // 清理鼠标跟随图片控件
             try
@@ -2082,6 +2088,7 @@ namespace GHChinese
                     // 执行ESC逻辑，退出放置模式
                     isPlacementMode = false;
                     selectedComponentForPlacement = null;
+                    mouseFollowImage?.Hide();
                     RestoreGlobalCursor();
                     StopCanvasClickMonitoring();
                     
@@ -2098,6 +2105,7 @@ namespace GHChinese
                 // 检查鼠标右键抬起
                 if (m.Msg == 0x0205) // WM_RBUTTONUP
                 {
+                    if (Control.FromHandle(m.HWnd) is Control target) target.Capture = false; // 吞掉抬起消息时释放按下时的鼠标捕获，否则下一次单击丢失
                     NuclearClearAllState();
                     RestoreWindowVisibility();
                     lblStatus.Text = "已取消";

@@ -155,6 +155,7 @@ namespace GHChinese
         private static readonly TimeSpan SYNC_COOLDOWN = TimeSpan.FromMinutes(1); // 每分钟只允许同步一次
         private DateTime lastSyncTime = DateTime.MinValue; // 上次同步时间
         private string originalCellValue = ""; // 用于保存编辑前的原始值
+        private bool syncPrompted = false; // 已显示过需要同步词库的提示
 
         public DictionaryManagementForm()
         {
@@ -1088,6 +1089,8 @@ namespace GHChinese
         /// </summary>
         private void ShowSyncRequiredDialog()
         {
+            if (syncPrompted) return; // 只提示一次（构造中会多次加载词库）
+            syncPrompted = true;
             try
             {
                 var result = MessageBox.Show(
@@ -1101,21 +1104,31 @@ namespace GHChinese
                 {
                     // 设置返回值为OK，让主窗口知道用户想要同步
                     this.DialogResult = DialogResult.OK;
-                    this.Close();
+                    CloseAfterPrompt();
                     Console.WriteLine("用户选择同步服务器词库");
                 }
                 else
                 {
                     this.DialogResult = DialogResult.Cancel;
-                    this.Close();
+                    CloseAfterPrompt();
                     Console.WriteLine("用户选择不同步，关闭词库管理窗口");
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"显示同步对话框失败: {ex.Message}");
-                this.Close();
+                CloseAfterPrompt();
             }
+        }
+
+        /// <summary>
+        /// 关闭窗口并保留所选结果；构造中窗口尚未显示时 Close 会释放窗口（随后 ShowDialog 失败），改为加载时关闭
+        /// </summary>
+        private void CloseAfterPrompt()
+        {
+            var result = this.DialogResult;
+            if (IsHandleCreated) this.Close();
+            else this.Load += (s, e) => { this.DialogResult = result; this.Close(); };
         }
 
         /// <summary>
@@ -1579,7 +1592,7 @@ namespace GHChinese
                 
                 // 保存当前页码
                 var savedCurrentPage = currentPage;
-                var searchText = txtSearch.Text.Trim();
+                var searchText = txtSearch.ForeColor == Color.Gray ? "" : txtSearch.Text.Trim(); // 灰色占位提示不是搜索词
                 
                 Console.WriteLine($"[RefreshDataAfterModification] 搜索文本: '{searchText}'");
                 
@@ -1929,7 +1942,7 @@ namespace GHChinese
                     System.Windows.Forms.Application.DoEvents(); // 允许更新
                 }
                 
-                if (!string.IsNullOrEmpty(searchText))
+                if (!string.IsNullOrEmpty(searchText) || searchType != "全部") // 无搜索词时也按过滤类型筛选
                 {
                     Console.WriteLine("FilterEntries: 强制测试 - 搜索文本不为空，应该返回过滤结果");
                     
@@ -3276,7 +3289,7 @@ namespace GHChinese
                     string columnName = e.ColumnIndex == 1 ? "英文词条" : "中文翻译";
 
                     // 保存原始值以备撤销
-                    string oldEnglish = entry.English;
+                    string oldEnglish = e.ColumnIndex == 1 ? originalCellValue : entry.English; // 英文列已绑定为新值，旧键取编辑前的值
                     string newEnglish = e.ColumnIndex == 1 ? newValue : entry.English;
                     string newChinese = e.ColumnIndex == 2 ? newValue : entry.Chinese;
 
@@ -3730,6 +3743,7 @@ namespace GHChinese
                             
                             // 直接复制加密文件到词库位置
                             File.Copy(dialog.FileName, localDictPath, true);
+                            EncryptedDictionaryManager.Instance.LoadLocalDictionary(); // 重新读取恢复的文件（否则仍用缓存的旧词库）
                             
                             // 重新加载词库
                             LoadDictionary();
@@ -3807,8 +3821,8 @@ namespace GHChinese
         {
             try
             {
-                string primaryUrl = "https://www.vendor.example/APP/GHChinese/translations.ini";
-                string backupUrl = "https://files.vendor.example/GHChinese/translations.ini";
+                string primaryUrl = ServerSettings.Resolve("https://www.vendor.example/APP/GHChinese/translations.ini");
+                string backupUrl = ServerSettings.Resolve("https://files.vendor.example/GHChinese/translations.ini");
 
                 Console.WriteLine($"开始从服务器获取词库...");
 

@@ -16,6 +16,7 @@ namespace GHChinese
         private static bool isInitialized = false;
         private static bool isChinese = false;
         private static bool isBilingual = false;
+        private static bool needsUpdate = false; // 重要更新：菜单晚于检查结果创建时也要锁定
 
         // 菜单项
         private ToolStripMenuItem loginStatusMenu;
@@ -54,6 +55,7 @@ namespace GHChinese
                         if (!hasUpdate)
                         {
                             isChinese = false;
+                            needsUpdate = true;
                             if (Instances.DocumentEditor != null)
                             {
                                 Instances.DocumentEditor.BeginInvoke(new Action(() =>
@@ -192,6 +194,7 @@ namespace GHChinese
             enableMenu = new ToolStripMenuItem("启用汉化");
             enableMenu.Click += (sender, e) => ToggleChinese();
             pluginMenu.DropDownItems.Add(enableMenu);
+            if (needsUpdate) { enableMenu.Enabled = false; enableMenu.Text = "启用汉化 (需要更新)"; }
 
             // 启用双语
             bilingualMenu = new ToolStripMenuItem("双语模式")

@@ -1,11 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using Grasshopper;
+using Grasshopper.GUI.Ribbon;
+using Grasshopper.Kernel;
 using Xunit;
 
 namespace GHChinese.Tests
 {
-    public class MenuTests
+    /// <summary>
+    /// 插件菜单：启动、纯中文/双语/还原、刷新、空词库自动同步、强制更新锁定、导出所有词条、右键菜单监控（像用户一样点击菜单）
+    /// </summary>
+    public class MenuTests : IDisposable
     {
+        private static readonly UserAuthService Auth = UserAuthService.Instance;
+
+        // 测试词库：功能区标签页、面板、组件按钮、画布组件及参数、菜单、工具栏提示各有一个在词库中的词条
+        private static readonly Dictionary<string, string> TestDictionary = new Dictionary<string, string>
+        {
+            ["Params"] = "参数", ["Input"] = "输入", ["Number Slider"] = "数值滑块", ["Addition"] = "加法",
+            ["Result"] = "结果", ["File"] = "文件", ["Open File"] = "打开文件"
+        };
+
+        public MenuTests()
+        {
+            PluginHost.Start();
+            TestServer.Start();
+        }
+
+        // 还原英文并注销，不给其他测试留下汉化状态和会话
+        public void Dispose()
+        {
+            Click("还原英文");
+            PluginHost.Invoke(() => { });
+            Auth.Logout();
+            foreach (var user in new[] { "test", "admin" }) TestServer.Server.SetVip(user, false);
+        }
+
         [Fact]
         public void Start_PutsMenuAndToolbarButtonsInPlace()
         {
@@ -21,5 +56,187 @@ namespace GHChinese.Tests
             Assert.Contains("纯中文", names);
             Assert.Contains("英文", names);
         }
+
+        [Fact]
+        public void PureChineseBilingualAndRestore_BehindVipCheck()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);
+            string[] english = { "Params", "Maths", "Input", "Operators", "Number Slider", "Subtraction", "Addition", "Panel", "Result", "A", "File", "Edit", "Open File" };
+
+            // 已登录但未付费：VIP 提示，界面不变
+            Assert.True(Auth.LoginAsync("test", "test123").Result.success);
+            var before = Names();
+            Assert.Contains("需要VIP权限", ClickForDialog("纯中文汉化"));
+            Assert.Equal(before, Names());
+
+            SignInPaid("test", "test123");
+            Click("纯中文汉化");
+            Assert.Equal(new[] { "参数", "Maths", "输入", "Operators", "数值滑块", "Subtraction", "加法", "Panel", "结果", "A", "文件", "Edit", "打开文件" }, Names());
+            Assert.Equal("纯中文", CheckedModeButton());
+
+            Click("双语汉化");
+            Assert.Equal(new[] { "参数 | Params", "Maths", "输入 | Input", "Operators", "数值滑块 | Number Slider", "Subtraction", "加法 | Addition", "Panel",
+                "结果 | Result", "A", "文件 | File", "Edit", "打开文件 | Open File" }, Names());
+
+            Click("还原英文");
+            Assert.Equal(english, Names());
+            Assert.Equal("英文", CheckedModeButton());
+        }
+
+        [Fact]
+        public void Refresh_ShowsChangedDictionary()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);
+            SignInPaid("test", "test123");
+            Click("纯中文汉化");
+            Assert.Equal("加法", Names()[6]);
+
+            // 改一条、加两条：标签页、组件按钮与画布组件都换成新词库
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(new Dictionary<string, string>(TestDictionary) { ["Addition"] = "相加", ["Maths"] = "数学", ["Subtraction"] = "减法" });
+            Click("刷新汉化");
+            var names = Names();
+            Assert.Equal(new[] { "数学", "减法", "相加" }, new[] { names[1], names[5], names[6] });
+        }
+
+        [Fact]
+        public void EmptyDictionary_SyncsFromServerWhenTranslating()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(new Dictionary<string, string>());
+            SignInPaid("test", "test123");
+
+            Click("纯中文汉化");
+            PluginHost.WaitUntil(() => Names()[1] == "数学");
+            Assert.Equal(new[] { "参数", "数学", "输入", "运算符" }, Names().Take(4));
+            Assert.Equal("数学", EncryptedDictionaryManager.Instance.LoadLocalDictionary()["Maths"]);
+        }
+
+        [Fact]
+        public async Task ForcedUpdate_LeavesOnlyAbout()
+        {
+            string versionFile = Path.Combine(TestServer.DataDir, "version.json");
+            string version = File.ReadAllText(versionFile);
+            var check = typeof(GHChineseMenu).GetMethod("CheckForUpdatesAtStartAsync", BindingFlags.NonPublic | BindingFlags.Static);
+            try
+            {
+                // 与启动时相同的更新检查，服务器要求的最低版本高于 2.1.2
+                File.WriteAllText(versionFile, "{\"latest_version\":\"2.2.0\",\"minimum_version\":\"2.2.0\",\"download_url\":\"/download/GHChinese_v2.2.0.zip\",\"release_notes\":\"安全更新\"}");
+                await (Task)check.Invoke(null, null);
+                PluginHost.WaitUntil(() => PluginHost.CloseDialogs().Any(d => d.StartsWith("重要更新")));
+
+                var (enabled, buttons) = PluginHost.Invoke(() =>
+                {
+                    var menu = (ToolStripMenuItem)PluginHost.Editor.MainMenuStrip.Items["GHChineseMenu"];
+                    menu.ShowDropDown();
+                    menu.HideDropDown();
+                    var toolbar = PluginHost.Editor.Controls.OfType<ToolStrip>().First(t => !(t is MenuStrip));
+                    return (menu.DropDownItems.OfType<ToolStripMenuItem>().Where(i => i.Enabled).Select(i => i.Text).ToList(),
+                        toolbar.Items.OfType<ToolStripButton>().Where(b => b.Name.StartsWith("GHChinese")).Count(b => b.Enabled));
+                });
+                Assert.Equal(new[] { "关于" }, enabled);
+                Assert.Equal(0, buttons);
+            }
+            finally
+            {
+                File.WriteAllText(versionFile, version);
+                await (Task)check.Invoke(null, null);
+            }
+        }
+
+        [Fact]
+        public void ExportAllTerms_WritesFilteredTermsToFile()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);
+            string exportFile = Path.Combine(PluginHost.PluginFolder, "已过滤词条导出.txt");
+            File.Delete(exportFile);
+            SignInPaid("test", "test123");
+
+            Click("导出所有词条");
+            PluginHost.WaitUntil(() => PluginHost.Invoke(() => Application.OpenForms.OfType<TermsFilterDialog>().Any()));
+            PluginHost.Editor.BeginInvoke(new Action(() =>
+                Application.OpenForms.OfType<TermsFilterDialog>().Single().Controls.OfType<Button>().Single(b => b.Text == "确定导出").PerformClick()));
+            PluginHost.WaitUntil(() => PluginHost.CloseDialogs().Any(d => d.StartsWith("导出所有词条")));
+
+            // 组件、参数和菜单的词条；词库中已有的和中文的被过滤
+            var terms = File.ReadAllLines(exportFile);
+            Assert.Superset(new HashSet<string> { "Subtraction", "Mathematical subtraction", "First item for addition", "Edit", "Zoom Extents" }, new HashSet<string>(terms));
+            Assert.DoesNotContain("Addition", terms);
+            Assert.DoesNotContain("关于", terms);
+        }
+
+        [Fact]
+        public void RightClickMonitor_RecordsMenuTermsForAiTranslation()
+        {
+            string logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Grasshopper", "Libraries", "GHChinese", "right_click_menus.txt");
+            File.Delete(logFile);
+            Assert.True(Auth.LoginAsync("admin", "admin123").Result.success);
+
+            Assert.Contains("右键菜单监控", ClickForDialog("开始监控右键菜单"));
+            // 画布上的右键菜单
+            PluginHost.Invoke(() =>
+            {
+                var menu = new ContextMenuStrip();
+                menu.Items.AddRange(new ToolStripItem[] { new ToolStripMenuItem("Bake..."), new ToolStripMenuItem("Wire Display") });
+                menu.Show(Instances.ActiveCanvas, new System.Drawing.Point(10, 10));
+                menu.Close();
+            });
+            Assert.Contains("右键菜单监控", ClickForDialog("停止监控右键菜单"));
+
+            // 其后是监控期间打开的插件菜单的词条
+            var lines = File.ReadAllLines(logFile);
+            Assert.StartsWith("#", lines[0]);
+            Assert.Equal(new[] { "Bake...", "Wire Display" }, lines.Skip(1).Take(2));
+        }
+
+        // 付费用户：只有测试自己对进程内服务器的调用能标记付费，再经插件自己的登录
+        private static void SignInPaid(string user, string password)
+        {
+            TestServer.Server.SetVip(user, true);
+            Assert.True(Auth.LoginAsync(user, password).Result.success);
+            Assert.True(Auth.IsVip);
+        }
+
+        // 像用户一样打开插件菜单（菜单按登录与更新状态重建）并点击菜单项；点击排入界面线程，其后的 Invoke 在它完成后执行
+        private static void Click(string text)
+        {
+            PluginHost.Invoke(() =>
+            {
+                var menu = (ToolStripMenuItem)PluginHost.Editor.MainMenuStrip.Items["GHChineseMenu"];
+                menu.ShowDropDown();
+                var item = AllItems(menu.DropDownItems).Last(i => i.Text == text);
+                menu.HideDropDown();
+                PluginHost.Editor.BeginInvoke(new Action(item.PerformClick));
+            });
+        }
+
+        private static IEnumerable<ToolStripItem> AllItems(ToolStripItemCollection items) =>
+            items.Cast<ToolStripItem>().SelectMany(i => new[] { i }.Concat(i is ToolStripMenuItem m ? AllItems(m.DropDownItems) : Enumerable.Empty<ToolStripItem>()));
+
+        // 点击会弹出模态框的菜单项：等到框出现后关闭它，返回其标题与文字
+        private static string ClickForDialog(string text)
+        {
+            Click(text);
+            string[] dialogs = null;
+            PluginHost.WaitUntil(() => (dialogs = PluginHost.CloseDialogs()).Length > 0);
+            return string.Join("\n", dialogs);
+        }
+
+        // 工具栏上按下的模式按钮
+        private static string CheckedModeButton() => PluginHost.Invoke(() =>
+            PluginHost.Editor.Controls.OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Name.StartsWith("GHChinese") && b.Checked).Text);
+
+        // 标签页 Params、Maths；面板 Input、Operators；按钮 Number Slider、Subtraction；画布组件 Addition、Panel；
+        // Addition 的参数 Result、A；菜单 File、Edit；工具栏按钮 Open File 的提示
+        private static string[] Names() => PluginHost.Invoke(() =>
+        {
+            var tabs = PluginHost.Editor.Controls.OfType<GH_Ribbon>().Single().Tabs;
+            var objects = Instances.ActiveCanvas.Document.Objects;
+            var addition = (GH_Component)objects[2];
+            var menus = PluginHost.Editor.MainMenuStrip.Items;
+            var toolbar = PluginHost.Editor.Controls.OfType<ToolStrip>().First(t => !(t is MenuStrip));
+            return new[] { tabs[0].Name, tabs[1].Name, tabs[0].Panels[0].Name, tabs[1].Panels[0].Name,
+                tabs[0].Panels[0].AllItems[0].Proxy.Desc.Name, tabs[1].Panels[0].AllItems[1].Proxy.Desc.Name,
+                addition.Name, objects[1].Name, addition.Params.Output[0].Name, addition.Params.Input[0].Name,
+                menus[0].Text, menus[1].Text, toolbar.Items[0].ToolTipText };
+        });
     }
 }

@@ -16,6 +16,7 @@ namespace GHChinese.Tests
         public static string PluginFolder => Path.GetDirectoryName(typeof(GHChineseMenu).Assembly.Location);
 
         private static readonly object startLock = new object();
+        private static volatile bool stopped;
 
         /// <summary>启动插件（只启动一次）</summary>
         public static GH_DocumentEditor Start()
@@ -39,7 +40,13 @@ namespace GHChinese.Tests
             {
                 editor = GrasshopperHost.Host.Setup(plugin, catalogue);
                 ready.Set();
-                Application.Run(editor);
+                editor.Show();
+                // 消息循环：Sleep 可被中断，测试进程结束时线程能退出
+                while (!stopped)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -48,8 +55,10 @@ namespace GHChinese.Tests
             // 测试结束时在界面线程上释放窗口并退出消息循环（否则 Mono 在卸载时于终结器中崩溃）
             AppDomain.CurrentDomain.DomainUnload += (s, e) =>
             {
-                try { editor.Invoke(new Action(() => { editor.Dispose(); Application.ExitThread(); })); thread.Join(5000); }
+                try { editor.Invoke(new Action(() => { CloseOtherForms(editor); editor.Dispose(); })); }
                 catch { }
+                stopped = true;
+                thread.Join(5000);
             };
             WaitUntil(() => Invoke(() => Editor.MainMenuStrip.Items.ContainsKey("GHChineseMenu")));
         }
@@ -72,13 +81,15 @@ namespace GHChinese.Tests
         /// <summary>关闭编辑器以外打开的窗口（如消息框），返回它们的文字</summary>
         public static string[] CloseDialogs()
         {
-            return Invoke(() =>
-            {
-                var forms = Application.OpenForms.Cast<Form>().Where(f => f != Editor).ToList();
-                var texts = forms.Select(f => f.Text + " " + string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text))).ToArray();
-                foreach (var form in forms) form.Close();
-                return texts;
-            });
+            return Invoke(() => CloseOtherForms(Editor));
+        }
+
+        private static string[] CloseOtherForms(Form editor)
+        {
+            var forms = Application.OpenForms.Cast<Form>().Where(f => f != editor).ToList();
+            var texts = forms.Select(f => f.Text + " " + string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text))).ToArray();
+            foreach (var form in forms) form.Close();
+            return texts;
         }
     }
 }

@@ -140,7 +140,8 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         UpdateService.RaiseForceUpdateChanged(hasImportantUpdate);
     }
 
-    // 应用程序集中的 [HarmonyPatch] 类，无法应用的补丁（如针对接口属性的）只记录，不影响启动
+    // 应用程序集中的 [HarmonyPatch] 类；方法上各自声明目标的补丁逐个应用，
+    // 无法应用的补丁（如针对接口属性的）只记录，不影响其他补丁和启动
     private static void ApplyHarmonyPatches()
     {
         if (isPatched) return;
@@ -149,15 +150,34 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         var harmony = new Harmony("com.ghchinese.patches");
         foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(GHChineseMenu).Assembly).Where(t => t.IsDefined(typeof(HarmonyPatch), false)))
         {
-            try
+            var patchMethods = AccessTools.GetDeclaredMethods(type).Where(m => m.IsDefined(typeof(HarmonyPatch), false)).ToList();
+            if (patchMethods.Count == 0)
             {
-                harmony.CreateClassProcessor(type).Patch();
+                TryApplyPatch(type.Name, () => harmony.CreateClassProcessor(type).Patch());
             }
-            catch (Exception ex)
+            foreach (var method in patchMethods)
             {
-                WriteLog($"补丁 {type.Name} 未能应用: {ex.Message}");
-                RhinoApp.WriteLine($"GHChinese: 补丁 {type.Name} 未能应用: {ex.Message}");
+                TryApplyPatch($"{type.Name}.{method.Name}", () =>
+                {
+                    HarmonyMethod target = HarmonyMethodExtensions.GetMergedFromMethod(method);
+                    var patch = new HarmonyMethod(method);
+                    bool isPrefix = method.IsDefined(typeof(HarmonyPrefix), false);
+                    harmony.Patch(AccessTools.Method(target.declaringType, target.methodName, target.argumentTypes), isPrefix ? patch : null, isPrefix ? null : patch);
+                });
             }
+        }
+    }
+
+    private static void TryApplyPatch(string name, Action apply)
+    {
+        try
+        {
+            apply();
+        }
+        catch (Exception ex)
+        {
+            WriteLog($"补丁 {name} 未能应用: {ex.Message}");
+            RhinoApp.WriteLine($"GHChinese: 补丁 {name} 未能应用: {ex.Message}");
         }
     }
 
@@ -226,6 +246,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 TranslationPatch.DisableTranslation();
 
             Instances.ActiveCanvas?.Refresh();
+            instance?.UpdateToolbarButtonsState(); // 菜单切换模式后工具栏按钮跟着显示当前模式
         }
         catch (Exception ex)
         {

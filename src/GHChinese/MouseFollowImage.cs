@@ -45,11 +45,10 @@ namespace GHChinese
                     TransparencyKey = Color.Magenta, // 洋红色作为透明色
                     TopMost = true,
                     ShowInTaskbar = false,
-                    WindowState = FormWindowState.Maximized,
                     Visible = false,
                     StartPosition = FormStartPosition.Manual,
                     Location = new Point(0, 0),
-                    Size = Screen.PrimaryScreen.Bounds.Size,
+                    Size = new Size(50, 14), // 与图片同大，随鼠标移动窗体本身（Mono 下透明色与鼠标穿透无效，全屏覆盖会挡住画布）
                     AllowTransparency = true
                 };
 
@@ -286,9 +285,9 @@ namespace GHChinese
                 // 获取鼠标在屏幕坐标系中的位置
                 var mousePos = Cursor.Position;
 
-                // 计算图片显示位置（向左偏移25px，向上偏移8px）
-                int offsetX = -25;
-                int offsetY = -8;
+                // 计算图片显示位置（光标右下方，不挡住点击）
+                int offsetX = 12;
+                int offsetY = 16;
                 var displayPos = new Point(mousePos.X + offsetX, mousePos.Y + offsetY);
 
                 // 确保图片不会超出屏幕边界
@@ -307,7 +306,7 @@ namespace GHChinese
                 }
 
                 // 更新位置
-                pictureBox.Location = displayPos;
+                overlayForm.Location = displayPos;
             }
             catch (Exception)
             {

@@ -499,6 +499,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 if (isChinese)
                 {
                     ApplyTranslation(true);  // 重新应用翻译
+                    BoundaryHighResImage.Patches.RibbonLayoutPatch.RefreshRibbonTranslation(); // 电池栏按钮也按新词库刷新
                 }
                 
                 string mode = isBilingual ? "双语汉化" : "纯中文汉化";
@@ -890,6 +891,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     // 登录成功后，自动切换到纯中文汉化模式
                     isChinese = true;
                     ApplyTranslation(true);
+                    BoundaryHighResImage.Patches.RibbonLayoutPatch.StartRibbonTranslation(); // 与纯中文菜单相同，电池栏按钮也汉化
                     WriteLog("自动登录成功，已自动切换到汉化模式");
                 }
                 // 如果登录失败，直接继续，不显示任何提示

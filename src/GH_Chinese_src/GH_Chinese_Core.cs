@@ -50,8 +50,8 @@ namespace GHChinese.Core
             _heartbeatService = new CoreHeartbeatService(_authService);
             _updateService = new CoreUpdateService();
 
-            // 加载保存的用户会话
-            _authService.LoadSavedSession();
+            // 加载保存的用户会话，并向服务器验证、取回用户数据
+            if (_authService.LoadSavedSession()) _ = _authService.RefreshUserInfoAsync();
         }
 
         public bool IsChinese => _isChinese;
@@ -82,6 +82,7 @@ namespace GHChinese.Core
         {
             _isChinese = false;
             _isBilingual = false;
+            _translationManager.RestoreRibbon();
         }
 
         public string GetTranslation(string originalText)

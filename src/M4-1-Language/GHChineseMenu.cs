@@ -243,7 +243,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             
             foreach (var item in testItems)
             {
-                if (translations.TryGetValue(item, out string translation))
+                if (translations != null && translations.TryGetValue(item, out string translation))
                 {
                     debugInfo.AppendLine($"? '{item}' -> '{translation}'");
                 }

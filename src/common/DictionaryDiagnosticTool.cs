@@ -174,7 +174,8 @@ namespace GHChinese
                         byte[] encryptedData = File.ReadAllBytes(localDictPath);
                         report.AppendLine($"加密数据大小: {encryptedData.Length} 字节");
                         
-                        string key = "DICT_KEY_PLACEHOLDER"; // 备用密钥
+                        string keyPath = Path.Combine(pluginDir, ENCRYPTION_KEY_FILE);
+                        string key = File.Exists(keyPath) ? File.ReadAllText(keyPath) : "DICT_KEY_PLACEHOLDER"; // 密钥文件缺失时用备用密钥
                         
                         bool testResult = CoreEncryptor.InvokeCoreMethod<bool>(
                             "GHChinese.Core.CoreDictionaryManager", 
@@ -318,6 +319,7 @@ namespace GHChinese
                 // 重新创建密钥文件（使用默认密钥）
                 string defaultKey = "DICT_KEY_PLACEHOLDER";
                 File.WriteAllText(keyPath, defaultKey);
+                EncryptedDictionaryManager.Instance.LoadLocalDictionary(); // 清除已删除词库的缓存
 
                 return true;
             }
@@ -409,7 +411,7 @@ namespace GHChinese
 
                     if (saveDialog.ShowDialog() == DialogResult.OK)
                     {
-                        File.WriteAllText(saveDialog.FileName, report, Encoding.UTF8);
+                        File.WriteAllText(saveDialog.FileName, reportTextBox.Text, Encoding.UTF8); // 保存当前显示的报告（修复后已更新）
                         MessageBox.Show("报告已保存", "保存成功", 
                             MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }

@@ -470,6 +470,12 @@ namespace GHChinese
                     // 组名菜单
                     CollectGroupNameTerms(docEditor, allTerms);
                 }
+
+                // 3. 右键菜单监控记录的词条（每行一个，# 开头为注释）
+                var rightTxt = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Grasshopper", "Libraries", "GHChinese", "right_click_menus.txt");
+                if (File.Exists(rightTxt))
+                    foreach (var raw in File.ReadAllLines(rightTxt).Where(l => !l.TrimStart().StartsWith("#")))
+                        allTerms.Add(GetPreferredKey(raw));
             }
             catch (Exception)
             {
@@ -699,6 +705,12 @@ namespace GHChinese
         {
             try
             {
+                // 选项卡与面板名称（功能区自绘，不在 Controls 中）
+                foreach (var tab in ribbon.Tabs)
+                {
+                    terms.Add(GetPreferredKey(tab.NameFull));
+                    foreach (var panel in tab.Panels) terms.Add(GetPreferredKey(panel.Name));
+                }
                 foreach (Control ribbonControl in ribbon.Controls)
                 {
                     if (!string.IsNullOrWhiteSpace(ribbonControl.Text))
@@ -888,7 +900,7 @@ namespace GHChinese
                     }, form.Token);
                     tasks.Add(t);
                 }
-                try { await System.Threading.Tasks.Task.WhenAll(tasks).ConfigureAwait(false); } catch (OperationCanceledException) { } catch (Exception) { }
+                try { await System.Threading.Tasks.Task.WhenAll(tasks); } catch (OperationCanceledException) { } catch (Exception) { }
             }
 
             // 关闭进度窗口
@@ -1040,7 +1052,7 @@ namespace GHChinese
                     }, form.Token);
                     tasks.Add(t);
                 }
-                try { await System.Threading.Tasks.Task.WhenAll(tasks).ConfigureAwait(false); } catch (OperationCanceledException) { } catch (Exception) { }
+                try { await System.Threading.Tasks.Task.WhenAll(tasks); } catch (OperationCanceledException) { } catch (Exception) { }
             }
 
             // 关闭进度窗口

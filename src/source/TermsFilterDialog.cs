@@ -47,6 +47,7 @@ public class TermsFilterDialog : Form
         isAdmin = isAdminUser;
 
         InitializeComponents();
+        var handle = this.Handle; // 先创建窗口句柄，后台初始化完成后才能Invoke更新词库状态
 
         // ⚡ 性能优化：在后台线程初始化词库缓存，不阻塞UI显示
         System.Threading.Tasks.Task.Run(() =>

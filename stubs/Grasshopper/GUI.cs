@@ -121,6 +121,8 @@ namespace Grasshopper.GUI.Ribbon
         private const int TabHeight = 22, ItemHeight = 22, Rows = 3;
         private readonly List<GH_RibbonTab> m_tabs = new List<GH_RibbonTab>();
         private readonly List<KeyValuePair<Rectangle, GH_RibbonTab>> m_tabBoxes = new List<KeyValuePair<Rectangle, GH_RibbonTab>>();
+        // 核心按字段名 m_panels 找全部面板（随标签页实时枚举）
+        private readonly IEnumerable<GH_RibbonPanel> m_panels;
 
         public GH_Ribbon()
         {
@@ -128,6 +130,7 @@ namespace Grasshopper.GUI.Ribbon
             Dock = DockStyle.Top;
             Height = TabHeight + (Rows + 1) * ItemHeight + 12;
             BackColor = Color.FromArgb(225, 225, 225);
+            m_panels = m_tabs.SelectMany(t => t.Panels);
         }
 
         public List<GH_RibbonTab> Tabs => m_tabs;
@@ -201,6 +204,8 @@ namespace Grasshopper.GUI.Ribbon
         public GH_RibbonPanel(string name) => m_name = name;
 
         public string Name { [MethodImpl(MethodImplOptions.NoInlining)] get => m_name; set => m_name = value; }
+        // 面板标题即面板名（核心按属性名 Title 查找）
+        public string Title { get => m_name; set => m_name = value; }
         public List<GH_RibbonItem> AllItems { get; } = new List<GH_RibbonItem>();
     }
 

@@ -168,5 +168,8 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_GenericObject : GH_DocumentObject, IGH_Param
     {
         public Param_GenericObject() : base("Generic Data", "Generic", "Contains a collection of generic data", "Params", "Primitive") { }
+
+        // 与 Grasshopper 相同：只读的数据类型名
+        public string TypeName => "Generic Data";
     }
 }

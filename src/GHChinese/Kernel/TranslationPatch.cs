@@ -565,7 +565,7 @@ namespace GHChinese.Patches
                     // Ribbon tab翻译：显示格式为"翻译(原文)"
                     if (_isBilingual)
                     {
-                        __result = $"{translation}({originalTabName})";
+                        __result = translation.Contains(" | ") ? translation : $"{translation}({originalTabName})"; // 已是双语格式时直接使用
                     }
                     else
                     {
@@ -598,7 +598,7 @@ namespace GHChinese.Patches
                     // Ribbon panel翻译：显示格式为"翻译(原文)"
                     if (_isBilingual)
                     {
-                        __result = $"{translation}({originalPanelName})";
+                        __result = translation.Contains(" | ") ? translation : $"{translation}({originalPanelName})"; // 已是双语格式时直接使用
                     }
                     else
                     {

@@ -171,6 +171,15 @@ namespace GHChinese.Core
             ribbon.Refresh();
         }
 
+        // 恢复功能区标签页（Name）与面板（Title）的原文
+        public void RestoreRibbon()
+        {
+            foreach (var kvp in _originalTexts.Where(o => o.Key is Grasshopper.GUI.Ribbon.GH_RibbonTab || o.Key is Grasshopper.GUI.Ribbon.GH_RibbonPanel))
+            {
+                kvp.Key.GetType().GetProperty(kvp.Key is Grasshopper.GUI.Ribbon.GH_RibbonTab ? "Name" : "Title")?.SetValue(kvp.Key, kvp.Value);
+            }
+        }
+
         private List<object> GetRibbonPanels(Grasshopper.GUI.Ribbon.GH_Ribbon ribbon)
         {
             var panels = new List<object>();
@@ -221,7 +230,7 @@ namespace GHChinese.Core
                                 {
                                     SaveOriginalText(tab, name);
                                     
-                                    string translation = GetTranslation(name);
+                                    string translation = GetTranslation(GetOriginalText(tab));
                                     
                                     nameProperty.SetValue(tab, translation);
                                 }
@@ -249,7 +258,7 @@ namespace GHChinese.Core
                     {
                         SaveOriginalText(panel, title);
                         
-                        string translation = GetTranslation(title);
+                        string translation = GetTranslation(GetOriginalText(panel));
                         
                         titleProperty.SetValue(panel, translation);
                     }
@@ -510,7 +519,7 @@ namespace GHChinese.Core
             }
             
             var typeName = param.GetType().GetProperty("TypeName");
-            if (typeName != null)
+            if (typeName != null && typeName.CanWrite)
             {
                 string type = typeName.GetValue(param) as string;
                 if (!string.IsNullOrEmpty(type))
