@@ -30,6 +30,7 @@ namespace GHChinese.Tests
         {
             PluginHost.Start();
             TestServer.Start();
+            PluginHost.CloseDialogs(); // 之前的测试留下的消息框（如核心更新检查的提示）
         }
 
         // 还原英文并注销，不给其他测试留下汉化状态和会话

@@ -50,8 +50,8 @@ namespace GHChinese.Core
             _heartbeatService = new CoreHeartbeatService(_authService);
             _updateService = new CoreUpdateService();
 
-            // 加载保存的用户会话，并向服务器验证、取回用户数据
-            if (_authService.LoadSavedSession()) _ = _authService.RefreshUserInfoAsync();
+            // 加载保存的用户会话
+            if (_authService.LoadSavedSession()) _ = _authService.RefreshUserInfoAsync(); // 向服务器验证并取回用户数据
         }
 
         public bool IsChinese => _isChinese;
