@@ -47,18 +47,22 @@ namespace GHChinese.Tests
                     Application.DoEvents();
                     Thread.Sleep(10);
                 }
+                editor.Dispose();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait(TimeSpan.FromSeconds(60));
             Editor = editor;
-            // 测试结束时在界面线程上释放窗口并退出消息循环（否则 Mono 在卸载时于终结器中崩溃）
+            // 测试结束时关闭仍打开的对话框（可能稍后才弹出），让界面线程退出消息循环并释放窗口（否则 Mono 卸载时挂起或崩溃）
             AppDomain.CurrentDomain.DomainUnload += (s, e) =>
             {
-                try { editor.Invoke(new Action(() => { CloseOtherForms(editor); editor.Dispose(); })); }
-                catch { }
                 stopped = true;
-                thread.Join(5000);
+                for (int i = 0; i < 100 && thread.IsAlive; i++)
+                {
+                    try { editor.BeginInvoke(new Action(() => CloseOtherForms(editor))); }
+                    catch { }
+                    thread.Join(100);
+                }
             };
             WaitUntil(() => Invoke(() => Editor.MainMenuStrip.Items.ContainsKey("GHChineseMenu")));
         }
