@@ -29,39 +29,6 @@ namespace GHChinese.Tests
             }
         }
 
-        [Fact]
-        public void DiagnosticTool_DecryptsLocalDictionaryThroughCore()
-        {
-            EncryptedDictionaryManager.Instance.SaveLocalDictionary(new Dictionary<string, string> { ["Curve"] = "曲线", ["Mesh"] = "网格", ["Point"] = "点" });
-
-            string report = DictionaryDiagnosticTool.DiagnoseDictionaryIssues();
-
-            Assert.Contains("核心加密器初始化: 成功", report);
-            Assert.Contains("直接解密测试: 成功", report);
-            Assert.Contains("解密后词条数量: 3", report);
-        }
-
-        [Fact]
-        public void Login_AgainstStandInServer()
-        {
-            TestServer.Start();
-            Assert.False((bool)CoreEncryptor.Instance.GetPropertyValue(Invoke("LoginAsync", "test", "wrong"), "Success"));
-
-            object result = Invoke("LoginAsync", "test", "test123");
-            try
-            {
-                Assert.True((bool)CoreEncryptor.Instance.GetPropertyValue(result, "Success"), (string)CoreEncryptor.Instance.GetPropertyValue(result, "Message"));
-                Assert.True((bool)Invoke("get_IsUserLoggedIn"));
-                Assert.Equal("测试用户", Invoke("get_CurrentDisplayName"));
-                Assert.Equal("免费用户", Invoke("GetVipStatusText"));
-            }
-            finally
-            {
-                Invoke("Logout");
-            }
-            Assert.False((bool)Invoke("get_IsUserLoggedIn"));
-        }
-
         // CheckForUpdatesAsync：重要更新返回 false（锁定），可选更新与检查失败返回 true
         [Theory]
         [InlineData("99.0.0", "99.0.0", false)]

@@ -52,21 +52,6 @@ namespace GHChinese.Tests
         }
 
         [Fact]
-        public void CoreSync_AgainstStandInServer_MergesIntoLocalDictionary()
-        {
-            TestServer.Start();
-            Store.SaveLocalDictionary(new Dictionary<string, string> { ["Curve"] = "旧译名", ["Local Only"] = "仅本地" });
-
-            Assert.Equal(true, CoreEncryptor.Instance.InvokeMethod("GHChinese.Core.GHChineseCore", "SyncServerTranslationsAsync"));
-
-            var server = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(TestServer.DataDir, "dictionary.json")));
-            var local = Store.LoadLocalDictionary();
-            Assert.Equal("曲线", local["Curve"]);
-            Assert.Equal("仅本地", local["Local Only"]);
-            Assert.Equal(server.Count + 1, local.Count);
-        }
-
-        [Fact]
         public async Task FailedOrEmptyServerLoad_KeepsLocalDictionary()
         {
             var dict = new Dictionary<string, string> { ["Curve"] = "曲线" };

@@ -53,12 +53,6 @@ namespace GHChinese
                 txtEnglish.Focus();
                 return;
             }
-            if (string.IsNullOrWhiteSpace(txtChinese.Text))
-            {
-                MessageBox.Show("中文翻译不能为空", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                txtChinese.Focus();
-                return;
-            }
 
             Entry = new DictionaryEntry
             {
