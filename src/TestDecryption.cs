@@ -48,7 +48,7 @@ namespace GHChinese
                     Console.WriteLine($"Decrypted content length: {decryptedContent.Length} characters");
                     
                     // 检查解密后的内容是否包含核心类
-                    if (decryptedContent.Contains("CoreDictionaryManager") && decryptedContent.Contains("CoreAuthService"))
+                    if (decryptedContent.Contains("CoreDictionaryManager") && decryptedContent.Contains("CoreUserAuthService"))
                     {
                         Console.WriteLine("✓ Core classes found in decrypted content");
                     }

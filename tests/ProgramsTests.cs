@@ -66,7 +66,7 @@ namespace GHChinese.Tests
         public void TestDecryption_DecryptsModuleInDocumentedFormat()
         {
             string dir = NewTempDir("decrypt");
-            byte[] module = Encoding.UTF8.GetBytes("namespace GHChinese.Core { class CoreDictionaryManager { } class CoreAuthService { } }");
+            byte[] module = Encoding.UTF8.GetBytes("namespace GHChinese.Core { class CoreDictionaryManager { } class CoreUserAuthService { } }");
             byte[] key = new byte[32];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(key);
             // AES-256-CBC，PKCS7，全零 IV，无文件头，密钥为 core_key.dat 的 32 个原始字节
@@ -102,6 +102,7 @@ namespace GHChinese.Tests
 
             Assert.Contains("✓ Decryption successful!", log);
             Assert.Contains("Content preview: MZ", log);
+            Assert.Contains("✓ Core classes found in decrypted content", log);
         }
     }
 }
