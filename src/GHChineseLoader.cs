@@ -539,6 +539,19 @@ namespace GHChinese
 
         private void OpenLogFile()
         {
+            try
+            {
+                if (!System.IO.File.Exists(Logger.LogFilePath))
+                {
+                    MessageBox.Show("还没有日志记录。", "GHChinese", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
+                }
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Logger.LogFilePath) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"打开日志文件失败: {ex.Message}\n文件位置: {Logger.LogFilePath}", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void ShowAboutDialog()

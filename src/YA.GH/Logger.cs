@@ -17,7 +17,7 @@ namespace GHChinese
         /// <summary>
         /// 日志文件完整路径
         /// </summary>
-        private static readonly string LogFilePath;
+        internal static readonly string LogFilePath;
         
         /// <summary>
         /// 线程安全锁对象
