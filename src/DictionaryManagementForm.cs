@@ -1628,11 +1628,11 @@ namespace GHChinese
                     Console.WriteLine($"[RefreshDataAfterModification] 全量加载返回结果类型: {result?.GetType()?.Name ?? "null"}");
                     filteredEntries = ConvertCoreEntriesToLocal(result);
                     Console.WriteLine($"[RefreshDataAfterModification] 全量转换后数量: {filteredEntries?.Count ?? 0}");
-                    
-                    // 同步更新allEntries缓存
-                    allEntries = new List<DictionaryEntry>(filteredEntries);
-                    Console.WriteLine($"[RefreshDataAfterModification] 更新allEntries缓存: {allEntries?.Count ?? 0} 条");
                 }
+                
+                // 同步更新allEntries缓存（全部词条，不受搜索与过滤影响）
+                allEntries = ConvertCoreEntriesToLocal(CoreEncryptor.InvokeCoreMethod<object>("GHChinese.Core.CoreDictionaryManagementService", "SearchEntries", "", "全部"));
+                Console.WriteLine($"[RefreshDataAfterModification] 更新allEntries缓存: {allEntries?.Count ?? 0} 条");
                 
                 // 数据安全检查
                 if (filteredEntries == null || filteredEntries.Count == 0)

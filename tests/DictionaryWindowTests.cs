@@ -107,6 +107,24 @@ namespace GHChinese.Tests
             Assert.Equal(new[] { "Loft Plane" }, Search("", "新增词条"));
             Assert.Equal(new[] { "Loft Plane", "Sweep" }, Search("", "最近修改").OrderBy(e => e));
             Assert.Equal(5, Search("", "全部").Length);
+
+            // 在过滤或搜索下添加词条后，"全部"显示词库中的所有词条
+            Search("", "新增词条");
+            AddThroughDialog("Sweep Two", "双轨扫掠");
+            Assert.Equal(6, Search("", "全部").Length);
+            Search("Loft", "全部");
+            AddThroughDialog("Extrude Linear", "线性挤出");
+            PluginHost.Invoke(() => Get<Button>("btnClear").PerformClick());
+            Assert.Equal(Saved().Keys.OrderBy(e => e), PluginHost.Invoke(() => Get<List<DictionaryEntry>>("filteredEntries").Select(e => e.English).OrderBy(e => e).ToArray()));
+        }
+
+        private void AddThroughDialog(string english, string chinese)
+        {
+            Later(() => Get<Button>("btnAdd").PerformClick());
+            var dialog = WaitFor("添加词条");
+            PluginHost.Invoke(() => { dialog.Controls["txtEnglish"].Text = english; dialog.Controls["txtChinese"].Text = chinese; });
+            Later(() => ((Button)dialog.Controls["btnOK"]).PerformClick());
+            PluginHost.WaitUntil(() => Saved().ContainsKey(english));
         }
 
         [Fact]
