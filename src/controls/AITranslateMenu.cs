@@ -900,7 +900,7 @@ namespace GHChinese
                     }, form.Token);
                     tasks.Add(t);
                 }
-                try { await System.Threading.Tasks.Task.WhenAll(tasks).ConfigureAwait(false); } catch (OperationCanceledException) { } catch (Exception) { }
+                try { await System.Threading.Tasks.Task.WhenAll(tasks); } catch (OperationCanceledException) { } catch (Exception) { }
             }
 
             // 关闭进度窗口
@@ -1052,7 +1052,7 @@ namespace GHChinese
                     }, form.Token);
                     tasks.Add(t);
                 }
-                try { await System.Threading.Tasks.Task.WhenAll(tasks).ConfigureAwait(false); } catch (OperationCanceledException) { } catch (Exception) { }
+                try { await System.Threading.Tasks.Task.WhenAll(tasks); } catch (OperationCanceledException) { } catch (Exception) { }
             }
 
             // 关闭进度窗口
