@@ -103,6 +103,20 @@ namespace GHChinese.Tests
             Assert.Equal("参数", dict["Params"]);
         }
 
+        // 打开日志：日志文件还不存在时提示；打不开时（这里没有打开文件的程序）提示并给出 Logger 的文件位置
+        [Fact]
+        public void OpenLog_SaysWhenMissing_ElseNamesLoggersFile()
+        {
+            Click("启用日志");
+            Logger.ClearLog();
+            ClickLater("打开日志");
+            Assert.Equal("还没有日志记录。", WaitForMessage());
+
+            Logger.Log("测试");
+            ClickLater("打开日志");
+            Assert.EndsWith("文件位置: " + System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Grasshopper", "Libraries", "GHChinese", "update_check.log"), WaitForMessage());
+        }
+
         // 核心翻译组件时，参数只读的 TypeName 不得中断翻译
         [Fact]
         public void CoreTranslatesComponentWithReadOnlyParamTypeName()
