@@ -665,6 +665,8 @@ namespace GHChinese
                             this.Activate();
                             BtnLogin_Click(btnLogin, EventArgs.Empty);
                         };
+                        // 定时器触发前关闭窗口：取消自动登录
+                        FormClosed += (closedSender, closedE) => autoLoginTimer.Dispose();
                         autoLoginTimer.Start();
                     }
                 }
