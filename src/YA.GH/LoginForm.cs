@@ -791,6 +791,11 @@ namespace GHChinese
                 if (ex.Message.Contains("Unable to save config") || ex.Message.Contains("DefaultDomai"))
                 {
                     ShowStatus("登录成功，但无法保存登录信息。这可能是由于系统权限问题导致的，不影响正常使用。", false);
+                    await Task.Delay(500); // 延迟让用户看到成功消息
+                    IsLoginSuccessful = true;
+                    Username = txtUsername.Text.Trim();
+                    DialogResult = DialogResult.OK;
+                    Close();
                     return;
                 }
                 ShowStatus($"登录失败: {ex.Message}", true);
