@@ -938,8 +938,8 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             
             if (result == DialogResult.Yes)
             {
-                // 异步显示登录对话框
-                Task.Run(async () => await ShowLoginDialog());
+                // 在界面线程上异步显示登录对话框
+                Instances.DocumentEditor.BeginInvoke(new Action(async () => await ShowLoginDialog()));
             }
             return false;
         }
