@@ -599,9 +599,6 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                             
                             WriteLog("正在关闭当前Rhino进程...");
                             
-                            // 关闭当前进程
-                            currentProcess.Kill();
-                            
                             // 显示重启成功消息
                             MessageBox.Show(
                                 "Rhino已成功重启！\n\n新的Rhino窗口应该已经打开，Grasshopper插件会自动加载。\n\n如果新窗口没有出现，请手动打开Rhino。",
@@ -610,6 +607,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                                 MessageBoxIcon.Information);
                             
                             WriteLog("Rhino重启成功 - 新进程已启动，旧进程已关闭");
+                            
+                            // 关闭当前进程
+                            currentProcess.Kill();
                         }
                         else
                         {
