@@ -548,7 +548,7 @@ menuItems.Add(dictManageMenu);
     {
         try
         {
-            foreach (ToolStripMenuItem mainItem in menuStrip.Items)
+            foreach (var mainItem in menuStrip.Items.OfType<ToolStripMenuItem>())
             {
                 CollectMenuItemTerms(mainItem, terms);
             }
