@@ -379,6 +379,7 @@ namespace GHChinese
 
         private void EnableChineseInternal(bool bilingual)
         {
+            if (needsUpdate) return; // 重要更新：锁定期间不启用汉化
             try
             {
                 isChinese = true;
