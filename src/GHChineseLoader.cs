@@ -253,7 +253,7 @@ namespace GHChinese
         {
             try
             {
-                var form = new LoginForm();
+                using var form = new LoginForm();
                 if (form.ShowDialog() == DialogResult.OK)
                 {
                     string username = form.Username;
@@ -291,7 +291,7 @@ namespace GHChinese
                 
                 if (user != null)
                 {
-                    var form = new UserInfoForm();
+                    using var form = new UserInfoForm();
                     form.SetUserData(user);
                     form.ShowDialog();
                 }
