@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
@@ -160,6 +161,69 @@ namespace GHChinese.Tests
             Assert.True(Auth.IsLoggedIn);
         }
 
+        // 记住了自动登录的用户在自动登录前关闭登录窗口：不再登录
+        [Fact]
+        public void ClosingWindowBeforeAutoLoginCancelsIt()
+        {
+            Assert.True(SignIn("test", "test123", autoLogin: true).success);
+            Auth.Logout();
+
+            // 自动登录的定时器（1.5 秒）触发前关闭窗口
+            OnUiThread(() =>
+            {
+                var form = new LoginForm();
+                form.Show();
+                form.Close();
+                Pump(() => false, 2500);
+            });
+            Assert.False(Auth.IsLoggedIn);
+        }
+
+        // 登录成功后保存登录信息失败（配置无法保存）：仍按登录成功关闭窗口
+        [Fact]
+        public void LoginSucceedsWhenSettingsCannotBeSaved()
+        {
+            var settings = (System.Configuration.ApplicationSettingsBase)typeof(LoginForm).Assembly
+                .GetType("GHChinese.Properties.Settings").GetProperty("Default").GetValue(null);
+            System.Configuration.SettingChangingEventHandler fail = (s, e) => throw new InvalidOperationException("Unable to save config to file 'user.config'.");
+            settings.SettingChanging += fail;
+            try
+            {
+                var (success, status) = SignIn("test", "test123", autoLogin: true);
+                Assert.True(success, status);
+                Assert.True(Auth.IsLoggedIn);
+            }
+            finally
+            {
+                settings.SettingChanging -= fail;
+            }
+        }
+
+        // 菜单的“需要登录”提示中选“是”：登录窗口在界面线程上打开，并能登录
+        [Fact]
+        public void LoginPromptOpensLoginWindowOnUiThread()
+        {
+            PluginHost.Start();
+            PluginHost.CloseDialogs();
+            var menu = typeof(GHChineseMenu).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var check = typeof(GHChineseMenu).GetMethod("CheckLoginRequired", BindingFlags.NonPublic | BindingFlags.Instance);
+            PluginHost.Editor.BeginInvoke(new Action(() => check.Invoke(menu, null)));
+            var prompt = WaitForForm("需要登录");
+            PluginHost.Invoke(() => prompt.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick());
+
+            var form = (LoginForm)WaitForForm("登录 - GHChinese");
+            Assert.False(PluginHost.Invoke(() => form.InvokeRequired));
+            PluginHost.Invoke(() =>
+            {
+                Field<TextBox>(form, "txtUsername").Text = "test";
+                Field<TextBox>(form, "txtPassword").Text = "test123";
+                Field<Button>(form, "btnLogin").PerformClick();
+            });
+            WaitForForm("登录成功");
+            Assert.True(Auth.IsLoggedIn);
+            PluginHost.CloseDialogs();
+        }
+
         /// <summary>
         /// 打开登录窗口，填入账号并点击“登录”，等到窗口关闭或显示错误
         /// </summary>
@@ -193,6 +257,13 @@ namespace GHChinese.Tests
         {
             PluginHost.Start();
             PluginHost.Invoke(body);
+        }
+
+        private static Form WaitForForm(string title)
+        {
+            Form found = null;
+            PluginHost.WaitUntil(() => (found = PluginHost.Invoke(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible))) != null);
+            return found;
         }
 
         private static void Pump(Func<bool> done, int timeoutMs)
