@@ -165,6 +165,29 @@ namespace GHChinese.Tests
         }
 
         [Fact]
+        public void ExportFilterDialog_AsAdminShowsButtonsAndFiltersWholeDictionary()
+        {
+            // 后台线程与界面线程的过滤都初始化词库缓存：每次打开都缓存整个词库并滤掉其中的词条
+            var dictionary = Enumerable.Range(0, 20000).ToDictionary(i => $"Term {i}", i => $"词条{i}");
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(dictionary);
+            var terms = dictionary.Keys.Concat(new[] { "Zoom Extents" }).ToList();
+            for (int i = 0; i < 20; i++)
+            {
+                var dialog = PluginHost.Invoke(() => { var d = new TermsFilterDialog(terms, true); d.Show(); return d; });
+                Func<string> status = () => PluginHost.Invoke(() => dialog.Controls.OfType<Label>().Single(l => l.Text.StartsWith("词库状态")).Text);
+                PluginHost.WaitUntil(() => !status().Contains("正在初始化"));
+                try
+                {
+                    Assert.Equal("词库状态: 已缓存 20000 条词库记录 ✓", status());
+                    Assert.Equal(new[] { "Zoom Extents" }, dialog.GetFilteredTerms());
+                    // 管理员多一个选项、控件下移：按钮仍在窗口内
+                    Assert.True(PluginHost.Invoke(() => dialog.Controls.OfType<Button>().All(b => b.Bottom <= dialog.ClientSize.Height)));
+                }
+                finally { PluginHost.Invoke(() => dialog.Close()); }
+            }
+        }
+
+        [Fact]
         public void RightClickMonitor_RecordsMenuTermsForAiTranslation()
         {
             string logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Grasshopper", "Libraries", "GHChinese", "right_click_menus.txt");

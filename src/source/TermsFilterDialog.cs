@@ -34,7 +34,8 @@ public class TermsFilterDialog : Form
 
     // 预构建的词库缓存，避免重复查询
     private HashSet<string> dictionaryCache;
-    private bool dictionaryCacheInitialized = false;
+    private volatile bool dictionaryCacheInitialized = false;
+    private readonly object dictionaryCacheLock = new object();  // 后台线程与界面线程都会初始化缓存，只许一个来建
     private bool isAdmin;  // 是否为管理员用户
 
     /// <summary>
@@ -73,7 +74,7 @@ public class TermsFilterDialog : Form
     private void InitializeComponents()
     {
         this.Text = "词条筛选设置";
-        this.Size = new Size(480, isAdmin ? 520 : 600);
+        this.Size = new Size(480, isAdmin ? 630 : 600);  // 管理员多一个选项，下方控件下移30像素，窗口同样加高
         this.StartPosition = FormStartPosition.CenterParent;
         this.FormBorderStyle = FormBorderStyle.FixedDialog;
         this.MaximizeBox = false;
@@ -634,6 +635,7 @@ public class TermsFilterDialog : Form
     /// </summary>
     private void InitializeDictionaryCache()
     {
+        lock (dictionaryCacheLock)
         try
         {
             if (dictionaryCacheInitialized)
