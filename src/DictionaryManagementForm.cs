@@ -2990,8 +2990,9 @@ namespace GHChinese
                 var entry = dgvDictionary.SelectedRows[0].DataBoundItem as DictionaryEntry;
                 if (entry != null)
                 {
-                    // 设置搜索框文本为词条的英文内容
+                    // 设置搜索框文本为词条的英文内容（是真实的搜索词，不再是灰色占位提示）
                     txtSearch.Text = entry.English;
+                    txtSearch.ForeColor = Color.Black;
                     
                     // 执行搜索
                     FilterEntries();

@@ -118,6 +118,16 @@ namespace GHChinese.Tests
             Assert.Equal(Saved().Keys.OrderBy(e => e), PluginHost.Invoke(() => Get<List<DictionaryEntry>>("filteredEntries").Select(e => e.English).OrderBy(e => e).ToArray()));
         }
 
+        [Fact]
+        public void SearchRelated_FiltersWhileBoxShowsPlaceholder()
+        {
+            Open("test", new Dictionary<string, string> { ["Loft"] = "放样", ["Loft Options"] = "放样选项", ["Sweep"] = "扫掠" });
+            Select("Loft Options");
+            Assert.Equal(System.Drawing.Color.Gray, PluginHost.Invoke(() => Get<TextBox>("txtSearch").ForeColor)); // 搜索框仍是灰色提示
+            PluginHost.Invoke(() => Get<DataGridView>("dgvDictionary").ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "搜索相关词条").PerformClick());
+            Assert.Equal(new[] { "Loft Options" }, GridEnglish());
+        }
+
         private void AddThroughDialog(string english, string chinese)
         {
             Later(() => Get<Button>("btnAdd").PerformClick());
