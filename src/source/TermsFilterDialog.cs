@@ -414,6 +414,11 @@ public class TermsFilterDialog : Form
                 chineseFilteredCount++;
                 shouldFilter = true;
             }
+            // 任意情况存在过滤：过滤掉含有回车换行的多行文本
+            else if (IsMultiline(trimmed))
+            {
+                shouldFilter = true;
+            }
 
             // 如果不需要过滤，添加到结果列表
             if (!shouldFilter)
@@ -550,7 +555,8 @@ public class TermsFilterDialog : Form
     /// </summary>
     private bool IsPureNumber(string term)
     {
-        return double.TryParse(term, out _) || int.TryParse(term, out _);
+        // Infinity、NaN 等单词也能解析为 double，但不是数字
+        return (double.TryParse(term, out double number) && !double.IsNaN(number) && !double.IsInfinity(number)) || int.TryParse(term, out _);
     }
 
     /// <summary>
