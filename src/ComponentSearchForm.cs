@@ -375,6 +375,7 @@ namespace GHChinese
                 this.txtSearch.ForeColor == Color.Gray ||
                 searchText.Length < 1)
             {
+                currentSearchCancellation?.Cancel(); // 搜索框已清空：取消仍在运行的搜索，免得其结果又填回列表
                 ClearResults();
                 return;
             }
@@ -392,6 +393,7 @@ namespace GHChinese
                 // 检查缓存
                 if (searchCache.ContainsKey(searchText))
                 {
+                    ClearResults(); // 释放上一次未缓存结果的图标
                     searchResults = new List<ComponentSearchResult>(searchCache[searchText]);
                     ApplySortToCurrentResults();
                     UpdateResultsList();
@@ -412,7 +414,8 @@ namespace GHChinese
                     searchCache[searchText] = new List<ComponentSearchResult>(results);
                 }
                 
-                // 更新UI
+                // 更新UI（先释放上一次未缓存结果的图标）
+                ClearResults();
                 searchResults = results;
                 UpdateResultsList();
                 lblStatus.Text = $"找到 {searchResults.Count} 个组件";
