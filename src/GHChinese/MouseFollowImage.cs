@@ -290,8 +290,8 @@ namespace GHChinese
                 int offsetY = 16;
                 var displayPos = new Point(mousePos.X + offsetX, mousePos.Y + offsetY);
 
-                // 确保图片不会超出屏幕边界
-                var screenBounds = Screen.PrimaryScreen.Bounds;
+                // 确保图片不会超出光标所在屏幕的边界
+                var screenBounds = Screen.FromPoint(mousePos).Bounds;
 
                 // 调整X坐标（如果右侧超出屏幕，则显示在左侧）
                 if (displayPos.X + pictureBox.Width > screenBounds.Right)
