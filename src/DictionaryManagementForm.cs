@@ -3377,7 +3377,9 @@ namespace GHChinese
                     }
                     else
                     {
-                        dgvDictionary.Rows[dgvDictionary.CurrentCell.RowIndex].Cells[2].Value = entry.Chinese;
+                        // 中文列已绑定为新值，恢复编辑前的值
+                        dgvDictionary.Rows[dgvDictionary.CurrentCell.RowIndex].Cells[2].Value = originalCellValue;
+                        entry.Chinese = originalCellValue;
                     }
                 }
             }
