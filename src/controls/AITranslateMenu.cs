@@ -871,7 +871,7 @@ namespace GHChinese
                                 {
                                     lock (sync)
                                     {
-                                        if (!ContainsKeyIgnoreCase(current, normKey)) { current[normKey] = result; added++; try { manager.SaveLocalDictionary(current); } catch { } }
+                                        if (!ContainsKeyIgnoreCase(current, normKey)) { current[normKey] = result; try { manager.SaveLocalDictionary(current); added++; } catch (Exception ex) { current.Remove(normKey); translationResult = $"保存失败: {ex.Message}"; } }
                                     }
                                 }
                             }
@@ -890,7 +890,7 @@ namespace GHChinese
                             { 
                                 if (!form.IsDisposed) 
                                 {
-                                    if (string.IsNullOrWhiteSpace(translationResult)) translationResult = "翻译失败";
+                                    if (string.IsNullOrWhiteSpace(translationResult)) translationResult = form.Token.IsCancellationRequested ? "已取消" : "翻译失败";
                                     form.Report(nowDone, total, key, translationResult);
                                 } 
                             } 
@@ -1022,7 +1022,7 @@ namespace GHChinese
                                 {
                                     lock (sync) { 
                                         if (!ContainsKeyIgnoreCase(current, normKey)) { 
-                                            current[normKey] = result; added++; try { manager.SaveLocalDictionary(current); } catch { }
+                                            current[normKey] = result; try { manager.SaveLocalDictionary(current); added++; } catch (Exception ex) { current.Remove(normKey); translationResult = $"保存失败: {ex.Message}"; }
                                         }
                                     }
                                 }
@@ -1042,7 +1042,7 @@ namespace GHChinese
                             { 
                                 if (!form.IsDisposed) 
                                 {
-                                    if (string.IsNullOrWhiteSpace(translationResult)) translationResult = "翻译失败";
+                                    if (string.IsNullOrWhiteSpace(translationResult)) translationResult = form.Token.IsCancellationRequested ? "已取消" : "翻译失败";
                                     form.Report(nowDone, total, key, translationResult);
                                 } 
                             } 
