@@ -403,12 +403,11 @@ namespace GHChinese
 
                 saveButton.Click += (s, e) =>
                 {
-                    var saveDialog = new SaveFileDialog
+                    using (var saveDialog = new SaveFileDialog
                     {
                         Filter = "文本文件 (*.txt)|*.txt",
                         FileName = $"词库诊断报告_{DateTime.Now:yyyyMMdd_HHmmss}.txt"
-                    };
-
+                    })
                     if (saveDialog.ShowDialog() == DialogResult.OK)
                     {
                         File.WriteAllText(saveDialog.FileName, reportTextBox.Text, Encoding.UTF8); // 保存当前显示的报告（修复后已更新）
@@ -424,7 +423,11 @@ namespace GHChinese
                 diagnosticForm.Controls.Add(reportTextBox);
                 diagnosticForm.Controls.Add(buttonPanel);
 
-                diagnosticForm.ShowDialog();
+                using (reportTextBox.Font) // 关闭后释放窗口及其字体
+                using (diagnosticForm)
+                {
+                    diagnosticForm.ShowDialog();
+                }
             }
             catch (Exception ex)
             {
