@@ -2990,8 +2990,9 @@ namespace GHChinese
                 var entry = dgvDictionary.SelectedRows[0].DataBoundItem as DictionaryEntry;
                 if (entry != null)
                 {
-                    // 设置搜索框文本为词条的英文内容
+                    // 设置搜索框文本为词条的英文内容（是真实的搜索词，不再是灰色占位提示）
                     txtSearch.Text = entry.English;
+                    txtSearch.ForeColor = Color.Black;
                     
                     // 执行搜索
                     FilterEntries();
@@ -3376,7 +3377,9 @@ namespace GHChinese
                     }
                     else
                     {
-                        dgvDictionary.Rows[dgvDictionary.CurrentCell.RowIndex].Cells[2].Value = entry.Chinese;
+                        // 中文列已绑定为新值，恢复编辑前的值
+                        dgvDictionary.Rows[dgvDictionary.CurrentCell.RowIndex].Cells[2].Value = originalCellValue;
+                        entry.Chinese = originalCellValue;
                     }
                 }
             }
