@@ -85,6 +85,34 @@ namespace GHChinese.Tests
         }
 
         [Fact]
+        public void ForcedToolbarTooltip_RestoresTextAndTooltip()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);
+            SignInPaid("test", "test123");
+            Click("纯中文汉化");
+
+            // 强制翻译一个文字与提示不同的工具栏按钮，再还原英文：两者各回到自己的原文
+            var force = typeof(GHChineseMenu).GetMethod("ForceTranslateToolStripItemTooltip", BindingFlags.NonPublic | BindingFlags.Static);
+            var button = PluginHost.Invoke(() => new ToolStripButton("File") { ToolTipText = "Open File" });
+            var toolbar = PluginHost.Invoke(() => PluginHost.Editor.Controls.OfType<ToolStrip>().First(t => !(t is MenuStrip)));
+            try
+            {
+                PluginHost.Invoke(() =>
+                {
+                    toolbar.Items.Add(button);
+                    force.Invoke(null, new object[] { button });
+                });
+                Assert.Equal(("文件", "打开文件"), PluginHost.Invoke(() => (button.Text, button.ToolTipText)));
+                Click("还原英文");
+                Assert.Equal(("File", "Open File"), PluginHost.Invoke(() => (button.Text, button.ToolTipText)));
+            }
+            finally
+            {
+                PluginHost.Invoke(() => toolbar.Items.Remove(button));
+            }
+        }
+
+        [Fact]
         public void Refresh_ShowsChangedDictionary()
         {
             EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);

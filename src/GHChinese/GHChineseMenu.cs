@@ -296,6 +296,15 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
         }
     }
 
+    // 原文按对象与成员分别保存，同一对象的多个成员互不覆盖；
+    // Text 以对象本身、ToolTipText 以 "ToolTip_"+哈希为键，与还原时查找的键相同
+    private static object OriginalTextKey(object obj, string member)
+    {
+        if (member == "Text") return obj;
+        if (member == "ToolTipText") return "ToolTip_" + obj.GetHashCode();
+        return Tuple.Create(obj, member);
+    }
+
     /// <summary>
     /// 翻译ToolStripItem的工具提示
     /// </summary>
@@ -383,9 +392,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                     if (!string.IsNullOrEmpty(value) && translations.TryGetValue(value, out translatedValue))
                     {
                         // 保存原始文本
-                        if (!originalTexts.ContainsKey(control))
+                        if (!originalTexts.ContainsKey(OriginalTextKey(control, propName)))
                         {
-                            originalTexts[control] = value;
+                            originalTexts[OriginalTextKey(control, propName)] = value;
                         }
                         
                         prop.SetValue(control, translatedValue);
@@ -732,9 +741,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                 string translatedText;
                 if (translations.TryGetValue(item.ToolTipText, out translatedText))
                 {
-                    if (!originalTexts.ContainsKey(item))
+                    if (!originalTexts.ContainsKey(OriginalTextKey(item, "ToolTipText")))
                     {
-                        originalTexts[item] = item.ToolTipText;
+                        originalTexts[OriginalTextKey(item, "ToolTipText")] = item.ToolTipText;
                     }
                     item.ToolTipText = translatedText;
                     WriteLog($"强制翻译工具栏项ToolTipText: {item.ToolTipText} -> {translatedText}");
@@ -751,9 +760,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                     string translatedValue;
                     if (!string.IsNullOrEmpty(value) && translations.TryGetValue(value, out translatedValue))
                     {
-                        if (!originalTexts.ContainsKey(item))
+                        if (!originalTexts.ContainsKey(OriginalTextKey(item, propName)))
                         {
-                            originalTexts[item] = value;
+                            originalTexts[OriginalTextKey(item, propName)] = value;
                         }
                         prop.SetValue(item, translatedValue);
                         WriteLog($"强制翻译工具栏项{propName}属性: {value} -> {translatedValue}");
@@ -779,9 +788,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                             string translatedValue;
                             if (!string.IsNullOrEmpty(value) && translations.TryGetValue(value, out translatedValue))
                             {
-                                if (!originalTexts.ContainsKey(item))
+                                if (!originalTexts.ContainsKey(OriginalTextKey(item, field.Name)))
                                 {
-                                    originalTexts[item] = value;
+                                    originalTexts[OriginalTextKey(item, field.Name)] = value;
                                 }
                                 field.SetValue(item, translatedValue);
                                 WriteLog($"强制翻译工具栏项字段{field.Name}: {value} -> {translatedValue}");
@@ -969,9 +978,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                     if (!string.IsNullOrEmpty(value) && translations.TryGetValue(value, out translatedValue))
                     {
                         // 保存原始文本
-                        if (!originalTexts.ContainsKey(control))
+                        if (!originalTexts.ContainsKey(OriginalTextKey(control, propName)))
                         {
-                            originalTexts[control] = value;
+                            originalTexts[OriginalTextKey(control, propName)] = value;
                         }
                         
                         prop.SetValue(control, translatedValue);
@@ -999,9 +1008,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                             string translatedValue;
                             if (!string.IsNullOrEmpty(value) && translations.TryGetValue(value, out translatedValue))
                             {
-                                if (!originalTexts.ContainsKey(control))
+                                if (!originalTexts.ContainsKey(OriginalTextKey(control, field.Name)))
                                 {
-                                    originalTexts[control] = value;
+                                    originalTexts[OriginalTextKey(control, field.Name)] = value;
                                 }
                                 field.SetValue(control, translatedValue);
                                 WriteLog($"直接翻译控件字段{field.Name}: {value} -> {translatedValue}");
@@ -1043,9 +1052,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                     string translatedValue;
                     if (!string.IsNullOrEmpty(value) && translations.TryGetValue(value, out translatedValue))
                     {
-                        if (!originalTexts.ContainsKey(item))
+                        if (!originalTexts.ContainsKey(OriginalTextKey(item, propName)))
                         {
-                            originalTexts[item] = value;
+                            originalTexts[OriginalTextKey(item, propName)] = value;
                         }
                         
                         prop.SetValue(item, translatedValue);
@@ -1073,9 +1082,9 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
                             string translatedValue;
                             if (!string.IsNullOrEmpty(value) && translations.TryGetValue(value, out translatedValue))
                             {
-                                if (!originalTexts.ContainsKey(item))
+                                if (!originalTexts.ContainsKey(OriginalTextKey(item, field.Name)))
                                 {
-                                    originalTexts[item] = value;
+                                    originalTexts[OriginalTextKey(item, field.Name)] = value;
                                 }
                                 field.SetValue(item, translatedValue);
                                 WriteLog($"直接翻译ToolStripItem字段{field.Name}: {value} -> {translatedValue}");
