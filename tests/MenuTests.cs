@@ -85,6 +85,31 @@ namespace GHChinese.Tests
         }
 
         [Fact]
+        public void TranslateComponent_RestoresNickNameDescriptionAndParameters()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(new Dictionary<string, string>(TestDictionary)
+                { ["A+B"] = "甲加乙", ["Mathematical addition"] = "数学加法", ["R"] = "结", ["Result of addition"] = "加法的结果" });
+            SignInPaid("test", "test123");
+            Click("纯中文汉化"); // 载入词库
+            Click("还原英文");
+
+            // 汉化组件后再还原：名称、昵称、描述及参数的三项都回到英文
+            var translate = typeof(GHChineseMenu).GetMethod("TranslateComponent", BindingFlags.NonPublic | BindingFlags.Static);
+            var (translated, restored) = PluginHost.Invoke(() =>
+            {
+                var addition = (GH_Component)Instances.ComponentServer.ObjectProxies.First(p => p.Desc.Name == "Addition").CreateInstance();
+                var result = addition.Params.Output[0];
+                Func<string> texts = () => string.Join(";", addition.Name, addition.NickName, addition.Description, result.Name, result.NickName, result.Description);
+                translate.Invoke(null, new object[] { addition, true });
+                string chinese = texts();
+                translate.Invoke(null, new object[] { addition, false });
+                return (chinese, texts());
+            });
+            Assert.Equal("加法;甲加乙;数学加法;结果;结;加法的结果", translated);
+            Assert.Equal("Addition;A+B;Mathematical addition;Result;R;Result of addition", restored);
+        }
+
+        [Fact]
         public void ForcedToolbarTooltip_RestoresTextAndTooltip()
         {
             EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);

@@ -252,7 +252,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     }
                     if (!string.IsNullOrEmpty(component.NickName) && dictForGuid.TryGetValue(component.NickName, out string translatedNick))
                     {
-                        string k = "Nick_" + component.NickName;
+                        var k = OriginalTextKey(component, "NickName");
                         if (!originalTexts.ContainsKey(k))
                         {
                             originalTexts[k] = component.NickName;
@@ -261,7 +261,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     }
                     if (!string.IsNullOrEmpty(component.Description) && dictForGuid.TryGetValue(component.Description, out string translatedDesc))
                     {
-                        string k = "Desc_" + component.Description;
+                        var k = OriginalTextKey(component, "Description");
                         if (!originalTexts.ContainsKey(k))
                         {
                             originalTexts[k] = component.Description;
@@ -275,12 +275,12 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     {
                         component.Name = originalName;
                     }
-                    string nickKey = "Nick_" + component.NickName;
+                    var nickKey = OriginalTextKey(component, "NickName");
                     if (originalTexts.TryGetValue(nickKey, out string originalNick))
                     {
                         component.NickName = originalNick;
                     }
-                    string descKey = "Desc_" + component.Description;
+                    var descKey = OriginalTextKey(component, "Description");
                     if (originalTexts.TryGetValue(descKey, out string originalDesc))
                     {
                         component.Description = originalDesc;
@@ -305,7 +305,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     if (!string.IsNullOrEmpty(param.Name))
                     {
                         // 保存原始文本
-                        string nameKey = "Param_" + param.Name;
+                        var nameKey = OriginalTextKey(param, "Name");
                         if (!originalTexts.ContainsKey(nameKey))
                         {
                             originalTexts[nameKey] = param.Name;
@@ -320,7 +320,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     if (!string.IsNullOrEmpty(param.NickName))
                     {
                         // 保存原始昵称
-                        string nickKey = "ParamNick_" + param.NickName;
+                        var nickKey = OriginalTextKey(param, "NickName");
                         if (!originalTexts.ContainsKey(nickKey))
                         {
                             originalTexts[nickKey] = param.NickName;
@@ -335,7 +335,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     if (!string.IsNullOrEmpty(param.Description))
                     {
                         // 保存原始描述
-                        string descKey = "ParamDesc_" + param.Description;
+                        var descKey = OriginalTextKey(param, "Description");
                         if (!originalTexts.ContainsKey(descKey))
                         {
                             originalTexts[descKey] = param.Description;
@@ -350,19 +350,19 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 else
                 {
                     // 还原为英文
-                    string nameKey = "Param_" + param.Name;
+                    var nameKey = OriginalTextKey(param, "Name");
                     if (originalTexts.TryGetValue(nameKey, out string originalName))
                     {
                         param.Name = originalName;
                     }
                     
-                    string nickKey = "ParamNick_" + param.NickName;
+                    var nickKey = OriginalTextKey(param, "NickName");
                     if (originalTexts.TryGetValue(nickKey, out string originalNick))
                     {
                         param.NickName = originalNick;
                     }
                     
-                    string descKey = "ParamDesc_" + param.Description;
+                    var descKey = OriginalTextKey(param, "Description");
                     if (originalTexts.TryGetValue(descKey, out string originalDesc))
                     {
                         param.Description = originalDesc;
