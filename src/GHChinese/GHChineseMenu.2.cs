@@ -298,7 +298,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 if (!string.IsNullOrEmpty(matchedKey))
                 {
                     string translated = translations[matchedKey];
-                    control.Text = translated;
+                    control.Text = isBilingual && !translated.Contains(" | ") ? translated + " | " + originalText : translated;
                     WriteLog("大小写不敏感翻译组件库分组标签: " + originalText + " -> " + translated);
                     control.BeginInvoke(new Action(() =>
                     {
@@ -722,7 +722,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                             {
                                 foreach (KeyValuePair<string, string> entry in translations)
                                 {
-                                    if (entry.Value == panel.Name || isBilingual && panel.Name != null && panel.Name.StartsWith(entry.Value) && panel.Name.Contains(" | "))
+                                    if (entry.Value == panel.Name || isBilingual && panel.Name == entry.Value + " | " + entry.Key)
                                     {
                                         panel.Name = entry.Key;
                                         WriteLog("[强制]还原分组名称: " + originalName + " -> " + panel.Name);
@@ -733,7 +733,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
 
                             try
                             {
-                                typeof(Control).GetMethod("Invalidate")?.Invoke(panel, null);
+                                if ((object)panel is Control panelControl) panelControl.Invalidate();
                                 foreach (MethodInfo method in panel.GetType().GetMethods())
                                 {
                                     if (method.Name.Contains("Refresh") || method.Name.Contains("Update") || method.Name.Contains("Redraw") || method.Name.Contains("Paint"))
@@ -755,7 +755,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
 
                         try
                         {
-                            typeof(Control).GetMethod("Invalidate")?.Invoke(tab, null);
+                            if ((object)tab is Control tabControl) tabControl.Invalidate();
                             foreach (MethodInfo method in tab.GetType().GetMethods())
                             {
                                 if (method.Name.Contains("Refresh") || method.Name.Contains("Update") || method.Name.Contains("Redraw") || method.Name.Contains("Paint"))
