@@ -151,6 +151,12 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     {
                         comboBox.Items[i] = translatedText;
                     }
+                    else if (!toChinese)
+                    {
+                        // 反向查找翻译还原为英文
+                        string englishText = translations.FirstOrDefault(trans => trans.Value == item).Key;
+                        if (englishText != null) comboBox.Items[i] = englishText;
+                    }
                 }
             }
         }
@@ -817,6 +823,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             syncForm.Controls.Add(progressBar);
             syncForm.Controls.Add(statusLabel);
             
+            // 显示进度窗口（先建好窗口句柄，同步任务才能经 Invoke 在界面线程更新状态）
+            syncForm.Show();
+            
             // 创建异步任务来执行同步
             var syncTask = Task.Run(async () =>
             {
@@ -864,9 +873,6 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     return false;
                 }
             });
-            
-            // 显示进度窗口
-            syncForm.Show();
             
             // 等待同步完成
             bool result = await syncTask;
@@ -1029,6 +1035,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                             WriteLog($"词库迁移失败: {migrateEx.Message}");
                         }
                     }
+                    
+                    // 根据当前模式转换词库格式
+                    translations = isBilingual ? ConvertToBilingualFormat(translations) : ConvertToChineseOnlyFormat(translations);
                 }
                 else
                 {
