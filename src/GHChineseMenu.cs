@@ -680,7 +680,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     field.Name.ToLower().Contains("tip") ||
                     field.FieldType.Name.ToLower().Contains("tooltip"))
                 {
-                    return field.GetValue(parent);
+                    // 空字段或字符串、数值等字段不是工具提示管理器，继续查找
+                    var value = field.GetValue(parent);
+                    if (value != null && !(value is string) && !value.GetType().IsValueType) return value;
                 }
             }
 
