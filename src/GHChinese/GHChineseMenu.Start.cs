@@ -532,13 +532,13 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         NativeMethods.SetWindowText(hWnd, text);
     }
 
-    // 与 IsTooltipForm 相同的判断，用于窗口类名和窗口文本（Win32工具提示类名为 tooltips_class32）
+    // 按整词（前后不是字母）判断窗口类名和窗口文本（Win32工具提示类名为 tooltips_class32），Multiplication 之类的长词不算
     private static bool IsTooltipWindow(string className, string windowText)
     {
         string name = className?.ToLower() ?? "";
         string text = windowText?.ToLower() ?? "";
-        return name.Contains("tooltip") || name.Contains("tip") || name.Contains("hint") || name.Contains("balloon") || name.Contains("popup")
-            || text.Contains("tooltip") || text.Contains("tip") || text.Contains("hint");
+        return System.Text.RegularExpressions.Regex.IsMatch(name, "(?<![a-z])(tooltip|tip|hint|balloon|popup)s?(?![a-z])")
+            || System.Text.RegularExpressions.Regex.IsMatch(text, "(?<![a-z])(tooltip|tip|hint)s?(?![a-z])");
     }
 
     // 查找所有ContextMenuStrip（不论是否可见）

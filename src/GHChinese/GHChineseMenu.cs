@@ -871,10 +871,8 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
             return true;
         }
 
-        // 检查窗体标题
-        if (formText.Contains("tooltip") || 
-            formText.Contains("tip") || 
-            formText.Contains("hint"))
+        // 检查窗体标题（按整词，Multiplication 之类的长词不算）
+        if (System.Text.RegularExpressions.Regex.IsMatch(formText, "(?<![a-z])(tooltip|tip|hint)s?(?![a-z])"))
         {
             return true;
         }
