@@ -85,6 +85,59 @@ namespace GHChinese.Tests
         }
 
         [Fact]
+        public void TranslateComponent_RestoresNickNameDescriptionAndParameters()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(new Dictionary<string, string>(TestDictionary)
+                { ["A+B"] = "甲加乙", ["Mathematical addition"] = "数学加法", ["R"] = "结", ["Result of addition"] = "加法的结果" });
+            SignInPaid("test", "test123");
+            Click("纯中文汉化"); // 载入词库
+            Click("还原英文");
+
+            // 汉化组件后再还原：名称、昵称、描述及参数的三项都回到英文
+            var translate = typeof(GHChineseMenu).GetMethod("TranslateComponent", BindingFlags.NonPublic | BindingFlags.Static);
+            var (translated, restored) = PluginHost.Invoke(() =>
+            {
+                var addition = (GH_Component)Instances.ComponentServer.ObjectProxies.First(p => p.Desc.Name == "Addition").CreateInstance();
+                var result = addition.Params.Output[0];
+                Func<string> texts = () => string.Join(";", addition.Name, addition.NickName, addition.Description, result.Name, result.NickName, result.Description);
+                translate.Invoke(null, new object[] { addition, true });
+                string chinese = texts();
+                translate.Invoke(null, new object[] { addition, false });
+                return (chinese, texts());
+            });
+            Assert.Equal("加法;甲加乙;数学加法;结果;结;加法的结果", translated);
+            Assert.Equal("Addition;A+B;Mathematical addition;Result;R;Result of addition", restored);
+        }
+
+        [Fact]
+        public void ForcedToolbarTooltip_RestoresTextAndTooltip()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);
+            SignInPaid("test", "test123");
+            Click("纯中文汉化");
+
+            // 强制翻译一个文字与提示不同的工具栏按钮，再还原英文：两者各回到自己的原文
+            var force = typeof(GHChineseMenu).GetMethod("ForceTranslateToolStripItemTooltip", BindingFlags.NonPublic | BindingFlags.Static);
+            var button = PluginHost.Invoke(() => new ToolStripButton("File") { ToolTipText = "Open File" });
+            var toolbar = PluginHost.Invoke(() => PluginHost.Editor.Controls.OfType<ToolStrip>().First(t => !(t is MenuStrip)));
+            try
+            {
+                PluginHost.Invoke(() =>
+                {
+                    toolbar.Items.Add(button);
+                    force.Invoke(null, new object[] { button });
+                });
+                Assert.Equal(("文件", "打开文件"), PluginHost.Invoke(() => (button.Text, button.ToolTipText)));
+                Click("还原英文");
+                Assert.Equal(("File", "Open File"), PluginHost.Invoke(() => (button.Text, button.ToolTipText)));
+            }
+            finally
+            {
+                PluginHost.Invoke(() => toolbar.Items.Remove(button));
+            }
+        }
+
+        [Fact]
         public void Refresh_ShowsChangedDictionary()
         {
             EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);

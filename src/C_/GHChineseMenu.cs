@@ -151,6 +151,12 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     {
                         comboBox.Items[i] = translatedText;
                     }
+                    else if (!toChinese)
+                    {
+                        // 反向查找翻译还原为英文
+                        string englishText = translations.FirstOrDefault(trans => trans.Value == item).Key;
+                        if (englishText != null) comboBox.Items[i] = englishText;
+                    }
                 }
             }
         }
@@ -252,7 +258,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     }
                     if (!string.IsNullOrEmpty(component.NickName) && dictForGuid.TryGetValue(component.NickName, out string translatedNick))
                     {
-                        string k = "Nick_" + component.NickName;
+                        var k = OriginalTextKey(component, "NickName");
                         if (!originalTexts.ContainsKey(k))
                         {
                             originalTexts[k] = component.NickName;
@@ -261,7 +267,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     }
                     if (!string.IsNullOrEmpty(component.Description) && dictForGuid.TryGetValue(component.Description, out string translatedDesc))
                     {
-                        string k = "Desc_" + component.Description;
+                        var k = OriginalTextKey(component, "Description");
                         if (!originalTexts.ContainsKey(k))
                         {
                             originalTexts[k] = component.Description;
@@ -275,12 +281,12 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     {
                         component.Name = originalName;
                     }
-                    string nickKey = "Nick_" + component.NickName;
+                    var nickKey = OriginalTextKey(component, "NickName");
                     if (originalTexts.TryGetValue(nickKey, out string originalNick))
                     {
                         component.NickName = originalNick;
                     }
-                    string descKey = "Desc_" + component.Description;
+                    var descKey = OriginalTextKey(component, "Description");
                     if (originalTexts.TryGetValue(descKey, out string originalDesc))
                     {
                         component.Description = originalDesc;
@@ -305,7 +311,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     if (!string.IsNullOrEmpty(param.Name))
                     {
                         // 保存原始文本
-                        string nameKey = "Param_" + param.Name;
+                        var nameKey = OriginalTextKey(param, "Name");
                         if (!originalTexts.ContainsKey(nameKey))
                         {
                             originalTexts[nameKey] = param.Name;
@@ -320,7 +326,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     if (!string.IsNullOrEmpty(param.NickName))
                     {
                         // 保存原始昵称
-                        string nickKey = "ParamNick_" + param.NickName;
+                        var nickKey = OriginalTextKey(param, "NickName");
                         if (!originalTexts.ContainsKey(nickKey))
                         {
                             originalTexts[nickKey] = param.NickName;
@@ -335,7 +341,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     if (!string.IsNullOrEmpty(param.Description))
                     {
                         // 保存原始描述
-                        string descKey = "ParamDesc_" + param.Description;
+                        var descKey = OriginalTextKey(param, "Description");
                         if (!originalTexts.ContainsKey(descKey))
                         {
                             originalTexts[descKey] = param.Description;
@@ -350,19 +356,19 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 else
                 {
                     // 还原为英文
-                    string nameKey = "Param_" + param.Name;
+                    var nameKey = OriginalTextKey(param, "Name");
                     if (originalTexts.TryGetValue(nameKey, out string originalName))
                     {
                         param.Name = originalName;
                     }
                     
-                    string nickKey = "ParamNick_" + param.NickName;
+                    var nickKey = OriginalTextKey(param, "NickName");
                     if (originalTexts.TryGetValue(nickKey, out string originalNick))
                     {
                         param.NickName = originalNick;
                     }
                     
-                    string descKey = "ParamDesc_" + param.Description;
+                    var descKey = OriginalTextKey(param, "Description");
                     if (originalTexts.TryGetValue(descKey, out string originalDesc))
                     {
                         param.Description = originalDesc;
@@ -817,6 +823,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             syncForm.Controls.Add(progressBar);
             syncForm.Controls.Add(statusLabel);
             
+            // 显示进度窗口（先建好窗口句柄，同步任务才能经 Invoke 在界面线程更新状态）
+            syncForm.Show();
+            
             // 创建异步任务来执行同步
             var syncTask = Task.Run(async () =>
             {
@@ -864,9 +873,6 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     return false;
                 }
             });
-            
-            // 显示进度窗口
-            syncForm.Show();
             
             // 等待同步完成
             bool result = await syncTask;
@@ -1029,6 +1035,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                             WriteLog($"词库迁移失败: {migrateEx.Message}");
                         }
                     }
+                    
+                    // 根据当前模式转换词库格式
+                    translations = isBilingual ? ConvertToBilingualFormat(translations) : ConvertToChineseOnlyFormat(translations);
                 }
                 else
                 {
