@@ -76,6 +76,7 @@ namespace GHChinese.Tests
             Answer("确认批量删除", "Yes");
             Answer("删除成功");
             Assert.Equal(new[] { "Curve", "Mesh" }, Saved().Keys);
+            PluginHost.WaitUntil(() => GridEnglish().SequenceEqual(new[] { "Curve", "Mesh" })); // 删除后表格刷新完再选中
             Select("Mesh");
             Later(() => Get<Button>("btnDelete").PerformClick());
             Assert.Equal("确定要删除词条 'Mesh' 吗？", Answer("确认删除", "Yes"));
