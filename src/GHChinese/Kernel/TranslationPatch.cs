@@ -156,11 +156,12 @@ namespace GHChinese.Patches
         /// <summary>
         /// 拦截组件名称获取 - 翻译右侧RAG文档窗口标题和内容
         /// </summary>
-        [HarmonyPatch(typeof(IGH_DocumentObject), "get_Name")]
+        // 接口属性没有方法体，补丁打在实现它的 GH_InstanceDescription 上；运算器库条目（Proxy.Desc）也是它的实例，不在此翻译
+        [HarmonyPatch(typeof(GH_InstanceDescription), "get_Name")]
         [HarmonyPostfix]
-        private static void PatchComponentName(IGH_DocumentObject __instance, ref string __result)
+        private static void PatchComponentName(GH_InstanceDescription __instance, ref string __result)
         {
-            if (string.IsNullOrEmpty(__result)) 
+            if (string.IsNullOrEmpty(__result) || !(__instance is IGH_DocumentObject)) 
                 return;
                 
             try
@@ -221,11 +222,12 @@ namespace GHChinese.Patches
         /// <summary>
         /// 拦截组件描述获取 - 翻译右侧RAG文档窗口描述
         /// </summary>
-        [HarmonyPatch(typeof(IGH_DocumentObject), "get_Description")]
+        // 接口属性没有方法体，补丁打在实现它的 GH_InstanceDescription 上；运算器库条目（Proxy.Desc）也是它的实例，不在此翻译
+        [HarmonyPatch(typeof(GH_InstanceDescription), "get_Description")]
         [HarmonyPostfix]  
-        private static void PatchComponentDescription(IGH_DocumentObject __instance, ref string __result)
+        private static void PatchComponentDescription(GH_InstanceDescription __instance, ref string __result)
         {
-            if (string.IsNullOrEmpty(__result)) 
+            if (string.IsNullOrEmpty(__result) || !(__instance is IGH_DocumentObject)) 
                 return;
                 
             try
