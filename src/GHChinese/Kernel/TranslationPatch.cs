@@ -96,12 +96,12 @@ namespace GHChinese.Patches
                     }
                 }
                 
-                // 格式2: "ChineseTranslation(EnglishName)" -> 返回 "EnglishName"
+                // 格式2: "ChineseTranslation(EnglishName)" -> 返回 "EnglishName"（括号在末尾且前面是中文；英文原文里的括号不算）
                 if (displayName.Contains("(") && displayName.Contains(")"))
                 {
                     int openParen = displayName.LastIndexOf('(');
                     int closeParen = displayName.LastIndexOf(')');
-                    if (openParen < closeParen && openParen >= 0)
+                    if (openParen < closeParen && openParen >= 0 && closeParen == displayName.Length - 1 && ContainsChinese(displayName.Substring(0, openParen)))
                     {
                         return displayName.Substring(openParen + 1, closeParen - openParen - 1);
                     }
