@@ -772,18 +772,18 @@ namespace GHChinese.Patches
                             // 强制重新获取组件的Name和Description属性
                             if (obj is Grasshopper.Kernel.IGH_DocumentObject docObj)
                             {
-                                // 通过反射清除缓存的名称和描述
+                                // 通过反射把缓存的名称和描述还原为英文
                                 try
                                 {
                                     var type = docObj.GetType();
                                     
-                                    // 清除可能缓存的属性值
+                                    // 可能缓存的译文还原为英文原文（不清空，字段里是对象真正的名称与描述）
                                     foreach (var fieldName in new[] { "m_name", "m_description", "m_nickname", "_name", "_description", "_nickname" })
                                     {
                                         var field = type.GetField(fieldName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                                         if (field != null && field.FieldType == typeof(string))
                                         {
-                                            field.SetValue(docObj, null);
+                                            field.SetValue(docObj, ExtractOriginalEnglishName(field.GetValue(docObj) as string));
                                         }
                                     }
                                     
