@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Windows.Forms;
 using Xunit;
 
 namespace GHChinese.Tests
@@ -27,6 +28,33 @@ namespace GHChinese.Tests
             {
                 Invoke("DisableChinese");
             }
+        }
+
+        // 核心翻译控件后再还原：字符串 Tag、树节点与菜单项的提示都回到原文（控件建在插件的界面线程上）
+        [Fact]
+        public void CoreRestoresTagAndTooltipsOfTranslatedControl()
+        {
+            const string Manager = "GHChinese.Core.CoreTranslationManager";
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(new Dictionary<string, string> { ["Curve"] = "曲线" });
+            PluginHost.Start();
+            var (translated, restored) = PluginHost.Invoke(() =>
+            {
+                var tree = new TreeView();
+                tree.Nodes.Add(new TreeNode("Point") { ToolTipText = "Curve" });
+                var menu = new MenuStrip();
+                menu.Items.Add(new ToolStripMenuItem("Point") { ToolTipText = "Curve" });
+                var panel = new Panel { Tag = "Curve" };
+                panel.Controls.AddRange(new Control[] { tree, menu });
+                string[] Texts() => new[] { (string)panel.Tag, tree.Nodes[0].ToolTipText, menu.Items[0].ToolTipText };
+
+                CoreEncryptor.InvokeCoreMethod<object>(Manager, "LoadTranslations", false);
+                CoreEncryptor.InvokeCoreMethod<object>(Manager, "TranslateControl", panel, false);
+                var before = Texts();
+                CoreEncryptor.InvokeCoreMethod<object>(Manager, "RestoreControlText", panel);
+                return (before, Texts());
+            });
+            Assert.Equal(new[] { "曲线", "曲线", "曲线" }, translated);
+            Assert.Equal(new[] { "Curve", "Curve", "Curve" }, restored);
         }
 
         // CheckForUpdatesAsync：重要更新返回 false（锁定），可选更新与检查失败返回 true

@@ -298,7 +298,7 @@ namespace GHChinese.Core
             if (control.Tag is string && !string.IsNullOrEmpty(control.Tag as string))
             {
                 string tagStr = control.Tag as string;
-                SaveOriginalText(control.Tag, tagStr);
+                SaveOriginalText(Tuple.Create(control, "Tag"), tagStr); // 按控件记下原文，Tag 换成译文后还原仍能找到
                 
                 string tagTranslation = GetTranslation(tagStr);
                 
@@ -342,7 +342,7 @@ namespace GHChinese.Core
                 
                 if (!string.IsNullOrEmpty(node.ToolTipText))
                 {
-                    SaveOriginalText(node.ToolTipText, node.ToolTipText);
+                    SaveOriginalText(Tuple.Create(node, "ToolTip"), node.ToolTipText);
                     node.ToolTipText = GetTranslation(node.ToolTipText);
                 }
                 
@@ -420,7 +420,7 @@ namespace GHChinese.Core
                 
                 if (!string.IsNullOrEmpty(item.ToolTipText))
                 {
-                    SaveOriginalText(item.ToolTipText, item.ToolTipText);
+                    SaveOriginalText(Tuple.Create(item, "ToolTip"), item.ToolTipText);
                     item.ToolTipText = GetTranslation(item.ToolTipText);
                 }
 
@@ -552,7 +552,7 @@ namespace GHChinese.Core
                             var value = hashtable[key] as string;
                             if (!string.IsNullOrEmpty(value))
                             {
-                                SaveOriginalText(key, value);
+                                SaveOriginalText(Tuple.Create(key, "ToolTip"), value); // 键是控件本身时不占用控件文字的原文
                                 hashtable[key] = GetTranslation(value);
                             }
                         }
@@ -572,7 +572,7 @@ namespace GHChinese.Core
                 control.Text = originalText;
             }
             
-            string originalTag = GetOriginalText(control.Tag);
+            string originalTag = GetOriginalText(Tuple.Create(control, "Tag"));
             if (originalTag != null)
             {
                 control.Tag = originalTag;
@@ -612,7 +612,7 @@ namespace GHChinese.Core
                     node.Text = originalText;
                 }
                 
-                string originalToolTip = GetOriginalText(node.ToolTipText);
+                string originalToolTip = GetOriginalText(Tuple.Create(node, "ToolTip"));
                 if (originalToolTip != null)
                 {
                     node.ToolTipText = originalToolTip;
@@ -656,7 +656,7 @@ namespace GHChinese.Core
                     item.Text = originalText;
                 }
                 
-                string originalTip = GetOriginalText(item.ToolTipText);
+                string originalTip = GetOriginalText(Tuple.Create(item, "ToolTip"));
                 if (originalTip != null)
                 {
                     item.ToolTipText = originalTip;
