@@ -19,6 +19,7 @@ namespace GHChinese.Core
         private EncryptedDictionaryManager _encryptedDictionaryManager;
         private Dictionary<string, string> _translations = new Dictionary<string, string>();
         private Dictionary<object, string> _originalTexts = new Dictionary<object, string>();
+        private bool _bilingual; // 词库按双语格式加载时，同步后的词库也要转换
 
         private static readonly string[] SERVER_URLS = new string[]
         {
@@ -36,6 +37,7 @@ namespace GHChinese.Core
         public void LoadTranslations(bool bilingual = false)
         {
             _translations = _encryptedDictionaryManager.GetCurrentDictionary();
+            _bilingual = bilingual;
             if (bilingual)
             {
                 _translations = ConvertToBilingualFormat(_translations);
@@ -103,7 +105,7 @@ namespace GHChinese.Core
                 }
 
                 var syncResult = await _encryptedDictionaryManager.SyncDictionariesAsync(() => Task.FromResult(serverDict));
-                _translations = syncResult.MergedDictionary;
+                _translations = _bilingual ? ConvertToBilingualFormat(syncResult.MergedDictionary) : syncResult.MergedDictionary;
 
                 return true;
             }
