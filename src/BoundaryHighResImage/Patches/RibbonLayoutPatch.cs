@@ -434,7 +434,7 @@ namespace BoundaryHighResImage.Patches
                 {
                     for (int i = 0; i < comboBox.Items.Count; i++)
                     {
-                        string itemText = comboBox.Items[i]?.ToString();
+                        string itemText = comboBox.Items[i] as string; // 只译文字项；枚举值等对象项换成文字后对话框读回的类型就错了
                         if (!string.IsNullOrEmpty(itemText))
                         {
                             string translatedItem = GetFinalTranslatedText(itemText, isBilingual);
@@ -450,7 +450,7 @@ namespace BoundaryHighResImage.Patches
                 {
                     for (int i = 0; i < listBox.Items.Count; i++)
                     {
-                        string itemText = listBox.Items[i]?.ToString();
+                        string itemText = listBox.Items[i] as string;
                         if (!string.IsNullOrEmpty(itemText))
                         {
                             string translatedItem = GetFinalTranslatedText(itemText, isBilingual);
