@@ -76,7 +76,7 @@ namespace BoundaryHighResImage.Patches
                 var ribbon = Instance;
                 if (ribbon != null && ribbon.Visible)
                 {
-                    TranslateRibbonComponents(ribbon);
+                    TranslateRibbonComponents(ribbon, true); // 手动翻译不受两秒节流限制
                 }
                 
                 MessageBox.Show(GetTranslatedText("Manual translation completed!"), GetTranslatedText("Translation Complete"));
@@ -113,6 +113,8 @@ namespace BoundaryHighResImage.Patches
                 _settingsMonitorTimer.Stop();
                 _settingsMonitorTimer.Dispose();
                 _settingsMonitorTimer = null;
+                _preferencesPatched = false; // 再次开始汉化时重新启动设置窗口监控
+                _isPatchApplied = false;
             }
         }
         
