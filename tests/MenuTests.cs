@@ -264,6 +264,72 @@ namespace GHChinese.Tests
             Assert.Equal(new[] { "Bake...", "Wire Display" }, lines.Skip(1).Take(2));
         }
 
+        // 名称与描述补丁：汉化后新建的组件显示译名与译文描述；未汉化时含括号的描述原样显示；刷新不清空组件自己的名称类字段
+        [Fact]
+        public void NamePatch_TranslatesComponents_KeepsParenthesesAndOwnFields()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(new Dictionary<string, string>(TestDictionary) { ["Mathematical addition"] = "数学加法" });
+            var (toggle, additionProxy) = PluginHost.Invoke(() => (Proxy("Boolean Toggle"), Proxy("Addition")));
+            Assert.Equal("Boolean (true/false) toggle", PluginHost.Invoke(() => toggle.CreateInstance().Description));
+
+            var noted = new NotedComponent();
+            var objects = Instances.ActiveCanvas.Document.Objects;
+            PluginHost.Invoke(() => objects.Add(noted));
+            try
+            {
+                SignInPaid("test", "test123");
+                Click("纯中文汉化");
+                Assert.Equal(new[] { "加法", "数学加法" }, PluginHost.Invoke(() => { var addition = additionProxy.CreateInstance(); return new[] { addition.Name, addition.Description }; }));
+                Assert.Equal("own note", noted.Note);
+            }
+            finally
+            {
+                PluginHost.Invoke(() => objects.Remove(noted));
+            }
+        }
+
+        // 汉化时的设置窗口监控：下拉框与列表框中的对象项（如枚举值）保持原对象，文字项照常翻译
+        [Fact]
+        public void SettingsDialog_KeepsItemObjectsInComboAndListBoxes()
+        {
+            EncryptedDictionaryManager.Instance.SaveLocalDictionary(TestDictionary);
+            SignInPaid("test", "test123");
+            Click("纯中文汉化");
+            var (dialog, combo, list, label) = PluginHost.Invoke(() =>
+            {
+                var c = new ComboBox();
+                var l = new ListBox();
+                var t = new Label { Text = "Input" };
+                c.Items.AddRange(new object[] { Choice.Input, "Result" });
+                l.Items.Add(Choice.Result);
+                var f = new Form { Text = "Settings" };
+                f.Controls.AddRange(new Control[] { c, l, t });
+                f.Show();
+                return (f, c, l, t);
+            });
+            try
+            {
+                PluginHost.WaitUntil(() => PluginHost.Invoke(() => label.Text) == "输入");
+                Assert.Equal(new object[] { Choice.Input, "结果", Choice.Result }, PluginHost.Invoke(() => combo.Items.Cast<object>().Concat(list.Items.Cast<object>()).ToArray()));
+            }
+            finally
+            {
+                PluginHost.Invoke(dialog.Close);
+            }
+        }
+
+        private enum Choice { Input, Result }
+
+        // 组件自己声明的名为 _description 的字段（不是 Description）
+        private class NotedComponent : GH_Component
+        {
+            private string _description = "own note";
+            public NotedComponent() : base("Noted", "N", "Component with a note", "Params", "Input") { }
+            public string Note => _description;
+        }
+
+        private static IGH_ObjectProxy Proxy(string name) => Instances.ComponentServer.ObjectProxies.First(p => p.Desc.Name == name);
+
         // 付费用户：只有测试自己对进程内服务器的调用能标记付费，再经插件自己的登录
         private static void SignInPaid(string user, string password)
         {
