@@ -341,7 +341,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                             }
                             else
                             {
-                                typeof(Control).GetMethod("Invalidate")?.Invoke(tab, null);
+                                tab.GetType().GetMethod("Invalidate", Type.EmptyTypes)?.Invoke(tab, null);
                             }
                         }
                         catch
@@ -358,7 +358,10 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 MethodInfo onPaint = ribbonType.GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (onPaint != null)
                 {
-                    onPaint.Invoke(ribbon, new object[] { new PaintEventArgs(Graphics.FromHwnd(ribbon.Handle), ribbon.ClientRectangle) });
+                    using (Graphics graphics = Graphics.FromHwnd(ribbon.Handle))
+                    {
+                        onPaint.Invoke(ribbon, new object[] { new PaintEventArgs(graphics, ribbon.ClientRectangle) });
+                    }
                 }
             }
             catch
