@@ -141,7 +141,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     }
 
     // 应用程序集中的 [HarmonyPatch] 类；方法上各自声明目标的补丁逐个应用，
-    // 无法应用的补丁（如针对接口属性的）只记录，不影响其他补丁和启动
+    // 无法应用的补丁只记录，不影响其他补丁和启动
     private static void ApplyHarmonyPatches()
     {
         if (isPatched) return;
