@@ -871,8 +871,8 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
             return true;
         }
 
-        // 检查窗体标题（按整词，Multiplication 之类的长词不算）
-        if (System.Text.RegularExpressions.Regex.IsMatch(formText, "(?<![a-z])(tooltip|tip|hint)s?(?![a-z])"))
+        // 检查窗体标题（与窗口文本相同的整词判断，Multiplication 之类的长词不算）
+        if (IsTooltipWindow(null, formText))
         {
             return true;
         }
