@@ -575,7 +575,7 @@ namespace GHChinese
                 if (e.Button == MouseButtons.Left)
                 {
                     NativeMethods.ReleaseCapture();
-                    NativeMethods.SendMessage(this.Handle, 0xA1, 0x2, 0);
+                    NativeMethods.SendMessage(this.Handle, NativeMethods.WM_NCLBUTTONDOWN, NativeMethods.HT_CAPTION, 0);
                 }
             };
 
@@ -588,7 +588,7 @@ namespace GHChinese
             this.TopMost = true;
             this.BringToFront();
             // 使用Win32 API将窗口置顶（HWND_TOPMOST，SWP_NOMOVE | SWP_NOSIZE）
-            NativeMethods.SetWindowPos(this.Handle, new IntPtr(-1), 0, 0, 0, 0, 0x0001 | 0x0002);
+            NativeMethods.SetWindowPos(this.Handle, new IntPtr(NativeMethods.HWND_TOPMOST), 0, 0, 0, 0, NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOMOVE);
 
             // 先从Settings加载凭据
             string savedUsername = "";
