@@ -121,7 +121,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         ToolStripMenuItem startMenuMonitorMenu = new ToolStripMenuItem("开始监控右键菜单");
         ToolStripMenuItem stopMenuMonitorMenu = new ToolStripMenuItem("停止监控右键菜单");
         ToolStripMenuItem openMenuLogMenu = new ToolStripMenuItem("打开菜单日志文件");
-        ToolStripMenuItem restartGrasshopperMenu = new ToolStripMenuItem("重启Rhino");
+        ToolStripMenuItem restartRhinoMenu = new ToolStripMenuItem("重启Rhino");
         
         // 创建升级VIP菜单
         ToolStripMenuItem upgradeVipMenu = new ToolStripMenuItem("升级VIP");
@@ -564,7 +564,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         };
 
         // 重启Rhino菜单点击事件
-        restartGrasshopperMenu.Click += (s, e) => {
+        restartRhinoMenu.Click += (s, e) => {
             try
             {
                 var result = MessageBox.Show(
@@ -783,7 +783,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         // 构建菜单结构
         BuildMenuItems(mainToolMenu, loginSubMenu, enableMenu, bilingualMenu, restoreMenu, refreshMenu, syncServerMenu, aiMenu, 
             dictManageMenu, exportAllTermsMenu, debugContextMenu, startMenuMonitorMenu, stopMenuMonitorMenu, openMenuLogMenu, 
-            restartGrasshopperMenu, upgradeVipMenu, aboutMenu);
+            restartRhinoMenu, upgradeVipMenu, aboutMenu);
         
         // 直接添加到主菜单栏末尾，显示为方形图标
         mainMenu.Items.Add(mainToolMenu);
@@ -820,7 +820,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     RefreshMenuItems(mainToolMenu, loginSubMenu, enableMenu, bilingualMenu, restoreMenu, refreshMenu, 
                         syncServerMenu, aiMenu, 
                         dictManageMenu, exportAllTermsMenu, debugContextMenu, startMenuMonitorMenu, 
-                        stopMenuMonitorMenu, openMenuLogMenu, restartGrasshopperMenu, upgradeVipMenu, aboutMenu);
+                        stopMenuMonitorMenu, openMenuLogMenu, restartRhinoMenu, upgradeVipMenu, aboutMenu);
                     UpdateToolbarButtonsState();
                 }));
             }
@@ -831,7 +831,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             RefreshMenuItems(mainToolMenu, loginSubMenu, enableMenu, bilingualMenu, restoreMenu, refreshMenu, 
                 syncServerMenu, aiMenu, 
                 dictManageMenu, exportAllTermsMenu, debugContextMenu, startMenuMonitorMenu, 
-                stopMenuMonitorMenu, openMenuLogMenu, restartGrasshopperMenu, upgradeVipMenu, aboutMenu);
+                stopMenuMonitorMenu, openMenuLogMenu, restartRhinoMenu, upgradeVipMenu, aboutMenu);
         };
     }
 

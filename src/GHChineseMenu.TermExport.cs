@@ -245,7 +245,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     WriteLog($"总共找到 {foundCount} 个GH_RibbonDropdown窗口，翻译了 {translatedCount} 个项目");
 }
 
-    private void BuildMenuItems(ToolStripMenuItem mainMenu, ToolStripMenuItem loginSubMenu, ToolStripMenuItem enableMenu, ToolStripMenuItem bilingualMenu, ToolStripMenuItem restoreMenu, ToolStripMenuItem refreshMenu, ToolStripMenuItem syncServerMenu, ToolStripMenuItem aiMenu, ToolStripMenuItem dictManageMenu, ToolStripMenuItem exportAllTermsMenu, ToolStripMenuItem debugContextMenu, ToolStripMenuItem startMenuMonitorMenu, ToolStripMenuItem stopMenuMonitorMenu, ToolStripMenuItem openMenuLogMenu, ToolStripMenuItem restartGrasshopperMenu, ToolStripMenuItem upgradeVipMenu, ToolStripMenuItem aboutMenu)
+    private void BuildMenuItems(ToolStripMenuItem mainMenu, ToolStripMenuItem loginSubMenu, ToolStripMenuItem enableMenu, ToolStripMenuItem bilingualMenu, ToolStripMenuItem restoreMenu, ToolStripMenuItem refreshMenu, ToolStripMenuItem syncServerMenu, ToolStripMenuItem aiMenu, ToolStripMenuItem dictManageMenu, ToolStripMenuItem exportAllTermsMenu, ToolStripMenuItem debugContextMenu, ToolStripMenuItem startMenuMonitorMenu, ToolStripMenuItem stopMenuMonitorMenu, ToolStripMenuItem openMenuLogMenu, ToolStripMenuItem restartRhinoMenu, ToolStripMenuItem upgradeVipMenu, ToolStripMenuItem aboutMenu)
     {
         mainMenu.DropDownItems.Clear();
         
@@ -315,7 +315,7 @@ menuItems.Add(dictManageMenu);
     
     // 添加重启功能独立分割线，方便新手用户
     menuItems.Add(new ToolStripSeparator());
-    menuItems.Add(restartGrasshopperMenu);
+    menuItems.Add(restartRhinoMenu);
     
     // 根据VIP状态添加菜单项
     if (authService.IsLoggedIn && !authService.IsVip)
@@ -332,7 +332,7 @@ menuItems.Add(dictManageMenu);
         mainMenu.DropDownItems.AddRange(menuItems.ToArray());
     }
     
-    private void RefreshMenuItems(ToolStripMenuItem mainMenu, ToolStripMenuItem loginSubMenu, ToolStripMenuItem enableMenu, ToolStripMenuItem bilingualMenu, ToolStripMenuItem restoreMenu, ToolStripMenuItem refreshMenu, ToolStripMenuItem syncServerMenu, ToolStripMenuItem aiMenu, ToolStripMenuItem dictManageMenu, ToolStripMenuItem exportAllTermsMenu, ToolStripMenuItem debugContextMenu, ToolStripMenuItem startMenuMonitorMenu, ToolStripMenuItem stopMenuMonitorMenu, ToolStripMenuItem openMenuLogMenu, ToolStripMenuItem restartGrasshopperMenu, ToolStripMenuItem upgradeVipMenu, ToolStripMenuItem aboutMenu)
+    private void RefreshMenuItems(ToolStripMenuItem mainMenu, ToolStripMenuItem loginSubMenu, ToolStripMenuItem enableMenu, ToolStripMenuItem bilingualMenu, ToolStripMenuItem restoreMenu, ToolStripMenuItem refreshMenu, ToolStripMenuItem syncServerMenu, ToolStripMenuItem aiMenu, ToolStripMenuItem dictManageMenu, ToolStripMenuItem exportAllTermsMenu, ToolStripMenuItem debugContextMenu, ToolStripMenuItem startMenuMonitorMenu, ToolStripMenuItem stopMenuMonitorMenu, ToolStripMenuItem openMenuLogMenu, ToolStripMenuItem restartRhinoMenu, ToolStripMenuItem upgradeVipMenu, ToolStripMenuItem aboutMenu)
     {
         // 根据更新状态控制菜单启用状态
         if (hasImportantUpdate)
@@ -417,7 +417,7 @@ menuItems.Add(dictManageMenu);
         }
         
         // 重新构建菜单项
-        BuildMenuItems(mainMenu, loginSubMenu, enableMenu, bilingualMenu, restoreMenu, refreshMenu, syncServerMenu, aiMenu, dictManageMenu, exportAllTermsMenu, debugContextMenu, startMenuMonitorMenu, stopMenuMonitorMenu, openMenuLogMenu, restartGrasshopperMenu, upgradeVipMenu, aboutMenu);
+        BuildMenuItems(mainMenu, loginSubMenu, enableMenu, bilingualMenu, restoreMenu, refreshMenu, syncServerMenu, aiMenu, dictManageMenu, exportAllTermsMenu, debugContextMenu, startMenuMonitorMenu, stopMenuMonitorMenu, openMenuLogMenu, restartRhinoMenu, upgradeVipMenu, aboutMenu);
     }
     
     // 导出所有词条方法
