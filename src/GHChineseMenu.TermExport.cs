@@ -127,21 +127,21 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             if (compServer == null) return;
             foreach (var proxy in compServer.ObjectProxies)
             {
-                var t = proxy.GetType();
+                var proxyType = proxy.GetType();
                 string[] props = new[] { "ToolTipText", "ToolTip", "Description", "HelpText" };
-                foreach (var pn in props)
+                foreach (var propName in props)
                 {
-                    var prop = t.GetProperty(pn, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                    var prop = proxyType.GetProperty(propName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
                     if (prop != null && prop.CanWrite)
                     {
-                        var v = prop.GetValue(proxy) as string;
-                        if (!string.IsNullOrEmpty(v))
+                        var value = prop.GetValue(proxy) as string;
+                        if (!string.IsNullOrEmpty(value))
                         {
-                            string tr;
-                            if (translations.TryGetValue(v, out tr))
+                            string translated;
+                            if (translations.TryGetValue(value, out translated))
                             {
-                                prop.SetValue(proxy, tr);
-                                WriteLog("翻译组件工具提示属性 " + pn + ": " + v + " -> " + tr);
+                                prop.SetValue(proxy, translated);
+                                WriteLog("翻译组件工具提示属性 " + propName + ": " + value + " -> " + translated);
                             }
                         }
                     }
