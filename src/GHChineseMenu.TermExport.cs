@@ -13,11 +13,11 @@ using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using System.IO;
 using Microsoft.Win32;
-using System.Net.Http; // 添加网络请求命名空间
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Drawing;
-using System.Management; // 添加系统管理命名空间
-using System.Linq; // 添加LINQ命名空间
+using System.Management;
+using System.Linq;
 using System.Collections.Concurrent;
 
 // 使用别名避免冲突
