@@ -893,9 +893,6 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 // 强制汉化所有可能的文本控件
                 if (!string.IsNullOrEmpty(control.Text))
                 {
-                    // 针对设置窗口的特殊控件类型处理
-                    string controlType = control.GetType().Name;
-                    
                     // 直接检查所有文本
                     var cleanText = control.Text.Replace("&", "");
                     if (translations.TryGetValue(cleanText, out string translation))
