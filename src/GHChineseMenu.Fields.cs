@@ -51,7 +51,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
 
     static bool isBilingual = false;
 
-    static DateTime lastDragCheck = DateTime.MinValue;
+    static DateTime lastComponentCheck = DateTime.MinValue;
 
     /// <summary>
     /// 记录每个窗口最后一次翻译的时间

@@ -305,9 +305,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             DateTime now = DateTime.Now;
 
             // 画布新组件：每秒检查一次
-            if ((now - lastDragCheck).TotalMilliseconds >= 1000)
+            if ((now - lastComponentCheck).TotalMilliseconds >= 1000)
             {
-                lastDragCheck = now;
+                lastComponentCheck = now;
                 CheckAndTranslateComponents();
             }
 
