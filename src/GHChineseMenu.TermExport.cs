@@ -13,11 +13,11 @@ using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using System.IO;
 using Microsoft.Win32;
-using System.Net.Http; // 添加网络请求命名空间
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Drawing;
-using System.Management; // 添加系统管理命名空间
-using System.Linq; // 添加LINQ命名空间
+using System.Management;
+using System.Linq;
 using System.Collections.Concurrent;
 
 // 使用别名避免冲突
@@ -127,21 +127,21 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             if (compServer == null) return;
             foreach (var proxy in compServer.ObjectProxies)
             {
-                var t = proxy.GetType();
+                var proxyType = proxy.GetType();
                 string[] props = new[] { "ToolTipText", "ToolTip", "Description", "HelpText" };
-                foreach (var pn in props)
+                foreach (var propName in props)
                 {
-                    var prop = t.GetProperty(pn, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                    var prop = proxyType.GetProperty(propName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
                     if (prop != null && prop.CanWrite)
                     {
-                        var v = prop.GetValue(proxy) as string;
-                        if (!string.IsNullOrEmpty(v))
+                        var value = prop.GetValue(proxy) as string;
+                        if (!string.IsNullOrEmpty(value))
                         {
-                            string tr;
-                            if (translations.TryGetValue(v, out tr))
+                            string translated;
+                            if (translations.TryGetValue(value, out translated))
                             {
-                                prop.SetValue(proxy, tr);
-                                WriteLog("翻译组件工具提示属性 " + pn + ": " + v + " -> " + tr);
+                                prop.SetValue(proxy, translated);
+                                WriteLog("翻译组件工具提示属性 " + propName + ": " + value + " -> " + translated);
                             }
                         }
                     }
@@ -245,7 +245,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     WriteLog($"总共找到 {foundCount} 个GH_RibbonDropdown窗口，翻译了 {translatedCount} 个项目");
 }
 
-    private void BuildMenuItems(ToolStripMenuItem mainMenu, ToolStripMenuItem loginSubMenu, ToolStripMenuItem enableMenu, ToolStripMenuItem bilingualMenu, ToolStripMenuItem restoreMenu, ToolStripMenuItem refreshMenu, ToolStripMenuItem syncServerMenu, ToolStripMenuItem aiMenu, ToolStripMenuItem dictManageMenu, ToolStripMenuItem exportAllTermsMenu, ToolStripMenuItem debugContextMenu, ToolStripMenuItem startMenuMonitorMenu, ToolStripMenuItem stopMenuMonitorMenu, ToolStripMenuItem openMenuLogMenu, ToolStripMenuItem restartGrasshopperMenu, ToolStripMenuItem upgradeVipMenu, ToolStripMenuItem aboutMenu)
+    private void BuildMenuItems(ToolStripMenuItem mainMenu, ToolStripMenuItem loginSubMenu, ToolStripMenuItem enableMenu, ToolStripMenuItem bilingualMenu, ToolStripMenuItem restoreMenu, ToolStripMenuItem refreshMenu, ToolStripMenuItem syncServerMenu, ToolStripMenuItem aiMenu, ToolStripMenuItem dictManageMenu, ToolStripMenuItem exportAllTermsMenu, ToolStripMenuItem debugContextMenu, ToolStripMenuItem startMenuMonitorMenu, ToolStripMenuItem stopMenuMonitorMenu, ToolStripMenuItem openMenuLogMenu, ToolStripMenuItem restartRhinoMenu, ToolStripMenuItem upgradeVipMenu, ToolStripMenuItem aboutMenu)
     {
         mainMenu.DropDownItems.Clear();
         
@@ -315,7 +315,7 @@ menuItems.Add(dictManageMenu);
     
     // 添加重启功能独立分割线，方便新手用户
     menuItems.Add(new ToolStripSeparator());
-    menuItems.Add(restartGrasshopperMenu);
+    menuItems.Add(restartRhinoMenu);
     
     // 根据VIP状态添加菜单项
     if (authService.IsLoggedIn && !authService.IsVip)
@@ -332,7 +332,7 @@ menuItems.Add(dictManageMenu);
         mainMenu.DropDownItems.AddRange(menuItems.ToArray());
     }
     
-    private void RefreshMenuItems(ToolStripMenuItem mainMenu, ToolStripMenuItem loginSubMenu, ToolStripMenuItem enableMenu, ToolStripMenuItem bilingualMenu, ToolStripMenuItem restoreMenu, ToolStripMenuItem refreshMenu, ToolStripMenuItem syncServerMenu, ToolStripMenuItem aiMenu, ToolStripMenuItem dictManageMenu, ToolStripMenuItem exportAllTermsMenu, ToolStripMenuItem debugContextMenu, ToolStripMenuItem startMenuMonitorMenu, ToolStripMenuItem stopMenuMonitorMenu, ToolStripMenuItem openMenuLogMenu, ToolStripMenuItem restartGrasshopperMenu, ToolStripMenuItem upgradeVipMenu, ToolStripMenuItem aboutMenu)
+    private void RefreshMenuItems(ToolStripMenuItem mainMenu, ToolStripMenuItem loginSubMenu, ToolStripMenuItem enableMenu, ToolStripMenuItem bilingualMenu, ToolStripMenuItem restoreMenu, ToolStripMenuItem refreshMenu, ToolStripMenuItem syncServerMenu, ToolStripMenuItem aiMenu, ToolStripMenuItem dictManageMenu, ToolStripMenuItem exportAllTermsMenu, ToolStripMenuItem debugContextMenu, ToolStripMenuItem startMenuMonitorMenu, ToolStripMenuItem stopMenuMonitorMenu, ToolStripMenuItem openMenuLogMenu, ToolStripMenuItem restartRhinoMenu, ToolStripMenuItem upgradeVipMenu, ToolStripMenuItem aboutMenu)
     {
         // 根据更新状态控制菜单启用状态
         if (hasImportantUpdate)
@@ -417,7 +417,7 @@ menuItems.Add(dictManageMenu);
         }
         
         // 重新构建菜单项
-        BuildMenuItems(mainMenu, loginSubMenu, enableMenu, bilingualMenu, restoreMenu, refreshMenu, syncServerMenu, aiMenu, dictManageMenu, exportAllTermsMenu, debugContextMenu, startMenuMonitorMenu, stopMenuMonitorMenu, openMenuLogMenu, restartGrasshopperMenu, upgradeVipMenu, aboutMenu);
+        BuildMenuItems(mainMenu, loginSubMenu, enableMenu, bilingualMenu, restoreMenu, refreshMenu, syncServerMenu, aiMenu, dictManageMenu, exportAllTermsMenu, debugContextMenu, startMenuMonitorMenu, stopMenuMonitorMenu, openMenuLogMenu, restartRhinoMenu, upgradeVipMenu, aboutMenu);
     }
     
     // 导出所有词条方法
