@@ -20,8 +20,8 @@ public class TermsFilterDialog : Form
     private CheckBox chkFilterSymbolNumberCombo;  // 纯符号和数字组合过滤
     private CheckBox chkFilterExistingInDict;
     private CheckBox chkFilterEmpty;
-    private CheckBox chkFilterShortTerms;  // 新增：2字符词条过滤
-    private CheckBox chkFilterChinese;     // ✅ 新增：中文词条过滤
+    private CheckBox chkFilterShortTerms;  // 2字符词条过滤
+    private CheckBox chkFilterChinese;     // 中文词条过滤
 
     // 按钮和标签
     private Label lblOriginalCount;
@@ -50,7 +50,7 @@ public class TermsFilterDialog : Form
         InitializeComponents();
         var handle = this.Handle; // 先创建窗口句柄，后台初始化完成后才能Invoke更新词库状态
 
-        // ⚡ 性能优化：在后台线程初始化词库缓存，不阻塞UI显示
+        // 在后台线程初始化词库缓存，不阻塞UI显示
         System.Threading.Tasks.Task.Run(() =>
         {
             InitializeDictionaryCache();
@@ -251,12 +251,12 @@ public class TermsFilterDialog : Form
         chkFilterPureSymbol.CheckedChanged += OnFilterChanged;
         chkFilterSymbolNumberCombo.CheckedChanged += OnFilterChanged;
         chkFilterEmpty.CheckedChanged += OnFilterChanged;
-        chkFilterShortTerms.CheckedChanged += OnFilterChanged;  // 新增：2字符词条过滤事件
+        chkFilterShortTerms.CheckedChanged += OnFilterChanged;  // 2字符词条过滤事件
         if (isAdmin)
         {
             chkFilterExistingInDict.CheckedChanged += OnDictionaryFilterChanged;  // 仅管理员事件绑定
         }
-        chkFilterChinese.CheckedChanged += OnFilterChanged;  // ✅ 新增：中文词条过滤事件
+        chkFilterChinese.CheckedChanged += OnFilterChanged;  // 中文词条过滤事件
     }
 
     /// <summary>
@@ -343,11 +343,11 @@ public class TermsFilterDialog : Form
         int doubleLetterFilteredCount = 0;
         int pureNumberFilteredCount = 0;
         int pureSymbolFilteredCount = 0;
-        int symbolNumberComboFilteredCount = 0;  // 新增计数
+        int symbolNumberComboFilteredCount = 0;
         int emptyFilteredCount = 0;
         int shortTermsFilteredCount = 0;
         int existingInDictFilteredCount = 0;
-        int chineseFilteredCount = 0;  // ✅ 新增中文词条过滤计数
+        int chineseFilteredCount = 0;  // 中文词条过滤计数
 
         // 逐个词条检查是否需要过滤
         foreach (string term in originalTerms)
@@ -408,7 +408,7 @@ public class TermsFilterDialog : Form
                 existingInDictFilteredCount++;
                 shouldFilter = true;
             }
-            // ✅ 包含中文字符
+            // 包含中文字符
             else if (chkFilterChinese.Checked && ContainsChinese(trimmed))
             {
                 chineseFilteredCount++;
@@ -523,7 +523,7 @@ public class TermsFilterDialog : Form
         if (chkFilterExistingInDict.Checked && IsExistingInDict(trimmed))
             return true;
 
-        // ✅ 过滤包含中文字符
+        // 过滤包含中文字符
         if (chkFilterChinese.Checked && ContainsChinese(trimmed))
             return true;
 
