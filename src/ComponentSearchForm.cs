@@ -36,7 +36,7 @@ namespace GHChinese
         private Dictionary<string, List<ComponentSearchResult>> searchCache; // 搜索缓存
         private CancellationTokenSource currentSearchCancellation; // 当前搜索取消令牌
         private static Dictionary<string, string> cachedDictionary; // 预加载的词典
-        private bool isDescendingSort = false;  // 排序方向：false=降序（默认），true=升序
+        private bool isAscendingSort = false;  // 排序方向：false=降序（默认），true=升序
         private Timer placementClickTimer; // 单击后等过双击时间再进入放置模式
 
         /// <summary>
@@ -473,7 +473,7 @@ namespace GHChinese
                 }
 
                 // 按相关性排序（根据当前排序方向）
-                var sorted = isDescendingSort
+                var sorted = isAscendingSort
                     ? matchingComponents.OrderByDescending(r => r.Relevance).Take(30).OrderBy(r => r.Relevance)
                     : matchingComponents.OrderByDescending(r => r.Relevance);
                 return sorted
@@ -1982,10 +1982,10 @@ namespace GHChinese
             try
             {
                 // 切换排序方向
-                isDescendingSort = !isDescendingSort;
+                isAscendingSort = !isAscendingSort;
                 
                 // 更新按钮显示
-                if (isDescendingSort)
+                if (isAscendingSort)
                 {
                     btnSort.Text = "↑";
                     btnSort.ForeColor = Color.Red;
@@ -2003,7 +2003,7 @@ namespace GHChinese
                     UpdateResultsDisplay();
                     
                     // 更新状态显示
-                    lblStatus.Text = $"已切换到{(isDescendingSort ? "倒序" : "正序")}排列";
+                    lblStatus.Text = $"已切换到{(isAscendingSort ? "倒序" : "正序")}排列";
                     lblStatus.ForeColor = Color.Blue;
                     
                     // 2秒后恢复默认状态
@@ -2032,7 +2032,7 @@ namespace GHChinese
             if (searchResults == null || searchResults.Count == 0)
                 return;
                 
-            if (isDescendingSort)
+            if (isAscendingSort)
             {
                 // 升序：低相关性优先
                 searchResults = searchResults.OrderBy(r => r.Relevance).ToList();
