@@ -658,8 +658,8 @@ namespace GHChinese
                 else if (translatedLower.StartsWith(chineseKeywordLower))
                 {
                     // 根据匹配度和名称长度计算分数
-                    int prefixLength = (translatedName.Length - originalChineseKeyword.Length) * 5;
-                    relevance += Math.Max(100, 4000 - prefixLength);
+                    int extraLengthPenalty = (translatedName.Length - originalChineseKeyword.Length) * 5;
+                    relevance += Math.Max(100, 4000 - extraLengthPenalty);
                 }
                 // 中文翻译包含匹配
                 else if (translatedLower.Contains(chineseKeywordLower))
@@ -681,8 +681,8 @@ namespace GHChinese
             }
             else if (name.StartsWith(keywordLower))
             {
-                int prefixLength = (name.Length - keywordLower.Length) * 3;
-                relevance += Math.Max(50, 1500 - prefixLength);
+                int extraLengthPenalty = (name.Length - keywordLower.Length) * 3;
+                relevance += Math.Max(50, 1500 - extraLengthPenalty);
             }
             else if (name.Contains(keywordLower))
             {
@@ -695,15 +695,15 @@ namespace GHChinese
             if (!string.IsNullOrEmpty(originalChineseKeyword))
             {
                 // 获取描述翻译并检查包含匹配
-                var fullTranslatedName = "";
+                var translatedDescription = "";
                 if (cachedDictionary != null && !string.IsNullOrEmpty(GetProxyDescription(proxy)))
                 {
-                    cachedDictionary.TryGetValue(GetProxyDescription(proxy), out fullTranslatedName);
+                    cachedDictionary.TryGetValue(GetProxyDescription(proxy), out translatedDescription);
                 }
 
-                if (!string.IsNullOrEmpty(fullTranslatedName))
+                if (!string.IsNullOrEmpty(translatedDescription))
                 {
-                    var translatedLower = fullTranslatedName.ToLower();
+                    var translatedLower = translatedDescription.ToLower();
                     var chineseKeywordLower = originalChineseKeyword.ToLower();
                     
                     if (translatedLower.Contains(chineseKeywordLower))
