@@ -1286,12 +1286,12 @@ namespace GHChinese
                 // 3. 强制移除所有画布事件绑定
                 try
                 {
-                    var gh_Canvases = new[] {
+                    var canvases = new[] {
                         Grasshopper.Instances.ActiveCanvas,
                         Grasshopper.Instances.ActiveCanvas
                     };
 
-                    foreach (var canvas in gh_Canvases)
+                    foreach (var canvas in canvases)
                     {
                         if (canvas != null)
                         {
