@@ -147,7 +147,7 @@ namespace GHChinese
         public class AISettings
         {
             public string ApiKey { get; set; } = string.Empty;
-            public string Model { get; set; } = "deepseek-chat";
+            public string Model { get; set; } = DefaultModel;
             public int Concurrency { get; set; } = 5;
         }
 
