@@ -965,20 +965,20 @@ namespace GHChinese
                     int convertedCount = 0;
                     int failedCount = 0;
                     
-                    foreach (var it in enumerable)
+                    foreach (var coreEntry in enumerable)
                     {
                         try
                         {
-                            if (it == null) 
+                            if (coreEntry == null) 
                             {
                                 Console.WriteLine($"[ConvertCoreEntriesToLocal] 跳过null条目");
                                 failedCount++;
                                 continue;
                             }
                             
-                            var t = it.GetType();
-                            var english = t.GetProperty("English")?.GetValue(it) as string ?? "";
-                            var chinese = t.GetProperty("Chinese")?.GetValue(it) as string ?? "";
+                            var entryType = coreEntry.GetType();
+                            var english = entryType.GetProperty("English")?.GetValue(coreEntry) as string ?? "";
+                            var chinese = entryType.GetProperty("Chinese")?.GetValue(coreEntry) as string ?? "";
                             
                             // 防止处理空词条
                             if (string.IsNullOrEmpty(english) && string.IsNullOrEmpty(chinese))
@@ -992,8 +992,8 @@ namespace GHChinese
                             {
                                 English = english,
                                 Chinese = chinese,
-                                LastModified = t.GetProperty("LastModified")?.GetValue(it) as DateTime? ?? DateTime.Now,
-                                IsNew = t.GetProperty("IsNew")?.GetValue(it) as bool? ?? false
+                                LastModified = entryType.GetProperty("LastModified")?.GetValue(coreEntry) as DateTime? ?? DateTime.Now,
+                                IsNew = entryType.GetProperty("IsNew")?.GetValue(coreEntry) as bool? ?? false
                             };
                             
                             result.Add(entry);
