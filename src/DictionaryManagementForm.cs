@@ -4060,14 +4060,14 @@ namespace GHChinese
             if (coreType != null && list != null)
             {
                 var addMethod = listType.GetMethod("Add");
-                foreach (var e in localEntries)
+                foreach (var entry in localEntries)
                 {
-                    var obj = System.Activator.CreateInstance(coreType);
-                    coreType.GetProperty("English")?.SetValue(obj, e.English);
-                    coreType.GetProperty("Chinese")?.SetValue(obj, e.Chinese);
-                    coreType.GetProperty("LastModified")?.SetValue(obj, e.LastModified);
-                    coreType.GetProperty("IsNew")?.SetValue(obj, e.IsNew);
-                    addMethod?.Invoke(list, new object[] { obj });
+                    var coreEntry = System.Activator.CreateInstance(coreType);
+                    coreType.GetProperty("English")?.SetValue(coreEntry, entry.English);
+                    coreType.GetProperty("Chinese")?.SetValue(coreEntry, entry.Chinese);
+                    coreType.GetProperty("LastModified")?.SetValue(coreEntry, entry.LastModified);
+                    coreType.GetProperty("IsNew")?.SetValue(coreEntry, entry.IsNew);
+                    addMethod?.Invoke(list, new object[] { coreEntry });
                 }
             }
             
