@@ -370,9 +370,7 @@ namespace GHChinese
             {
                 var allTerms = CollectAllTermsWithAdvancedLogic();
                 var filteredTerms = ApplyTermsFilterSettings(allTerms);
-                var result = FilterUntranslatedTerms(filteredTerms);
-                
-                return result;
+                return FilterUntranslatedTerms(filteredTerms);
             }
             catch (Exception)
             {
