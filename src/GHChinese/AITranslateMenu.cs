@@ -301,15 +301,15 @@ namespace GHChinese
                         if (!string.IsNullOrWhiteSpace(obj.NickName)) list.Add(obj.NickName);
                         if (!string.IsNullOrWhiteSpace(obj.Description)) list.Add(obj.Description);
 
-                        if (obj is IGH_Component cc)
+                        if (obj is IGH_Component comp)
                         {
-                            foreach (var p in cc.Params.Input)
+                            foreach (var p in comp.Params.Input)
                             {
                                 if (!string.IsNullOrWhiteSpace(p.Name)) list.Add(p.Name);
                                 if (!string.IsNullOrWhiteSpace(p.NickName)) list.Add(p.NickName);
                                 if (!string.IsNullOrWhiteSpace(p.Description)) list.Add(p.Description);
                             }
-                            foreach (var p in cc.Params.Output)
+                            foreach (var p in comp.Params.Output)
                             {
                                 if (!string.IsNullOrWhiteSpace(p.Name)) list.Add(p.Name);
                                 if (!string.IsNullOrWhiteSpace(p.NickName)) list.Add(p.NickName);
