@@ -159,12 +159,12 @@ namespace GHChinese
                 if (!File.Exists(path))
                     return new AISettings();
                 string json = File.ReadAllText(path, Encoding.UTF8);
-                var o = JObject.Parse(json);
+                var config = JObject.Parse(json);
                 return new AISettings
                 {
-                    ApiKey = (string)o["apiKey"] ?? string.Empty,
-                    Model = (string)o["model"] ?? DefaultModel,
-                    Concurrency = (int?)o["concurrency"] ?? 5
+                    ApiKey = (string)config["apiKey"] ?? string.Empty,
+                    Model = (string)config["model"] ?? DefaultModel,
+                    Concurrency = (int?)config["concurrency"] ?? 5
                 };
             }
             catch { return new AISettings(); }
@@ -172,13 +172,13 @@ namespace GHChinese
 
         public static void SaveSettings(AISettings settings)
         {
-            var o = new JObject
+            var config = new JObject
             {
                 ["apiKey"] = settings.ApiKey ?? string.Empty,
                 ["model"] = string.IsNullOrWhiteSpace(settings.Model) ? DefaultModel : settings.Model,
                 ["concurrency"] = settings.Concurrency <= 0 ? 5 : settings.Concurrency
             };
-            File.WriteAllText(GetConfigPath(), o.ToString(), Encoding.UTF8);
+            File.WriteAllText(GetConfigPath(), config.ToString(), Encoding.UTF8);
         }
 
         /// <summary>翻译单条文本（经 Core）</summary>
