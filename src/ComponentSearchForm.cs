@@ -403,7 +403,7 @@ namespace GHChinese
                 }
                 
                 // 在后台线程执行搜索
-                var results = await Task.Run(() => SearchComponentsFast(searchText, cancellationToken), cancellationToken);
+                var results = await Task.Run(() => SearchComponents(searchText, cancellationToken), cancellationToken);
                 
                 if (cancellationToken.IsCancellationRequested)
                     return;
@@ -438,14 +438,14 @@ namespace GHChinese
         /// <summary>
         /// 快速搜索Grasshopper组件（优化版）
         /// </summary>
-        private List<ComponentSearchResult> SearchComponentsFast(string searchKeyword, CancellationToken cancellationToken)
+        private List<ComponentSearchResult> SearchComponents(string searchKeyword, CancellationToken cancellationToken)
         {
             var matchingComponents = new List<ComponentSearchResult>();
 
             try
             {
                 // 第一步：直接使用预加载的词典搜索
-                var allMatchingKeywords = SearchDictionaryFast(searchKeyword);
+                var allMatchingKeywords = SearchDictionary(searchKeyword);
                 
                 if (allMatchingKeywords.Count == 0)
                 {
@@ -465,7 +465,7 @@ namespace GHChinese
                     if (cancellationToken.IsCancellationRequested)
                         break;
                         
-                    SearchGrasshopperComponentsFast(keyword, matchingComponents, foundComponents, cancellationToken, searchKeyword);
+                    SearchGrasshopperComponents(keyword, matchingComponents, foundComponents, cancellationToken, searchKeyword);
                     
                     // 如果已经找到足够结果，提前退出
                     if (matchingComponents.Count >= 30) // 最多返回30个结果
@@ -489,7 +489,7 @@ namespace GHChinese
         /// <summary>
         /// 快速词典搜索（使用缓存的词典）
         /// </summary>
-        private List<string> SearchDictionaryFast(string searchKeyword)
+        private List<string> SearchDictionary(string searchKeyword)
         {
             var allMatchingKeywords = new List<string>();
             
@@ -557,7 +557,7 @@ namespace GHChinese
         /// <summary>
         /// 快速搜索Grasshopper组件（优化版）
         /// </summary>
-        private void SearchGrasshopperComponentsFast(string englishKeyword, List<ComponentSearchResult> results,
+        private void SearchGrasshopperComponents(string englishKeyword, List<ComponentSearchResult> results,
             HashSet<Guid> foundComponents, CancellationToken cancellationToken, string originalChineseKeyword = null)
         {
             var componentServer = Grasshopper.Instances.ComponentServer;
@@ -575,7 +575,7 @@ namespace GHChinese
                 try
                 {
                     // 计算相关性（使用优化的计算）
-                    int relevance = CalculateRelevanceOptimized(proxy, englishKeyword, originalChineseKeyword);
+                    int relevance = CalculateRelevance(proxy, englishKeyword, originalChineseKeyword);
 
                     if (relevance > 0)
                     {
@@ -629,7 +629,7 @@ namespace GHChinese
         /// <summary>
         /// 优化的相关性计算
         /// </summary>
-        private int CalculateRelevanceOptimized(IGH_ObjectProxy proxy, string keyword, string originalChineseKeyword = null)
+        private int CalculateRelevance(IGH_ObjectProxy proxy, string keyword, string originalChineseKeyword = null)
         {
             int relevance = 0;
             var keywordLower = keyword.ToLower();
