@@ -436,7 +436,7 @@ namespace GHChinese
         }
 
         /// <summary>
-        /// 快速搜索Grasshopper组件（优化版）
+        /// 快速搜索Grasshopper组件
         /// </summary>
         private List<ComponentSearchResult> SearchComponents(string searchKeyword, CancellationToken cancellationToken)
         {
@@ -453,7 +453,7 @@ namespace GHChinese
                     allMatchingKeywords.Add(searchKeyword);
                 }
 
-                // 第二步：在Grasshopper组件中搜索（优化版）
+                // 第二步：在Grasshopper组件中搜索
                 if (Grasshopper.Instances.ComponentServer == null)
                     return matchingComponents;
 
@@ -555,7 +555,7 @@ namespace GHChinese
         }
 
         /// <summary>
-        /// 快速搜索Grasshopper组件（优化版）
+        /// 快速搜索Grasshopper组件
         /// </summary>
         private void SearchGrasshopperComponents(string englishKeyword, List<ComponentSearchResult> results,
             HashSet<Guid> foundComponents, CancellationToken cancellationToken, string originalChineseKeyword = null)
