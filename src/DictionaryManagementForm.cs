@@ -644,10 +644,10 @@ namespace GHChinese
             
             // DataGridView双击编辑
             dgvDictionary.CellDoubleClick += (s, e) => EditSelectedEntry();
-            dgvDictionary.SelectionChanged += new EventHandler(OnSelectionChanged);
+            dgvDictionary.SelectionChanged += OnSelectionChanged;
             
             // 使用专门的复选框更改事件，避免数据源重置
-            dgvDictionary.CellContentClick += new DataGridViewCellEventHandler((s, e) => {
+            dgvDictionary.CellContentClick += (s, e) => {
                 if (e.ColumnIndex == 4 && e.RowIndex >= 0) // 新增标记列
                 {
                     var entry = dgvDictionary.Rows[e.RowIndex].DataBoundItem as DictionaryEntry;
@@ -660,11 +660,11 @@ namespace GHChinese
                         UpdateCount();
                     }
                 }
-            });
+            };
             
             // DataGridView - 添加单元格编辑功能
-            dgvDictionary.CellEndEdit += new DataGridViewCellEventHandler(OnCellEndEdit);
-            dgvDictionary.CellBeginEdit += new DataGridViewCellCancelEventHandler(OnCellBeginEdit);
+            dgvDictionary.CellEndEdit += OnCellEndEdit;
+            dgvDictionary.CellBeginEdit += OnCellBeginEdit;
             
             // 右键菜单
             SetupContextMenu();
