@@ -139,23 +139,23 @@ namespace GHChinese
                 dlg.FormBorderStyle = FormBorderStyle.FixedDialog;
                 dlg.MaximizeBox = false; dlg.MinimizeBox = false; dlg.TopMost = true;
                 dlg.Width = 520; dlg.Height = 170;
-                var lbl = new Label() { Text = "API Key:", Left = 20, Top = 25, Width = 70 };
-                var tb = new TextBox() { Left = 90, Top = 20, Width = 330, Text = current, UseSystemPasswordChar = true };
+                var lblApiKey = new Label() { Text = "API Key:", Left = 20, Top = 25, Width = 70 };
+                var tbApiKey = new TextBox() { Left = 90, Top = 20, Width = 330, Text = current, UseSystemPasswordChar = true };
                 var btnEye = new Button() { Left = 425, Top = 19, Width = 45, Height = 24, Text = "显示" };
                 btnEye.Click += (s, e) => {
-                    tb.UseSystemPasswordChar = !tb.UseSystemPasswordChar;
-                    tb.Focus();
-                    tb.SelectionStart = tb.Text.Length;
+                    tbApiKey.UseSystemPasswordChar = !tbApiKey.UseSystemPasswordChar;
+                    tbApiKey.Focus();
+                    tbApiKey.SelectionStart = tbApiKey.Text.Length;
                 };
                 var lblModel = new Label() { Text = "Model:", Left = 20, Top = 60, Width = 70 };
                 var tbModel = new TextBox() { Left = 90, Top = 55, Width = 200, Text = settings.Model ?? "deepseek-chat" };
                 var lblConc = new Label() { Text = "并发:", Left = 300, Top = 60, Width = 50 };
-                var num = new NumericUpDown() { Left = 350, Top = 55, Width = 120, Minimum = 1, Maximum = 10, Value = settings.Concurrency <= 0 ? 5 : settings.Concurrency };
+                var numConcurrency = new NumericUpDown() { Left = 350, Top = 55, Width = 120, Minimum = 1, Maximum = 10, Value = settings.Concurrency <= 0 ? 5 : settings.Concurrency };
                 var ok = new Button() { Text = "保存", Left = 280, Top = 105, Width = 90 };
                 var cancel = new Button() { Text = "取消", Left = 380, Top = 105, Width = 90 };
-                ok.Click += (s, e) => { settings.ApiKey = tb.Text.Trim(); settings.Model = tbModel.Text.Trim(); settings.Concurrency = (int)num.Value; DeepSeekTranslator.SaveSettings(settings); dlg.DialogResult = DialogResult.OK; dlg.Close(); };
+                ok.Click += (s, e) => { settings.ApiKey = tbApiKey.Text.Trim(); settings.Model = tbModel.Text.Trim(); settings.Concurrency = (int)numConcurrency.Value; DeepSeekTranslator.SaveSettings(settings); dlg.DialogResult = DialogResult.OK; dlg.Close(); };
                 cancel.Click += (s, e) => { dlg.DialogResult = DialogResult.Cancel; dlg.Close(); };
-                dlg.Controls.Add(lbl); dlg.Controls.Add(tb); dlg.Controls.Add(btnEye); dlg.Controls.Add(lblModel); dlg.Controls.Add(tbModel); dlg.Controls.Add(lblConc); dlg.Controls.Add(num); dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
+                dlg.Controls.Add(lblApiKey); dlg.Controls.Add(tbApiKey); dlg.Controls.Add(btnEye); dlg.Controls.Add(lblModel); dlg.Controls.Add(tbModel); dlg.Controls.Add(lblConc); dlg.Controls.Add(numConcurrency); dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
                 var owner = GetOwner(); if (owner != null) dlg.ShowDialog(owner); else dlg.ShowDialog();
             }
         }
