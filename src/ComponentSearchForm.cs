@@ -36,7 +36,7 @@ namespace GHChinese
         private Dictionary<string, List<ComponentSearchResult>> searchCache; // 搜索缓存
         private CancellationTokenSource currentSearchCancellation; // 当前搜索取消令牌
         private static Dictionary<string, string> cachedDictionary; // 预加载的词典
-        private bool isDescendingSort = false;  // 排序方向：false=降序（默认），true=升序
+        private bool isAscendingSort = false;  // 排序方向：false=降序（默认），true=升序
         private Timer placementClickTimer; // 单击后等过双击时间再进入放置模式
 
         /// <summary>
@@ -403,7 +403,7 @@ namespace GHChinese
                 }
                 
                 // 在后台线程执行搜索
-                var results = await Task.Run(() => SearchComponentsFast(searchText, cancellationToken), cancellationToken);
+                var results = await Task.Run(() => SearchComponents(searchText, cancellationToken), cancellationToken);
                 
                 if (cancellationToken.IsCancellationRequested)
                     return;
@@ -436,16 +436,16 @@ namespace GHChinese
         }
 
         /// <summary>
-        /// 快速搜索Grasshopper组件（优化版）
+        /// 快速搜索Grasshopper组件
         /// </summary>
-        private List<ComponentSearchResult> SearchComponentsFast(string searchKeyword, CancellationToken cancellationToken)
+        private List<ComponentSearchResult> SearchComponents(string searchKeyword, CancellationToken cancellationToken)
         {
             var matchingComponents = new List<ComponentSearchResult>();
 
             try
             {
                 // 第一步：直接使用预加载的词典搜索
-                var allMatchingKeywords = SearchDictionaryFast(searchKeyword);
+                var allMatchingKeywords = SearchDictionary(searchKeyword);
                 
                 if (allMatchingKeywords.Count == 0)
                 {
@@ -453,7 +453,7 @@ namespace GHChinese
                     allMatchingKeywords.Add(searchKeyword);
                 }
 
-                // 第二步：在Grasshopper组件中搜索（优化版）
+                // 第二步：在Grasshopper组件中搜索
                 if (Grasshopper.Instances.ComponentServer == null)
                     return matchingComponents;
 
@@ -465,7 +465,7 @@ namespace GHChinese
                     if (cancellationToken.IsCancellationRequested)
                         break;
                         
-                    SearchGrasshopperComponentsFast(keyword, matchingComponents, foundComponents, cancellationToken, searchKeyword);
+                    SearchGrasshopperComponents(keyword, matchingComponents, foundComponents, cancellationToken, searchKeyword);
                     
                     // 如果已经找到足够结果，提前退出
                     if (matchingComponents.Count >= 30) // 最多返回30个结果
@@ -473,7 +473,7 @@ namespace GHChinese
                 }
 
                 // 按相关性排序（根据当前排序方向）
-                var sorted = isDescendingSort
+                var sorted = isAscendingSort
                     ? matchingComponents.OrderByDescending(r => r.Relevance).Take(30).OrderBy(r => r.Relevance)
                     : matchingComponents.OrderByDescending(r => r.Relevance);
                 return sorted
@@ -489,7 +489,7 @@ namespace GHChinese
         /// <summary>
         /// 快速词典搜索（使用缓存的词典）
         /// </summary>
-        private List<string> SearchDictionaryFast(string searchKeyword)
+        private List<string> SearchDictionary(string searchKeyword)
         {
             var allMatchingKeywords = new List<string>();
             
@@ -555,9 +555,9 @@ namespace GHChinese
         }
 
         /// <summary>
-        /// 快速搜索Grasshopper组件（优化版）
+        /// 快速搜索Grasshopper组件
         /// </summary>
-        private void SearchGrasshopperComponentsFast(string englishKeyword, List<ComponentSearchResult> results,
+        private void SearchGrasshopperComponents(string englishKeyword, List<ComponentSearchResult> results,
             HashSet<Guid> foundComponents, CancellationToken cancellationToken, string originalChineseKeyword = null)
         {
             var componentServer = Grasshopper.Instances.ComponentServer;
@@ -575,7 +575,7 @@ namespace GHChinese
                 try
                 {
                     // 计算相关性（使用优化的计算）
-                    int relevance = CalculateRelevanceOptimized(proxy, englishKeyword, originalChineseKeyword);
+                    int relevance = CalculateRelevance(proxy, englishKeyword, originalChineseKeyword);
 
                     if (relevance > 0)
                     {
@@ -629,7 +629,7 @@ namespace GHChinese
         /// <summary>
         /// 优化的相关性计算
         /// </summary>
-        private int CalculateRelevanceOptimized(IGH_ObjectProxy proxy, string keyword, string originalChineseKeyword = null)
+        private int CalculateRelevance(IGH_ObjectProxy proxy, string keyword, string originalChineseKeyword = null)
         {
             int relevance = 0;
             var keywordLower = keyword.ToLower();
@@ -658,8 +658,8 @@ namespace GHChinese
                 else if (translatedLower.StartsWith(chineseKeywordLower))
                 {
                     // 根据匹配度和名称长度计算分数
-                    int prefixLength = (translatedName.Length - originalChineseKeyword.Length) * 5;
-                    relevance += Math.Max(100, 4000 - prefixLength);
+                    int extraLengthPenalty = (translatedName.Length - originalChineseKeyword.Length) * 5;
+                    relevance += Math.Max(100, 4000 - extraLengthPenalty);
                 }
                 // 中文翻译包含匹配
                 else if (translatedLower.Contains(chineseKeywordLower))
@@ -681,8 +681,8 @@ namespace GHChinese
             }
             else if (name.StartsWith(keywordLower))
             {
-                int prefixLength = (name.Length - keywordLower.Length) * 3;
-                relevance += Math.Max(50, 1500 - prefixLength);
+                int extraLengthPenalty = (name.Length - keywordLower.Length) * 3;
+                relevance += Math.Max(50, 1500 - extraLengthPenalty);
             }
             else if (name.Contains(keywordLower))
             {
@@ -695,15 +695,15 @@ namespace GHChinese
             if (!string.IsNullOrEmpty(originalChineseKeyword))
             {
                 // 获取描述翻译并检查包含匹配
-                var fullTranslatedName = "";
+                var translatedDescription = "";
                 if (cachedDictionary != null && !string.IsNullOrEmpty(GetProxyDescription(proxy)))
                 {
-                    cachedDictionary.TryGetValue(GetProxyDescription(proxy), out fullTranslatedName);
+                    cachedDictionary.TryGetValue(GetProxyDescription(proxy), out translatedDescription);
                 }
 
-                if (!string.IsNullOrEmpty(fullTranslatedName))
+                if (!string.IsNullOrEmpty(translatedDescription))
                 {
-                    var translatedLower = fullTranslatedName.ToLower();
+                    var translatedLower = translatedDescription.ToLower();
                     var chineseKeywordLower = originalChineseKeyword.ToLower();
                     
                     if (translatedLower.Contains(chineseKeywordLower))
@@ -1286,12 +1286,12 @@ namespace GHChinese
                 // 3. 强制移除所有画布事件绑定
                 try
                 {
-                    var gh_Canvases = new[] {
+                    var canvases = new[] {
                         Grasshopper.Instances.ActiveCanvas,
                         Grasshopper.Instances.ActiveCanvas
                     };
 
-                    foreach (var canvas in gh_Canvases)
+                    foreach (var canvas in canvases)
                     {
                         if (canvas != null)
                         {
@@ -1982,10 +1982,10 @@ namespace GHChinese
             try
             {
                 // 切换排序方向
-                isDescendingSort = !isDescendingSort;
+                isAscendingSort = !isAscendingSort;
                 
                 // 更新按钮显示
-                if (isDescendingSort)
+                if (isAscendingSort)
                 {
                     btnSort.Text = "↑";
                     btnSort.ForeColor = Color.Red;
@@ -2003,7 +2003,7 @@ namespace GHChinese
                     UpdateResultsDisplay();
                     
                     // 更新状态显示
-                    lblStatus.Text = $"已切换到{(isDescendingSort ? "倒序" : "正序")}排列";
+                    lblStatus.Text = $"已切换到{(isAscendingSort ? "倒序" : "正序")}排列";
                     lblStatus.ForeColor = Color.Blue;
                     
                     // 2秒后恢复默认状态
@@ -2032,7 +2032,7 @@ namespace GHChinese
             if (searchResults == null || searchResults.Count == 0)
                 return;
                 
-            if (isDescendingSort)
+            if (isAscendingSort)
             {
                 // 升序：低相关性优先
                 searchResults = searchResults.OrderBy(r => r.Relevance).ToList();

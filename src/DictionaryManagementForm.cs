@@ -644,10 +644,10 @@ namespace GHChinese
             
             // DataGridView双击编辑
             dgvDictionary.CellDoubleClick += (s, e) => EditSelectedEntry();
-            dgvDictionary.SelectionChanged += new EventHandler(OnSelectionChanged);
+            dgvDictionary.SelectionChanged += OnSelectionChanged;
             
             // 使用专门的复选框更改事件，避免数据源重置
-            dgvDictionary.CellContentClick += new DataGridViewCellEventHandler((s, e) => {
+            dgvDictionary.CellContentClick += (s, e) => {
                 if (e.ColumnIndex == 4 && e.RowIndex >= 0) // 新增标记列
                 {
                     var entry = dgvDictionary.Rows[e.RowIndex].DataBoundItem as DictionaryEntry;
@@ -660,11 +660,11 @@ namespace GHChinese
                         UpdateCount();
                     }
                 }
-            });
+            };
             
             // DataGridView - 添加单元格编辑功能
-            dgvDictionary.CellEndEdit += new DataGridViewCellEventHandler(OnCellEndEdit);
-            dgvDictionary.CellBeginEdit += new DataGridViewCellCancelEventHandler(OnCellBeginEdit);
+            dgvDictionary.CellEndEdit += OnCellEndEdit;
+            dgvDictionary.CellBeginEdit += OnCellBeginEdit;
             
             // 右键菜单
             SetupContextMenu();
@@ -965,20 +965,20 @@ namespace GHChinese
                     int convertedCount = 0;
                     int failedCount = 0;
                     
-                    foreach (var it in enumerable)
+                    foreach (var coreEntry in enumerable)
                     {
                         try
                         {
-                            if (it == null) 
+                            if (coreEntry == null) 
                             {
                                 Console.WriteLine($"[ConvertCoreEntriesToLocal] 跳过null条目");
                                 failedCount++;
                                 continue;
                             }
                             
-                            var t = it.GetType();
-                            var english = t.GetProperty("English")?.GetValue(it) as string ?? "";
-                            var chinese = t.GetProperty("Chinese")?.GetValue(it) as string ?? "";
+                            var entryType = coreEntry.GetType();
+                            var english = entryType.GetProperty("English")?.GetValue(coreEntry) as string ?? "";
+                            var chinese = entryType.GetProperty("Chinese")?.GetValue(coreEntry) as string ?? "";
                             
                             // 防止处理空词条
                             if (string.IsNullOrEmpty(english) && string.IsNullOrEmpty(chinese))
@@ -992,8 +992,8 @@ namespace GHChinese
                             {
                                 English = english,
                                 Chinese = chinese,
-                                LastModified = t.GetProperty("LastModified")?.GetValue(it) as DateTime? ?? DateTime.Now,
-                                IsNew = t.GetProperty("IsNew")?.GetValue(it) as bool? ?? false
+                                LastModified = entryType.GetProperty("LastModified")?.GetValue(coreEntry) as DateTime? ?? DateTime.Now,
+                                IsNew = entryType.GetProperty("IsNew")?.GetValue(coreEntry) as bool? ?? false
                             };
                             
                             result.Add(entry);
@@ -4060,14 +4060,14 @@ namespace GHChinese
             if (coreType != null && list != null)
             {
                 var addMethod = listType.GetMethod("Add");
-                foreach (var e in localEntries)
+                foreach (var entry in localEntries)
                 {
-                    var obj = System.Activator.CreateInstance(coreType);
-                    coreType.GetProperty("English")?.SetValue(obj, e.English);
-                    coreType.GetProperty("Chinese")?.SetValue(obj, e.Chinese);
-                    coreType.GetProperty("LastModified")?.SetValue(obj, e.LastModified);
-                    coreType.GetProperty("IsNew")?.SetValue(obj, e.IsNew);
-                    addMethod?.Invoke(list, new object[] { obj });
+                    var coreEntry = System.Activator.CreateInstance(coreType);
+                    coreType.GetProperty("English")?.SetValue(coreEntry, entry.English);
+                    coreType.GetProperty("Chinese")?.SetValue(coreEntry, entry.Chinese);
+                    coreType.GetProperty("LastModified")?.SetValue(coreEntry, entry.LastModified);
+                    coreType.GetProperty("IsNew")?.SetValue(coreEntry, entry.IsNew);
+                    addMethod?.Invoke(list, new object[] { coreEntry });
                 }
             }
             
