@@ -232,9 +232,7 @@ namespace GHChinese.Core
                                 {
                                     SaveOriginalText(tab, name);
                                     
-                                    string translation = GetTranslation(GetOriginalText(tab));
-                                    
-                                    nameProperty.SetValue(tab, translation);
+                                    nameProperty.SetValue(tab, GetTranslation(GetOriginalText(tab)));
                                 }
                             }
                         }
@@ -260,9 +258,7 @@ namespace GHChinese.Core
                     {
                         SaveOriginalText(panel, title);
                         
-                        string translation = GetTranslation(GetOriginalText(panel));
-                        
-                        titleProperty.SetValue(panel, translation);
+                        titleProperty.SetValue(panel, GetTranslation(GetOriginalText(panel)));
                     }
                 }
                 
@@ -292,19 +288,14 @@ namespace GHChinese.Core
             {
                 SaveOriginalText(control, control.Text);
                 
-                string translation = GetTranslation(control.Text);
-                
-                control.Text = translation;
+                control.Text = GetTranslation(control.Text);
             }
             
-            if (control.Tag is string && !string.IsNullOrEmpty(control.Tag as string))
+            if (control.Tag is string tagStr && !string.IsNullOrEmpty(tagStr))
             {
-                string tagStr = control.Tag as string;
                 SaveOriginalText(Tuple.Create(control, "Tag"), tagStr); // 按控件记下原文，Tag 换成译文后还原仍能找到
                 
-                string tagTranslation = GetTranslation(tagStr);
-                
-                control.Tag = tagTranslation;
+                control.Tag = GetTranslation(tagStr);
             }
             
             foreach (System.Windows.Forms.Control child in control.Controls)
