@@ -33,7 +33,7 @@ namespace Grasshopper.GUI
                 new[] { "Display", "Preview", "Wires" },
                 new[] { "Solution", "Disable Solver", "Recompute" },
                 new[] { "Help", "About..." } })
-                menu.Items.Add(new ToolStripMenuItem(m[0], null, m.Skip(1).Select(s => (ToolStripItem)new ToolStripMenuItem(s)).ToArray()));
+                menu.Items.Add(new ToolStripMenuItem(m[0], null, m.Skip(1).Select(s => new ToolStripMenuItem(s)).ToArray()));
             foreach (var b in new[] { "Open File", "Save File", "Zoom Extents", "Sketch" })
                 m_canvasToolbar.Items.Add(new ToolStripButton(b) { ToolTipText = b });
             Controls.Add(m_ribbon);
