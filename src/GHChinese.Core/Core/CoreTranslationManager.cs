@@ -511,14 +511,14 @@ namespace GHChinese.Core
                 param.Description = GetTranslation(param.Description);
             }
             
-            var typeName = param.GetType().GetProperty("TypeName");
-            if (typeName != null && typeName.CanWrite)
+            var typeNameProperty = param.GetType().GetProperty("TypeName");
+            if (typeNameProperty != null && typeNameProperty.CanWrite)
             {
-                string type = typeName.GetValue(param) as string;
-                if (!string.IsNullOrEmpty(type))
+                string typeName = typeNameProperty.GetValue(param) as string;
+                if (!string.IsNullOrEmpty(typeName))
                 {
-                    SaveOriginalText("TypeName_" + param.InstanceGuid.ToString(), type);
-                    typeName.SetValue(param, GetTranslation(type));
+                    SaveOriginalText("TypeName_" + param.InstanceGuid.ToString(), typeName);
+                    typeNameProperty.SetValue(param, GetTranslation(typeName));
                 }
             }
         }
@@ -529,12 +529,12 @@ namespace GHChinese.Core
             
             try
             {
-                var toolTipStrings = tooltip.GetType().GetField("toolTipStrings", 
+                var toolTipStringsField = tooltip.GetType().GetField("toolTipStrings", 
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 
-                if (toolTipStrings != null)
+                if (toolTipStringsField != null)
                 {
-                    var hashtable = toolTipStrings.GetValue(tooltip) as System.Collections.Hashtable;
+                    var hashtable = toolTipStringsField.GetValue(tooltip) as System.Collections.Hashtable;
                     if (hashtable != null)
                     {
                         var keys = new object[hashtable.Count];
