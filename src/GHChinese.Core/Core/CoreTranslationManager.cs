@@ -232,9 +232,7 @@ namespace GHChinese.Core
                                 {
                                     SaveOriginalText(tab, name);
                                     
-                                    string translation = GetTranslation(GetOriginalText(tab));
-                                    
-                                    nameProperty.SetValue(tab, translation);
+                                    nameProperty.SetValue(tab, GetTranslation(GetOriginalText(tab)));
                                 }
                             }
                         }
@@ -260,9 +258,7 @@ namespace GHChinese.Core
                     {
                         SaveOriginalText(panel, title);
                         
-                        string translation = GetTranslation(GetOriginalText(panel));
-                        
-                        titleProperty.SetValue(panel, translation);
+                        titleProperty.SetValue(panel, GetTranslation(GetOriginalText(panel)));
                     }
                 }
                 
@@ -292,19 +288,14 @@ namespace GHChinese.Core
             {
                 SaveOriginalText(control, control.Text);
                 
-                string translation = GetTranslation(control.Text);
-                
-                control.Text = translation;
+                control.Text = GetTranslation(control.Text);
             }
             
-            if (control.Tag is string && !string.IsNullOrEmpty(control.Tag as string))
+            if (control.Tag is string tagStr && !string.IsNullOrEmpty(tagStr))
             {
-                string tagStr = control.Tag as string;
                 SaveOriginalText(Tuple.Create(control, "Tag"), tagStr); // 按控件记下原文，Tag 换成译文后还原仍能找到
                 
-                string tagTranslation = GetTranslation(tagStr);
-                
-                control.Tag = tagTranslation;
+                control.Tag = GetTranslation(tagStr);
             }
             
             foreach (System.Windows.Forms.Control child in control.Controls)
@@ -520,14 +511,14 @@ namespace GHChinese.Core
                 param.Description = GetTranslation(param.Description);
             }
             
-            var typeName = param.GetType().GetProperty("TypeName");
-            if (typeName != null && typeName.CanWrite)
+            var typeNameProperty = param.GetType().GetProperty("TypeName");
+            if (typeNameProperty != null && typeNameProperty.CanWrite)
             {
-                string type = typeName.GetValue(param) as string;
-                if (!string.IsNullOrEmpty(type))
+                string typeName = typeNameProperty.GetValue(param) as string;
+                if (!string.IsNullOrEmpty(typeName))
                 {
-                    SaveOriginalText("TypeName_" + param.InstanceGuid.ToString(), type);
-                    typeName.SetValue(param, GetTranslation(type));
+                    SaveOriginalText("TypeName_" + param.InstanceGuid.ToString(), typeName);
+                    typeNameProperty.SetValue(param, GetTranslation(typeName));
                 }
             }
         }
@@ -538,12 +529,12 @@ namespace GHChinese.Core
             
             try
             {
-                var toolTipStrings = tooltip.GetType().GetField("toolTipStrings", 
+                var toolTipStringsField = tooltip.GetType().GetField("toolTipStrings", 
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 
-                if (toolTipStrings != null)
+                if (toolTipStringsField != null)
                 {
-                    var hashtable = toolTipStrings.GetValue(tooltip) as System.Collections.Hashtable;
+                    var hashtable = toolTipStringsField.GetValue(tooltip) as System.Collections.Hashtable;
                     if (hashtable != null)
                     {
                         var keys = new object[hashtable.Count];
