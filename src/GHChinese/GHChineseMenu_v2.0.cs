@@ -120,9 +120,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             // 工具栏还原英文
             try
             {
-                BoundaryHighResImage.Patches.RibbonLayoutPatch.StopTranslationTimer();
-                BoundaryHighResImage.Patches.RibbonLayoutPatch.RestoreEnglishDisplay();
-                BoundaryHighResImage.Patches.RibbonLayoutPatch.RefreshRibbonTranslation();
+                GHChinese.Patches.RibbonLayoutPatch.StopTranslationTimer();
+                GHChinese.Patches.RibbonLayoutPatch.RestoreEnglishDisplay();
+                GHChinese.Patches.RibbonLayoutPatch.RefreshRibbonTranslation();
                 WriteLog("工具栏还原英文模式，电池栏翻译定时器已停止，英文显示已恢复");
             }
             catch (Exception ex)

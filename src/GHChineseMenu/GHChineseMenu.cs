@@ -326,8 +326,8 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 // 启动菜单栏电池组件翻译定时器
                 try
                 {
-                    BoundaryHighResImage.Patches.RibbonLayoutPatch.StartRibbonTranslation();
-                    BoundaryHighResImage.Patches.RibbonLayoutPatch.RefreshRibbonTranslation();
+                    GHChinese.Patches.RibbonLayoutPatch.StartRibbonTranslation();
+                    GHChinese.Patches.RibbonLayoutPatch.RefreshRibbonTranslation();
                     WriteLog("菜单栏纯中文汉化模式已启用，电池栏翻译定时器已启动");
                 }
                 catch (Exception ribbonEx)
@@ -432,8 +432,8 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 // 启动菜单栏电池组件翻译定时器
                 try
                 {
-                    BoundaryHighResImage.Patches.RibbonLayoutPatch.StartRibbonTranslation();
-                    BoundaryHighResImage.Patches.RibbonLayoutPatch.RefreshRibbonTranslation();
+                    GHChinese.Patches.RibbonLayoutPatch.StartRibbonTranslation();
+                    GHChinese.Patches.RibbonLayoutPatch.RefreshRibbonTranslation();
                     WriteLog("菜单栏双语汉化模式已启用，电池栏翻译定时器已启动");
                 }
                 catch (Exception ribbonEx)
@@ -466,9 +466,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             // 停止菜单栏电池组件翻译定时器并恢复英文显示
             try
             {
-                BoundaryHighResImage.Patches.RibbonLayoutPatch.StopTranslationTimer();
-                BoundaryHighResImage.Patches.RibbonLayoutPatch.RestoreEnglishDisplay();
-                BoundaryHighResImage.Patches.RibbonLayoutPatch.RefreshRibbonTranslation();
+                GHChinese.Patches.RibbonLayoutPatch.StopTranslationTimer();
+                GHChinese.Patches.RibbonLayoutPatch.RestoreEnglishDisplay();
+                GHChinese.Patches.RibbonLayoutPatch.RefreshRibbonTranslation();
                 WriteLog("菜单栏还原英文模式，电池栏翻译定时器已停止，英文显示已恢复");
             }
             catch (Exception ribbonEx)
@@ -499,7 +499,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 if (isChinese)
                 {
                     ApplyTranslation(true);  // 重新应用翻译
-                    BoundaryHighResImage.Patches.RibbonLayoutPatch.RefreshRibbonTranslation(); // 电池栏按钮也按新词库刷新
+                    GHChinese.Patches.RibbonLayoutPatch.RefreshRibbonTranslation(); // 电池栏按钮也按新词库刷新
                 }
                 
                 string mode = isBilingual ? "双语汉化" : "纯中文汉化";
@@ -891,7 +891,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     // 登录成功后，自动切换到纯中文汉化模式
                     isChinese = true;
                     ApplyTranslation(true);
-                    BoundaryHighResImage.Patches.RibbonLayoutPatch.StartRibbonTranslation(); // 与纯中文菜单相同，电池栏按钮也汉化
+                    GHChinese.Patches.RibbonLayoutPatch.StartRibbonTranslation(); // 与纯中文菜单相同，电池栏按钮也汉化
                     WriteLog("自动登录成功，已自动切换到汉化模式");
                 }
                 // 如果登录失败，直接继续，不显示任何提示

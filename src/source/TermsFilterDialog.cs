@@ -726,7 +726,7 @@ public class TermsFilterDialog : Form
     {
         try
         {
-            BoundaryHighResImage.Patches.RibbonLayoutPatch.CheckPatchStatus();
+            GHChinese.Patches.RibbonLayoutPatch.CheckPatchStatus();
         }
         catch (Exception ex)
         {
@@ -742,7 +742,7 @@ public class TermsFilterDialog : Form
         try
         {
             WriteLog("用户手动执行RibbonLayoutPatch翻译");
-            BoundaryHighResImage.Patches.RibbonLayoutPatch.ExecuteRibbonTranslation();
+            GHChinese.Patches.RibbonLayoutPatch.ExecuteRibbonTranslation();
         }
         catch (Exception ex)
         {
@@ -759,7 +759,7 @@ public class TermsFilterDialog : Form
         try
         {
             WriteLog("用户重新初始化RibbonLayoutPatch");
-            BoundaryHighResImage.Patches.RibbonLayoutPatch.InitializeRibbonPatch();
+            GHChinese.Patches.RibbonLayoutPatch.InitializeRibbonPatch();
         }
         catch (Exception ex)
         {

@@ -6,7 +6,7 @@ using Grasshopper;
 using Grasshopper.GUI.Ribbon;
 using HarmonyLib;
 
-namespace BoundaryHighResImage.Patches
+namespace GHChinese.Patches
 {
     [HarmonyPatch]
     public class RibbonLayoutPatch
