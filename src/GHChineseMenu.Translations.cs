@@ -247,8 +247,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
 
                 if (toChinese)
                 {
-                    var dictForGuid = translations;
-                    if (!string.IsNullOrEmpty(component.Name) && dictForGuid.TryGetValue(component.Name, out string translatedName))
+                    if (!string.IsNullOrEmpty(component.Name) && translations.TryGetValue(component.Name, out string translatedName))
                     {
                         if (!originalTexts.ContainsKey(component))
                         {
@@ -256,21 +255,21 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                         }
                         component.Name = translatedName;
                     }
-                    if (!string.IsNullOrEmpty(component.NickName) && dictForGuid.TryGetValue(component.NickName, out string translatedNick))
+                    if (!string.IsNullOrEmpty(component.NickName) && translations.TryGetValue(component.NickName, out string translatedNick))
                     {
-                        var k = OriginalTextKey(component, "NickName");
-                        if (!originalTexts.ContainsKey(k))
+                        var nickKey = OriginalTextKey(component, "NickName");
+                        if (!originalTexts.ContainsKey(nickKey))
                         {
-                            originalTexts[k] = component.NickName;
+                            originalTexts[nickKey] = component.NickName;
                         }
                         component.NickName = translatedNick;
                     }
-                    if (!string.IsNullOrEmpty(component.Description) && dictForGuid.TryGetValue(component.Description, out string translatedDesc))
+                    if (!string.IsNullOrEmpty(component.Description) && translations.TryGetValue(component.Description, out string translatedDesc))
                     {
-                        var k = OriginalTextKey(component, "Description");
-                        if (!originalTexts.ContainsKey(k))
+                        var descKey = OriginalTextKey(component, "Description");
+                        if (!originalTexts.ContainsKey(descKey))
                         {
-                            originalTexts[k] = component.Description;
+                            originalTexts[descKey] = component.Description;
                         }
                         component.Description = translatedDesc;
                     }
