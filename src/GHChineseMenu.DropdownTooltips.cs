@@ -1099,14 +1099,14 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                         if (p.PropertyType == typeof(string) && p.CanRead && p.CanWrite)
                         {
                             var val = p.GetValue(panel) as string;
-                            if (!string.IsNullOrEmpty(val) && val.Contains(" | "))
+                            if (!string.IsNullOrEmpty(val) && val.Contains(BilingualSeparator))
                             {
-                                var parts = val.Split(new[] { " | " }, StringSplitOptions.None);
+                                var parts = val.Split(new[] { BilingualSeparator }, StringSplitOptions.None);
                                 if (parts.Length > 2)
                                 {
                                     var left = parts[0];
                                     var right = parts[1];
-                                    var newVal = left + " | " + right; // 保留前两段，移除后续段
+                                    var newVal = left + BilingualSeparator + right; // 保留前两段，移除后续段
                                     p.SetValue(panel, newVal);
                                     WriteLog($"已修复TabPanel属性 {p.Name} 双重英文: {val} -> {newVal}");
                                 }

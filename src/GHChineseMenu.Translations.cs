@@ -891,7 +891,6 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     private static Dictionary<string, string> ConvertToBilingualFormat(Dictionary<string, string> originalDict)
     {
         var bilingualDict = new Dictionary<string, string>();
-        var separator = " | ";
         
         foreach (var kvp in originalDict)
         {
@@ -899,7 +898,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             string chineseValue = kvp.Value;
             
             // 检查是否已经是双语格式，避免重复转换
-            if (chineseValue.Contains(separator))
+            if (chineseValue.Contains(BilingualSeparator))
             {
                 // 已经是双语格式，保持原样
                 bilingualDict[englishKey] = chineseValue;
@@ -908,7 +907,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             else
             {
                 // 转换为双语格式：中文 | 英文
-                bilingualDict[englishKey] = $"{chineseValue}{separator}{englishKey}";
+                bilingualDict[englishKey] = $"{chineseValue}{BilingualSeparator}{englishKey}";
             }
         }
         
@@ -918,17 +917,16 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     private static Dictionary<string, string> ConvertToChineseOnlyFormat(Dictionary<string, string> originalDict)
     {
         var chineseDict = new Dictionary<string, string>();
-        var separator = " | ";
         
         foreach (var kvp in originalDict)
         {
             string englishKey = kvp.Key;
             string chineseValue = kvp.Value;
             
-            if (chineseValue.Contains(separator))
+            if (chineseValue.Contains(BilingualSeparator))
             {
                 // 从双语格式中提取纯中文部分
-                string[] parts = chineseValue.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = chineseValue.Split(new[] { BilingualSeparator }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length >= 1)
                 {
                     chineseDict[englishKey] = parts[0].Trim();
