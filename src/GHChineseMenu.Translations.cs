@@ -580,17 +580,17 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 client.DefaultRequestHeaders.Add("Pragma", "no-cache");
                 
                 WriteLog($"正在从{serverName}获取词库: {url}");
-                string jsonContent = await client.GetStringAsync(GHChinese.ServerSettings.Resolve(url));
-                WriteLog($"{serverName}响应长度: {jsonContent?.Length ?? 0} 字符");
+                string responseText = await client.GetStringAsync(GHChinese.ServerSettings.Resolve(url));
+                WriteLog($"{serverName}响应长度: {responseText?.Length ?? 0} 字符");
                 
-                if (string.IsNullOrEmpty(jsonContent))
+                if (string.IsNullOrEmpty(responseText))
                 {
                     WriteLog($"{serverName}返回空响应");
                     return null;
                 }
                 
                 // 解析键值格式
-                var translations = DictionaryFormatConverter.ParseKeyValueFormat(jsonContent);
+                var translations = DictionaryFormatConverter.ParseKeyValueFormat(responseText);
                 if (translations != null && translations.Count > 0)
                 {
                     WriteLog($"成功从{serverName}解析词库，共 {translations.Count} 条翻译");
@@ -978,16 +978,16 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                             WriteLog("明文词库静默迁移成功，已加密存储");
                             
                             // 重新加载加密词库
-                            var originalDict2 = encryptedManager.GetCurrentDictionary();
-                            if (originalDict2 != null && originalDict2.Count > 0)
+                            var migratedDict = encryptedManager.GetCurrentDictionary();
+                            if (migratedDict != null && migratedDict.Count > 0)
                             {
                                 if (isBilingual)
                                 {
-                                    translations = ConvertToBilingualFormat(originalDict2);
+                                    translations = ConvertToBilingualFormat(migratedDict);
                                 }
                                 else
                                 {
-                                    translations = ConvertToChineseOnlyFormat(originalDict2);
+                                    translations = ConvertToChineseOnlyFormat(migratedDict);
                                 }
                                 
                                 WriteLog($"迁移后重新加载词库成功，共 {translations.Count} 条翻译");
