@@ -881,11 +881,11 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
         if (form.Width < 300 && form.Height < 100)
         {
             // 检查窗体是否有工具提示相关的属性
-            var fields = formType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
-            foreach (var field in fields)
+            var properties = formType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
+            foreach (var property in properties)
             {
-                if (field.Name.ToLower().Contains("tooltip") || 
-                    field.Name.ToLower().Contains("tip"))
+                if (property.Name.ToLower().Contains("tooltip") || 
+                    property.Name.ToLower().Contains("tip"))
                 {
                     return true;
                 }
@@ -1196,12 +1196,12 @@ public partial class GHChineseMenu : Grasshopper.Kernel.GH_AssemblyPriority
         if (form.Width < 400 && form.Height < 300)
         {
             // 检查窗体是否有下拉菜单相关的属性
-            var fields = formType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
-            foreach (var field in fields)
+            var properties = formType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
+            foreach (var property in properties)
             {
-                if (field.Name.ToLower().Contains("dropdown") || 
-                    field.Name.ToLower().Contains("combo") || 
-                    field.Name.ToLower().Contains("list"))
+                if (property.Name.ToLower().Contains("dropdown") || 
+                    property.Name.ToLower().Contains("combo") || 
+                    property.Name.ToLower().Contains("list"))
                 {
                     return true;
                 }
