@@ -257,11 +257,11 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         {
             WriteLog("=== 开始强制刷新所有工具提示控件 ===");
             
-            var canvas = Instances.DocumentEditor;
-            if (canvas == null) return;
+            var editor = Instances.DocumentEditor;
+            if (editor == null) return;
             
             // 递归查找并强制刷新所有工具提示控件
-            ForceRefreshTooltipControlsRecursive(canvas);
+            ForceRefreshTooltipControlsRecursive(editor);
             
             WriteLog("=== 强制刷新所有工具提示控件完成 ===");
         }
@@ -523,11 +523,11 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             WriteLog("=== 开始直接拦截下拉菜单工具提示文本 ===");
             
             // 获取所有可能的工具提示控件
-            var canvas = Instances.DocumentEditor;
-            if (canvas == null) return;
+            var editor = Instances.DocumentEditor;
+            if (editor == null) return;
             
             // 递归查找并翻译所有工具提示控件
-            FindAndTranslateDropdownTooltipTextsRecursive(canvas);
+            FindAndTranslateDropdownTooltipTextsRecursive(editor);
             
             WriteLog("=== 直接拦截下拉菜单工具提示文本完成 ===");
         }
@@ -657,11 +657,11 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         {
             WriteLog("=== 开始强制拦截工具提示显示事件 ===");
             
-            var canvas = Instances.DocumentEditor;
-            if (canvas == null) return;
+            var editor = Instances.DocumentEditor;
+            if (editor == null) return;
             
             // 递归查找并拦截所有工具提示事件
-            ForceInterceptTooltipEventsRecursive(canvas);
+            ForceInterceptTooltipEventsRecursive(editor);
             
             WriteLog("=== 强制拦截工具提示显示事件完成 ===");
         }
@@ -819,10 +819,10 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             }
             
             // 3. 强制刷新并覆盖Grasshopper的工具提示
-            var canvas = Instances.DocumentEditor;
-            if (canvas != null)
+            var editor = Instances.DocumentEditor;
+            if (editor != null)
             {
-                ForceOverrideAllControlsRecursive(canvas);
+                ForceOverrideAllControlsRecursive(editor);
             }
             
             WriteLog("=== 强制覆盖所有可见的工具提示完成 ===");
@@ -1069,12 +1069,12 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         {
             WriteLog("=== 开始翻译组件库分组标签 ===");
 
-            // 获取主画布
-            var canvasForGroups = Instances.DocumentEditor;
-            if (canvasForGroups == null) return;
+            // 获取文档编辑器
+            var editor = Instances.DocumentEditor;
+            if (editor == null) return;
 
             // 递归查找并翻译组件库分组控件
-            FindAndTranslateComponentLibraryGroupsRecursive(canvasForGroups);
+            FindAndTranslateComponentLibraryGroupsRecursive(editor);
 
             // 修复标题控件上的双重英文问题（Browser | Surface 这类）
             FixDuplicateEnglishLabels();
@@ -1082,13 +1082,13 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             // 额外：修复底部TabPanel属性中双重英文（Browser | Surface）
             try
             {
-                var ribbons2 = canvasForGroups.Controls.OfType<Grasshopper.GUI.Ribbon.GH_Ribbon>().ToList();
-                foreach (var ribbon in ribbons2)
+                var ribbons = editor.Controls.OfType<Grasshopper.GUI.Ribbon.GH_Ribbon>().ToList();
+                foreach (var ribbon in ribbons)
                 {
                     var ribType = ribbon.GetType();
-                    var panelField2 = ribType.GetField("m_panel", BindingFlags.NonPublic | BindingFlags.Instance);
-                    if (panelField2 == null) continue;
-                    var panel = panelField2.GetValue(ribbon);
+                    var panelField = ribType.GetField("m_panel", BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (panelField == null) continue;
+                    var panel = panelField.GetValue(ribbon);
                     if (panel == null) continue;
 
                     var panelType = panel.GetType();
