@@ -1079,7 +1079,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             // 修复标题控件上的双重英文问题（Browser | Surface 这类）
             FixDuplicateEnglishLabels();
 
-            // 额外：修复底部TabPanel属性中双重英文（Browser | Surface）
+            // 修复底部TabPanel属性中双重英文（Browser | Surface）
             try
             {
                 var ribbons = editor.Controls.OfType<Grasshopper.GUI.Ribbon.GH_Ribbon>().ToList();

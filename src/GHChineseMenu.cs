@@ -521,7 +521,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     {
         try
         {
-            // 方法1：拦截所有弹出窗口
+            // 拦截所有弹出窗口
             foreach (Form form in Application.OpenForms)
             {
                 if (IsGrasshopperTooltip(form))
@@ -530,10 +530,10 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
 
-            // 方法2：查找所有可能的工具提示控件
+            // 查找所有可能的工具提示控件
             FindAndTranslateAllTooltips();
 
-            // 方法3：修改Grasshopper的工具提示显示逻辑
+            // 修改Grasshopper的工具提示显示逻辑
             ModifyGrasshopperTooltipDisplay();
         }
         catch (Exception ex)
