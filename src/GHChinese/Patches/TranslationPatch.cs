@@ -428,9 +428,9 @@ namespace GHChinese.Patches
                     if (titleProp != null && titleProp.CanRead && titleProp.CanWrite)
                     {
                         var originalTitle = titleProp.GetValue(e) as string;
-                        if (!string.IsNullOrEmpty(originalTitle) && tooltipTranslations.TryGetValue(originalTitle, out string title2Translation))
+                        if (!string.IsNullOrEmpty(originalTitle) && tooltipTranslations.TryGetValue(originalTitle, out string titleTranslation))
                         {
-                            string translatedTitle = _isBilingual ? $"{title2Translation} | {originalTitle}" : title2Translation;
+                            string translatedTitle = _isBilingual ? $"{titleTranslation} | {originalTitle}" : titleTranslation;
                             titleProp.SetValue(e, translatedTitle);
                             WriteTooltipLog($"[SetupTooltip] ✅ EventArgs Title翻译: '{originalTitle}' -> '{translatedTitle}'");
                         }
@@ -440,9 +440,9 @@ namespace GHChinese.Patches
                     if (textProp != null && textProp.CanRead && textProp.CanWrite)
                     {
                         var originalText = textProp.GetValue(e) as string;
-                        if (!string.IsNullOrEmpty(originalText) && tooltipTranslations.TryGetValue(originalText, out string text2Translation))
+                        if (!string.IsNullOrEmpty(originalText) && tooltipTranslations.TryGetValue(originalText, out string textTranslation))
                         {
-                            string translatedText = _isBilingual ? $"{text2Translation} | {originalText}" : text2Translation;
+                            string translatedText = _isBilingual ? $"{textTranslation} | {originalText}" : textTranslation;
                             textProp.SetValue(e, translatedText);
                             WriteTooltipLog($"[SetupTooltip] ✅ EventArgs Text翻译: '{originalText}' -> '{translatedText}'");
                         }
