@@ -495,9 +495,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
 
-            foreach (object form in Application.OpenForms)
+            foreach (Form form in Application.OpenForms)
             {
-                FindAndTranslateAllDropdowns((Form)form);
+                FindAndTranslateAllDropdowns(form);
             }
 
             GH_Ribbon ribbon = editor.Controls.OfType<GH_Ribbon>().FirstOrDefault();
@@ -730,9 +730,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             TranslateDropdownItems(dropdown.Items);
         }
 
-        foreach (object child in control.Controls)
+        foreach (Control child in control.Controls)
         {
-            FindAndTranslateAllDropdowns((Control)child);
+            FindAndTranslateAllDropdowns(child);
         }
 
         ToolStrip toolStrip = control as ToolStrip;
@@ -834,9 +834,9 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 WriteLog("选择的工具栏: " + targetToolStrip.GetType().FullName);
 
                 bool alreadyAdded = false;
-                foreach (object item in targetToolStrip.Items)
+                foreach (ToolStripItem item in targetToolStrip.Items)
                 {
-                    if (((ToolStripItem)item).Name.StartsWith("GHChinese"))
+                    if (item.Name.StartsWith("GHChinese"))
                     {
                         alreadyAdded = true;
                         break;
