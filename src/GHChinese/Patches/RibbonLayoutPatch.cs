@@ -14,7 +14,7 @@ namespace GHChinese.Patches
         private static Timer _translationTimer;
         private static Timer _settingsMonitorTimer;
 
-        private static readonly FieldInfo NameFull = typeof(GH_RibbonTab).GetField("m_nameFull", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo NameFullField = typeof(GH_RibbonTab).GetField("m_nameFull", BindingFlags.NonPublic | BindingFlags.Instance);
         private static bool _isPatchApplied = false;
         private static System.Collections.Generic.Dictionary<object, string> originalRibbonTexts = new System.Collections.Generic.Dictionary<object, string>();
         private static bool _preferencesPatched = false;
@@ -139,9 +139,9 @@ namespace GHChinese.Patches
                 
                 foreach (GH_RibbonTab tab in ribbon.Tabs)
                 {
-                    if (NameFull != null)
+                    if (NameFullField != null)
                     {
-                        string currentName = NameFull.GetValue(tab)?.ToString();
+                        string currentName = NameFullField.GetValue(tab)?.ToString();
                         if (!string.IsNullOrEmpty(currentName))
                         {
                             if (currentName.Contains(" | ") || ContainsChinese(currentName))
@@ -149,7 +149,7 @@ namespace GHChinese.Patches
                                 string originalName = FindOriginalEnglish(currentName, tab);
                                 if (!string.IsNullOrEmpty(originalName))
                                 {
-                                    NameFull.SetValue(tab, originalName);
+                                    NameFullField.SetValue(tab, originalName);
                                 }
                             }
                         }
@@ -642,9 +642,9 @@ namespace GHChinese.Patches
                     
                     foreach (GH_RibbonTab tab in ribbon.Tabs)
                     {
-                        if (NameFull != null)
+                        if (NameFullField != null)
                         {
-                            string currentName = NameFull.GetValue(tab)?.ToString();
+                            string currentName = NameFullField.GetValue(tab)?.ToString();
                             if (!string.IsNullOrEmpty(currentName))
                             {
                                 if (currentName.Contains(" | ") || ContainsChinese(currentName))
@@ -652,7 +652,7 @@ namespace GHChinese.Patches
                                     string originalName = FindOriginalEnglish(currentName, tab);
                                     if (!string.IsNullOrEmpty(originalName))
                                     {
-                                        NameFull.SetValue(tab, originalName);
+                                        NameFullField.SetValue(tab, originalName);
                                     }
                                 }
                             }
@@ -718,16 +718,16 @@ namespace GHChinese.Patches
                 int itemCount = 0;
                 foreach (GH_RibbonTab tab in ribbon.Tabs)
                 {
-                    if (NameFull != null)
+                    if (NameFullField != null)
                     {
-                        string currentTabName = NameFull.GetValue(tab)?.ToString();
+                        string currentTabName = NameFullField.GetValue(tab)?.ToString();
                         if (!string.IsNullOrEmpty(currentTabName) && !originalRibbonTexts.ContainsKey(tab) && !ContainsChinese(currentTabName))
                         {
                             originalRibbonTexts[tab] = currentTabName;
                         }
                         
                         string translatedTabName = GetFinalTranslatedText(currentTabName, isBilingual);
-                        NameFull.SetValue(tab, translatedTabName);
+                        NameFullField.SetValue(tab, translatedTabName);
                     }
                     
                     foreach (GH_RibbonPanel panel in tab.Panels)
