@@ -21,7 +21,7 @@ namespace GHChinese.Patches
         private static int _translationCount = 0;
         private static DateTime _lastTranslation = DateTime.MinValue;
 
-        static GH_Ribbon Instance
+        static GH_Ribbon EditorRibbon
         {
             get { return Instances.DocumentEditor.Controls.OfType<GH_Ribbon>().Single(); }
         }
@@ -57,7 +57,7 @@ namespace GHChinese.Patches
                 
             try
             {
-                var ribbon = Instance;
+                var ribbon = EditorRibbon;
                 if (ribbon != null && ribbon.Visible)
                 {
                     TranslateRibbonComponents(ribbon, true);
@@ -73,7 +73,7 @@ namespace GHChinese.Patches
         {
             try
             {
-                var ribbon = Instance;
+                var ribbon = EditorRibbon;
                 if (ribbon != null && ribbon.Visible)
                 {
                     TranslateRibbonComponents(ribbon, true); // 手动翻译不受两秒节流限制
@@ -122,7 +122,7 @@ namespace GHChinese.Patches
         {
             try
             {
-                var ribbon = Instance;
+                var ribbon = EditorRibbon;
                 if (ribbon != null && ribbon.Visible)
                 {
                     ribbon.Invalidate();
@@ -217,7 +217,7 @@ namespace GHChinese.Patches
         {
             try
             {
-                var ribbon = Instance;
+                var ribbon = EditorRibbon;
                 if (ribbon != null && ribbon.Visible)
                 {
                     bool isChinese = GHChineseMenu.IsChinese;
