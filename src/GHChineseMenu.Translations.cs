@@ -247,8 +247,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
 
                 if (toChinese)
                 {
-                    var dictForGuid = translations;
-                    if (!string.IsNullOrEmpty(component.Name) && dictForGuid.TryGetValue(component.Name, out string translatedName))
+                    if (!string.IsNullOrEmpty(component.Name) && translations.TryGetValue(component.Name, out string translatedName))
                     {
                         if (!originalTexts.ContainsKey(component))
                         {
@@ -256,21 +255,21 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                         }
                         component.Name = translatedName;
                     }
-                    if (!string.IsNullOrEmpty(component.NickName) && dictForGuid.TryGetValue(component.NickName, out string translatedNick))
+                    if (!string.IsNullOrEmpty(component.NickName) && translations.TryGetValue(component.NickName, out string translatedNick))
                     {
-                        var k = OriginalTextKey(component, "NickName");
-                        if (!originalTexts.ContainsKey(k))
+                        var nickKey = OriginalTextKey(component, "NickName");
+                        if (!originalTexts.ContainsKey(nickKey))
                         {
-                            originalTexts[k] = component.NickName;
+                            originalTexts[nickKey] = component.NickName;
                         }
                         component.NickName = translatedNick;
                     }
-                    if (!string.IsNullOrEmpty(component.Description) && dictForGuid.TryGetValue(component.Description, out string translatedDesc))
+                    if (!string.IsNullOrEmpty(component.Description) && translations.TryGetValue(component.Description, out string translatedDesc))
                     {
-                        var k = OriginalTextKey(component, "Description");
-                        if (!originalTexts.ContainsKey(k))
+                        var descKey = OriginalTextKey(component, "Description");
+                        if (!originalTexts.ContainsKey(descKey))
                         {
-                            originalTexts[k] = component.Description;
+                            originalTexts[descKey] = component.Description;
                         }
                         component.Description = translatedDesc;
                     }
@@ -581,17 +580,17 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 client.DefaultRequestHeaders.Add("Pragma", "no-cache");
                 
                 WriteLog($"正在从{serverName}获取词库: {url}");
-                string jsonContent = await client.GetStringAsync(GHChinese.ServerSettings.Resolve(url));
-                WriteLog($"{serverName}响应长度: {jsonContent?.Length ?? 0} 字符");
+                string responseText = await client.GetStringAsync(GHChinese.ServerSettings.Resolve(url));
+                WriteLog($"{serverName}响应长度: {responseText?.Length ?? 0} 字符");
                 
-                if (string.IsNullOrEmpty(jsonContent))
+                if (string.IsNullOrEmpty(responseText))
                 {
                     WriteLog($"{serverName}返回空响应");
                     return null;
                 }
                 
                 // 解析键值格式
-                var translations = DictionaryFormatConverter.ParseKeyValueFormat(jsonContent);
+                var translations = DictionaryFormatConverter.ParseKeyValueFormat(responseText);
                 if (translations != null && translations.Count > 0)
                 {
                     WriteLog($"成功从{serverName}解析词库，共 {translations.Count} 条翻译");
@@ -892,7 +891,6 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     private static Dictionary<string, string> ConvertToBilingualFormat(Dictionary<string, string> originalDict)
     {
         var bilingualDict = new Dictionary<string, string>();
-        var separator = " | ";
         
         foreach (var kvp in originalDict)
         {
@@ -900,7 +898,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             string chineseValue = kvp.Value;
             
             // 检查是否已经是双语格式，避免重复转换
-            if (chineseValue.Contains(separator))
+            if (chineseValue.Contains(BilingualSeparator))
             {
                 // 已经是双语格式，保持原样
                 bilingualDict[englishKey] = chineseValue;
@@ -909,7 +907,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             else
             {
                 // 转换为双语格式：中文 | 英文
-                bilingualDict[englishKey] = $"{chineseValue}{separator}{englishKey}";
+                bilingualDict[englishKey] = $"{chineseValue}{BilingualSeparator}{englishKey}";
             }
         }
         
@@ -919,17 +917,16 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     private static Dictionary<string, string> ConvertToChineseOnlyFormat(Dictionary<string, string> originalDict)
     {
         var chineseDict = new Dictionary<string, string>();
-        var separator = " | ";
         
         foreach (var kvp in originalDict)
         {
             string englishKey = kvp.Key;
             string chineseValue = kvp.Value;
             
-            if (chineseValue.Contains(separator))
+            if (chineseValue.Contains(BilingualSeparator))
             {
                 // 从双语格式中提取纯中文部分
-                string[] parts = chineseValue.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+                string[] parts = chineseValue.Split(new[] { BilingualSeparator }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length >= 1)
                 {
                     chineseDict[englishKey] = parts[0].Trim();
@@ -981,16 +978,16 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                             WriteLog("明文词库静默迁移成功，已加密存储");
                             
                             // 重新加载加密词库
-                            var originalDict2 = encryptedManager.GetCurrentDictionary();
-                            if (originalDict2 != null && originalDict2.Count > 0)
+                            var migratedDict = encryptedManager.GetCurrentDictionary();
+                            if (migratedDict != null && migratedDict.Count > 0)
                             {
                                 if (isBilingual)
                                 {
-                                    translations = ConvertToBilingualFormat(originalDict2);
+                                    translations = ConvertToBilingualFormat(migratedDict);
                                 }
                                 else
                                 {
-                                    translations = ConvertToChineseOnlyFormat(originalDict2);
+                                    translations = ConvertToChineseOnlyFormat(migratedDict);
                                 }
                                 
                                 WriteLog($"迁移后重新加载词库成功，共 {translations.Count} 条翻译");

@@ -6,7 +6,7 @@ using Grasshopper;
 using Grasshopper.GUI.Ribbon;
 using HarmonyLib;
 
-namespace BoundaryHighResImage.Patches
+namespace GHChinese.Patches
 {
     [HarmonyPatch]
     public class RibbonLayoutPatch
@@ -14,14 +14,14 @@ namespace BoundaryHighResImage.Patches
         private static Timer _translationTimer;
         private static Timer _settingsMonitorTimer;
 
-        private static readonly FieldInfo NameFull = typeof(GH_RibbonTab).GetField("m_nameFull", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo NameFullField = typeof(GH_RibbonTab).GetField("m_nameFull", BindingFlags.NonPublic | BindingFlags.Instance);
         private static bool _isPatchApplied = false;
         private static System.Collections.Generic.Dictionary<object, string> originalRibbonTexts = new System.Collections.Generic.Dictionary<object, string>();
         private static bool _preferencesPatched = false;
         private static int _translationCount = 0;
         private static DateTime _lastTranslation = DateTime.MinValue;
 
-        static GH_Ribbon Instance
+        static GH_Ribbon EditorRibbon
         {
             get { return Instances.DocumentEditor.Controls.OfType<GH_Ribbon>().Single(); }
         }
@@ -57,7 +57,7 @@ namespace BoundaryHighResImage.Patches
                 
             try
             {
-                var ribbon = Instance;
+                var ribbon = EditorRibbon;
                 if (ribbon != null && ribbon.Visible)
                 {
                     TranslateRibbonComponents(ribbon, true);
@@ -73,7 +73,7 @@ namespace BoundaryHighResImage.Patches
         {
             try
             {
-                var ribbon = Instance;
+                var ribbon = EditorRibbon;
                 if (ribbon != null && ribbon.Visible)
                 {
                     TranslateRibbonComponents(ribbon, true); // 手动翻译不受两秒节流限制
@@ -122,7 +122,7 @@ namespace BoundaryHighResImage.Patches
         {
             try
             {
-                var ribbon = Instance;
+                var ribbon = EditorRibbon;
                 if (ribbon != null && ribbon.Visible)
                 {
                     ribbon.Invalidate();
@@ -139,9 +139,9 @@ namespace BoundaryHighResImage.Patches
                 
                 foreach (GH_RibbonTab tab in ribbon.Tabs)
                 {
-                    if (NameFull != null)
+                    if (NameFullField != null)
                     {
-                        string currentName = NameFull.GetValue(tab)?.ToString();
+                        string currentName = NameFullField.GetValue(tab)?.ToString();
                         if (!string.IsNullOrEmpty(currentName))
                         {
                             if (currentName.Contains(" | ") || ContainsChinese(currentName))
@@ -149,7 +149,7 @@ namespace BoundaryHighResImage.Patches
                                 string originalName = FindOriginalEnglish(currentName, tab);
                                 if (!string.IsNullOrEmpty(originalName))
                                 {
-                                    NameFull.SetValue(tab, originalName);
+                                    NameFullField.SetValue(tab, originalName);
                                 }
                             }
                         }
@@ -217,7 +217,7 @@ namespace BoundaryHighResImage.Patches
         {
             try
             {
-                var ribbon = Instance;
+                var ribbon = EditorRibbon;
                 if (ribbon != null && ribbon.Visible)
                 {
                     bool isChinese = GHChineseMenu.IsChinese;
@@ -642,9 +642,9 @@ namespace BoundaryHighResImage.Patches
                     
                     foreach (GH_RibbonTab tab in ribbon.Tabs)
                     {
-                        if (NameFull != null)
+                        if (NameFullField != null)
                         {
-                            string currentName = NameFull.GetValue(tab)?.ToString();
+                            string currentName = NameFullField.GetValue(tab)?.ToString();
                             if (!string.IsNullOrEmpty(currentName))
                             {
                                 if (currentName.Contains(" | ") || ContainsChinese(currentName))
@@ -652,7 +652,7 @@ namespace BoundaryHighResImage.Patches
                                     string originalName = FindOriginalEnglish(currentName, tab);
                                     if (!string.IsNullOrEmpty(originalName))
                                     {
-                                        NameFull.SetValue(tab, originalName);
+                                        NameFullField.SetValue(tab, originalName);
                                     }
                                 }
                             }
@@ -718,16 +718,16 @@ namespace BoundaryHighResImage.Patches
                 int itemCount = 0;
                 foreach (GH_RibbonTab tab in ribbon.Tabs)
                 {
-                    if (NameFull != null)
+                    if (NameFullField != null)
                     {
-                        string currentTabName = NameFull.GetValue(tab)?.ToString();
+                        string currentTabName = NameFullField.GetValue(tab)?.ToString();
                         if (!string.IsNullOrEmpty(currentTabName) && !originalRibbonTexts.ContainsKey(tab) && !ContainsChinese(currentTabName))
                         {
                             originalRibbonTexts[tab] = currentTabName;
                         }
                         
                         string translatedTabName = GetFinalTranslatedText(currentTabName, isBilingual);
-                        NameFull.SetValue(tab, translatedTabName);
+                        NameFullField.SetValue(tab, translatedTabName);
                     }
                     
                     foreach (GH_RibbonPanel panel in tab.Panels)
