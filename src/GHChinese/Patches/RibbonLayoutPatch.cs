@@ -135,8 +135,6 @@ namespace GHChinese.Patches
         {
             try
             {
-                int ribbonItemCount = 0;
-                
                 foreach (GH_RibbonTab tab in ribbon.Tabs)
                 {
                     if (NameFullField != null)
@@ -172,8 +170,6 @@ namespace GHChinese.Patches
                         
                         foreach (GH_RibbonItem item in panel.AllItems)
                         {
-                            ribbonItemCount++;
-                            
                             if (item?.Proxy?.Desc != null)
                             {
                                 string itemName = item.Proxy.Desc.Name;
@@ -385,8 +381,6 @@ namespace GHChinese.Patches
             
             try
             {
-                string controlType = control.GetType().Name;
-                
                 if (!string.IsNullOrEmpty(control.Text))
                 {
                     string originalText = control.Text;
@@ -430,8 +424,6 @@ namespace GHChinese.Patches
         {
             try
             {
-                string controlType = control.GetType().Name;
-                
                 if (control is ComboBox comboBox && comboBox.Items.Count > 0)
                 {
                     for (int i = 0; i < comboBox.Items.Count; i++)
@@ -638,8 +630,6 @@ namespace GHChinese.Patches
                 
                 if (!isChinese)
                 {
-                    int ribbonItemCount = 0;
-                    
                     foreach (GH_RibbonTab tab in ribbon.Tabs)
                     {
                         if (NameFullField != null)
@@ -675,8 +665,6 @@ namespace GHChinese.Patches
                             
                             foreach (GH_RibbonItem item in panel.AllItems)
                             {
-                                ribbonItemCount++;
-                                
                                 if (item?.Proxy?.Desc != null)
                                 {
                                     string itemName = item.Proxy.Desc.Name;
@@ -715,7 +703,6 @@ namespace GHChinese.Patches
                     return;
                 }
                 
-                int itemCount = 0;
                 foreach (GH_RibbonTab tab in ribbon.Tabs)
                 {
                     if (NameFullField != null)
@@ -743,8 +730,6 @@ namespace GHChinese.Patches
                         
                         foreach (GH_RibbonItem item in panel.AllItems)
                         {
-                            itemCount++;
-                            
                             if (item?.Proxy?.Desc != null)
                             {
                                 string originalName = item.Proxy.Desc.Name;
