@@ -73,7 +73,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
             
-            // 方法2：翻译窗体标题（简化版）
+            // 方法2：翻译窗体标题
             if (!string.IsNullOrEmpty(form.Text))
             {
                 WriteLog("检查窗体标题: '" + form.Text + "'");
