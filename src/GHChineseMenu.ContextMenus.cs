@@ -444,8 +444,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         {
             if (item is ToolStripSeparator || string.IsNullOrWhiteSpace(item.Text)) continue;
             
-            string originalText = item.Text;
-            string translatedText = GetTranslatedText(originalText);
+            string translatedText = GetTranslatedText(item.Text);
             
             if (item.Text != translatedText)
             {
