@@ -940,7 +940,7 @@ namespace GHChinese
                 dlg.Width = 420; dlg.Height = 150;
                 
                 var lblConc = new Label { Text = "并发数:", Left = 20, Top = 25, Width = 60 };
-                var num = new NumericUpDown { Left = 90, Top = 20, Width = 120, Minimum = 1, Maximum = 10, Value = settings.Concurrency <= 0 ? 5 : settings.Concurrency };
+                var numConcurrency = new NumericUpDown { Left = 90, Top = 20, Width = 120, Minimum = 1, Maximum = 10, Value = settings.Concurrency <= 0 ? 5 : settings.Concurrency };
                 
                 var lblInfo = new Label { Text = "网络翻译使用免费API，无需配置密钥，没有翻译数量限制", Left = 20, Top = 60, Width = 350, ForeColor = Color.Gray };
                 
@@ -949,14 +949,14 @@ namespace GHChinese
                 
                 ok.Click += (s, e) => 
                 { 
-                    settings.Concurrency = (int)num.Value; 
+                    settings.Concurrency = (int)numConcurrency.Value; 
                     NetworkTranslator.SaveSettings(settings); 
                     dlg.DialogResult = DialogResult.OK; 
                     dlg.Close(); 
                 };
                 cancel.Click += (s, e) => { dlg.DialogResult = DialogResult.Cancel; dlg.Close(); };
                 
-                dlg.Controls.AddRange(new Control[] { lblConc, num, lblInfo, ok, cancel });
+                dlg.Controls.AddRange(new Control[] { lblConc, numConcurrency, lblInfo, ok, cancel });
                 var owner = GetOwner(); 
                 if (owner != null) dlg.ShowDialog(owner); 
                 else dlg.ShowDialog();
