@@ -836,7 +836,7 @@ namespace GHChinese
             // 进度窗体 + 并发翻译
             var translator = new DeepSeekTranslator();
             var form = new AITranslateProgressForm(candidates.Count, "DeepSeek") { TopMost = true };
-            var owner0 = GetOwner(); if (owner0 != null) form.Show(owner0); else form.Show();
+            var progressOwner = GetOwner(); if (progressOwner != null) form.Show(progressOwner); else form.Show();
 
             var manager = EncryptedDictionaryManager.Instance;
             var current = manager.GetCurrentDictionary() ?? new Dictionary<string, string>();
@@ -983,7 +983,7 @@ namespace GHChinese
 
             var translator = new NetworkTranslator();
             var form = new AITranslateProgressForm(candidates.Count, "网络") { TopMost = true };
-            var owner0 = GetOwner(); if (owner0 != null) form.Show(owner0); else form.Show();
+            var progressOwner = GetOwner(); if (progressOwner != null) form.Show(progressOwner); else form.Show();
 
             var manager = EncryptedDictionaryManager.Instance;
             var current = manager.GetCurrentDictionary() ?? new Dictionary<string, string>();
