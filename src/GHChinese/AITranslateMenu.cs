@@ -850,7 +850,7 @@ namespace GHChinese
                 foreach (var key in candidates)
                 {
                     try { await throttler.WaitAsync(form.Token); } catch (OperationCanceledException) { break; }
-                    var t = System.Threading.Tasks.Task.Run(async () =>
+                    var task = System.Threading.Tasks.Task.Run(async () =>
                     {
                         string translationResult = "";
                         try
@@ -896,7 +896,7 @@ namespace GHChinese
                             throttler.Release();
                         }
                     }, form.Token);
-                    tasks.Add(t);
+                    tasks.Add(task);
                 }
                 try { await System.Threading.Tasks.Task.WhenAll(tasks); } catch (OperationCanceledException) { } catch (Exception) { }
             }
@@ -1000,7 +1000,7 @@ namespace GHChinese
                 {
                     try { await throttler.WaitAsync(form.Token); } catch (OperationCanceledException) { break; }
                 
-                    var t = System.Threading.Tasks.Task.Run(async () =>
+                    var task = System.Threading.Tasks.Task.Run(async () =>
                     {
                         string translationResult = "";
                         try
@@ -1048,7 +1048,7 @@ namespace GHChinese
                             throttler.Release();
                         }
                     }, form.Token);
-                    tasks.Add(t);
+                    tasks.Add(task);
                 }
                 try { await System.Threading.Tasks.Task.WhenAll(tasks); } catch (OperationCanceledException) { } catch (Exception) { }
             }
