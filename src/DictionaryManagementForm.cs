@@ -3656,18 +3656,18 @@ namespace GHChinese
             try
             {
                 // 获取文档目录下的GHChineseBACKUP文件夹
-                string documentsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "GHChineseBACKUP");
+                string backupDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "GHChineseBACKUP");
                 
                 // 确保备份目录存在
-                if (!Directory.Exists(documentsPath))
+                if (!Directory.Exists(backupDir))
                 {
-                    Directory.CreateDirectory(documentsPath);
+                    Directory.CreateDirectory(backupDir);
                 }
                 
                 // 直接备份加密词库文件
                 string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 string backupFileName = $"词库备份_{timestamp}.encrypted";
-                string backupPath = Path.Combine(documentsPath, backupFileName);
+                string backupPath = Path.Combine(backupDir, backupFileName);
                 
                 // 检查词库文件是否存在
                 string currentDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -3731,15 +3731,15 @@ namespace GHChinese
                             // 备份当前词库（如果存在）
                             if (File.Exists(localDictPath))
                             {
-                                string documentsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "GHChineseBACKUP");
-                                if (!Directory.Exists(documentsPath))
+                                string backupDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "GHChineseBACKUP");
+                                if (!Directory.Exists(backupDir))
                                 {
-                                    Directory.CreateDirectory(documentsPath);
+                                    Directory.CreateDirectory(backupDir);
                                 }
                                 
                                 string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                                 string backupFileName = $"词库备份_恢复前_{timestamp}.encrypted";
-                                string backupFilePath = Path.Combine(documentsPath, backupFileName);
+                                string backupFilePath = Path.Combine(backupDir, backupFileName);
                                 
                                 File.Copy(localDictPath, backupFilePath);
                             }
