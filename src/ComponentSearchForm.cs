@@ -2086,7 +2086,7 @@ namespace GHChinese
                 }
 
                 // 检查是否是ESC键消息（WM_KEYDOWN）
-                if (m.Msg == 0x0100 && (int)m.WParam == 27) // WM_KEYDOWN且按下ESC
+                if (m.Msg == 0x0100 && (int)m.WParam == (int)Keys.Escape) // WM_KEYDOWN且按下ESC
                 {
                     // 执行ESC逻辑，退出放置模式
                     isPlacementMode = false;
