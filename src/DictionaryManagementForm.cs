@@ -564,7 +564,7 @@ namespace GHChinese
         /// </summary>
         private Button CreateButton(string text, string icon)
         {
-            var button = new Button
+            return new Button
             {
                 Text = icon + " " + text,  // 图标和文字之间保持空格
                 Size = new Size(120, 35),
@@ -572,8 +572,6 @@ namespace GHChinese
                 Font = new Font(this.Font.FontFamily, 9F),  // 常规字体
                 FlatStyle = FlatStyle.Flat
             };
-            
-            return button;
         }
 
         /// <summary>
