@@ -852,8 +852,7 @@ namespace GHChinese
                 progressBar.Style = ProgressBarStyle.Marquee;
 
                 // 首先检查本地词库是否存在且有效
-                bool localDictionaryExists = IsLocalDictionaryExists();
-                if (!localDictionaryExists)
+                if (!IsLocalDictionaryExists())
                 {
                     // 本地词库不存在或无效，显示同步提示
                     ShowSyncRequiredDialog();
