@@ -836,7 +836,7 @@ namespace GHChinese
             // 进度窗体 + 并发翻译
             var translator = new DeepSeekTranslator();
             var form = new AITranslateProgressForm(candidates.Count, "DeepSeek") { TopMost = true };
-            var owner0 = GetOwner(); if (owner0 != null) form.Show(owner0); else form.Show();
+            var progressOwner = GetOwner(); if (progressOwner != null) form.Show(progressOwner); else form.Show();
 
             var manager = EncryptedDictionaryManager.Instance;
             var current = manager.GetCurrentDictionary() ?? new Dictionary<string, string>();
@@ -850,7 +850,7 @@ namespace GHChinese
                 foreach (var key in candidates)
                 {
                     try { await throttler.WaitAsync(form.Token); } catch (OperationCanceledException) { break; }
-                    var t = System.Threading.Tasks.Task.Run(async () =>
+                    var task = System.Threading.Tasks.Task.Run(async () =>
                     {
                         string translationResult = "";
                         try
@@ -896,7 +896,7 @@ namespace GHChinese
                             throttler.Release();
                         }
                     }, form.Token);
-                    tasks.Add(t);
+                    tasks.Add(task);
                 }
                 try { await System.Threading.Tasks.Task.WhenAll(tasks); } catch (OperationCanceledException) { } catch (Exception) { }
             }
@@ -940,7 +940,7 @@ namespace GHChinese
                 dlg.Width = 420; dlg.Height = 150;
                 
                 var lblConc = new Label { Text = "并发数:", Left = 20, Top = 25, Width = 60 };
-                var num = new NumericUpDown { Left = 90, Top = 20, Width = 120, Minimum = 1, Maximum = 10, Value = settings.Concurrency <= 0 ? 5 : settings.Concurrency };
+                var numConcurrency = new NumericUpDown { Left = 90, Top = 20, Width = 120, Minimum = 1, Maximum = 10, Value = settings.Concurrency <= 0 ? 5 : settings.Concurrency };
                 
                 var lblInfo = new Label { Text = "网络翻译使用免费API，无需配置密钥，没有翻译数量限制", Left = 20, Top = 60, Width = 350, ForeColor = Color.Gray };
                 
@@ -949,14 +949,14 @@ namespace GHChinese
                 
                 ok.Click += (s, e) => 
                 { 
-                    settings.Concurrency = (int)num.Value; 
+                    settings.Concurrency = (int)numConcurrency.Value; 
                     NetworkTranslator.SaveSettings(settings); 
                     dlg.DialogResult = DialogResult.OK; 
                     dlg.Close(); 
                 };
                 cancel.Click += (s, e) => { dlg.DialogResult = DialogResult.Cancel; dlg.Close(); };
                 
-                dlg.Controls.AddRange(new Control[] { lblConc, num, lblInfo, ok, cancel });
+                dlg.Controls.AddRange(new Control[] { lblConc, numConcurrency, lblInfo, ok, cancel });
                 var owner = GetOwner(); 
                 if (owner != null) dlg.ShowDialog(owner); 
                 else dlg.ShowDialog();
@@ -983,7 +983,7 @@ namespace GHChinese
 
             var translator = new NetworkTranslator();
             var form = new AITranslateProgressForm(candidates.Count, "网络") { TopMost = true };
-            var owner0 = GetOwner(); if (owner0 != null) form.Show(owner0); else form.Show();
+            var progressOwner = GetOwner(); if (progressOwner != null) form.Show(progressOwner); else form.Show();
 
             var manager = EncryptedDictionaryManager.Instance;
             var current = manager.GetCurrentDictionary() ?? new Dictionary<string, string>();
@@ -1000,7 +1000,7 @@ namespace GHChinese
                 {
                     try { await throttler.WaitAsync(form.Token); } catch (OperationCanceledException) { break; }
                 
-                    var t = System.Threading.Tasks.Task.Run(async () =>
+                    var task = System.Threading.Tasks.Task.Run(async () =>
                     {
                         string translationResult = "";
                         try
@@ -1048,7 +1048,7 @@ namespace GHChinese
                             throttler.Release();
                         }
                     }, form.Token);
-                    tasks.Add(t);
+                    tasks.Add(task);
                 }
                 try { await System.Threading.Tasks.Task.WhenAll(tasks); } catch (OperationCanceledException) { } catch (Exception) { }
             }
