@@ -69,8 +69,7 @@ namespace CoreEncryptTool
                 
                 // 创建解密测试文件
                 string testDecryptPath = Path.Combine(outputDir, "test_decrypted.txt");
-                byte[] decryptedBytes = DecryptData(encrypted);
-                File.WriteAllText(testDecryptPath, Encoding.UTF8.GetString(decryptedBytes));
+                File.WriteAllText(testDecryptPath, Encoding.UTF8.GetString(DecryptData(encrypted)));
                 Console.WriteLine("已创建解密测试文件: " + testDecryptPath);
                 
                 Console.WriteLine("加密完成!");
