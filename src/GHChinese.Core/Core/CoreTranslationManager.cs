@@ -164,8 +164,7 @@ namespace GHChinese.Core
 
             TranslateRibbonTabs(ribbon, bilingual);
             
-            var panels = GetRibbonPanels(ribbon);
-            foreach (var panel in panels)
+            foreach (var panel in GetRibbonPanels(ribbon))
             {
                 TranslateRibbonPanel(panel);
             }
