@@ -187,9 +187,7 @@ namespace GHChinese.Core
             
             try
             {
-                var ribbonType = ribbon.GetType();
-                
-                var panelsField = ribbonType.GetField("m_panels", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                var panelsField = ribbon.GetType().GetField("m_panels", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (panelsField != null)
                 {
                     var panelsCollection = panelsField.GetValue(ribbon) as System.Collections.IEnumerable;
@@ -213,9 +211,7 @@ namespace GHChinese.Core
         {
             try
             {
-                var ribbonType = ribbon.GetType();
-                
-                var tabsField = ribbonType.GetField("m_tabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                var tabsField = ribbon.GetType().GetField("m_tabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (tabsField != null)
                 {
                     var tabsCollection = tabsField.GetValue(ribbon) as System.Collections.IEnumerable;
