@@ -366,12 +366,12 @@ namespace GHChinese.Core
             
             try
             {
-                var fieldInfo = grid.GetType().GetField("categories", 
+                var categoriesField = grid.GetType().GetField("categories", 
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 
-                if (fieldInfo != null)
+                if (categoriesField != null)
                 {
-                    var categories = fieldInfo.GetValue(grid);
+                    var categories = categoriesField.GetValue(grid);
                     if (categories != null)
                     {
                         var nameField = categories.GetType().GetField("name", 
