@@ -38,13 +38,13 @@ namespace GrasshopperHost
     // 按目录条目创建的组件
     public class CatalogueComponent : GH_Component
     {
-        public CatalogueComponent(CatalogueEntry e) : base(e.Name, e.NickName, e.Description, e.Category, e.SubCategory)
+        public CatalogueComponent(CatalogueEntry entry) : base(entry.Name, entry.NickName, entry.Description, entry.Category, entry.SubCategory)
         {
-            Params.Input.AddRange(e.Inputs.Select(NewParam));
-            Params.Output.AddRange(e.Outputs.Select(NewParam));
+            Params.Input.AddRange(entry.Inputs.Select(NewParam));
+            Params.Output.AddRange(entry.Outputs.Select(NewParam));
         }
 
-        private static IGH_Param NewParam(CatalogueParam p) => new Param_GenericObject { Name = p.Name, NickName = p.NickName, Description = p.Description };
+        private static IGH_Param NewParam(CatalogueParam param) => new Param_GenericObject { Name = param.Name, NickName = param.NickName, Description = param.Description };
     }
 
     // 组件服务器里的一项
