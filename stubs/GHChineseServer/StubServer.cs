@@ -238,9 +238,9 @@ namespace GHChineseServer
 
         private static JObject Result(bool success, string message, JToken data = null)
         {
-            var o = new JObject { ["success"] = success, ["message"] = message };
-            if (data != null) o["data"] = data;
-            return o;
+            var result = new JObject { ["success"] = success, ["message"] = message };
+            if (data != null) result["data"] = data;
+            return result;
         }
 
         private static Version ParseVersion(string v) =>
