@@ -71,7 +71,7 @@ namespace Grasshopper.GUI.Canvas
     // 画布：每个文档对象画成方框，上方是 Name，中间是 NickName，两侧是输入输出参数名
     public class GH_Canvas : Control
     {
-        private const int Row = 20;
+        private const int RowHeight = 20;
 
         public GH_Canvas()
         {
@@ -96,12 +96,12 @@ namespace Grasshopper.GUI.Canvas
                 int rows = Math.Max(1, Math.Max(inputs.Count, outputs.Count));
                 var pivot = Point.Round(obj.Attributes.Pivot);
                 var fill = obj.Attributes.Selected ? Color.FromArgb(140, 200, 80) : Color.FromArgb(190, 190, 190);
-                TextRenderer.DrawText(e.Graphics, obj.Name, Font, new Point(pivot.X, pivot.Y - Row), Color.Black);
-                GH_DocumentEditor.DrawBox(e.Graphics, Font, obj.NickName, new Rectangle(pivot.X + inW, pivot.Y, midW, rows * Row), fill);
+                TextRenderer.DrawText(e.Graphics, obj.Name, Font, new Point(pivot.X, pivot.Y - RowHeight), Color.Black);
+                GH_DocumentEditor.DrawBox(e.Graphics, Font, obj.NickName, new Rectangle(pivot.X + inW, pivot.Y, midW, rows * RowHeight), fill);
                 for (int i = 0; i < inputs.Count; i++)
-                    GH_DocumentEditor.DrawBox(e.Graphics, Font, inputs[i].Name, new Rectangle(pivot.X, pivot.Y + i * rows * Row / inputs.Count, inW, rows * Row / inputs.Count), fill);
+                    GH_DocumentEditor.DrawBox(e.Graphics, Font, inputs[i].Name, new Rectangle(pivot.X, pivot.Y + i * rows * RowHeight / inputs.Count, inW, rows * RowHeight / inputs.Count), fill);
                 for (int i = 0; i < outputs.Count; i++)
-                    GH_DocumentEditor.DrawBox(e.Graphics, Font, outputs[i].Name, new Rectangle(pivot.X + inW + midW, pivot.Y + i * rows * Row / outputs.Count, outW, rows * Row / outputs.Count), fill);
+                    GH_DocumentEditor.DrawBox(e.Graphics, Font, outputs[i].Name, new Rectangle(pivot.X + inW + midW, pivot.Y + i * rows * RowHeight / outputs.Count, outW, rows * RowHeight / outputs.Count), fill);
             }
         }
     }
