@@ -49,8 +49,7 @@ namespace Grasshopper.GUI
         protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
-            int top = m_ribbon.Bottom;
-            m_canvasToolbar.SetBounds(0, top, ClientSize.Width, m_canvasToolbar.PreferredSize.Height);
+            m_canvasToolbar.SetBounds(0, m_ribbon.Bottom, ClientSize.Width, m_canvasToolbar.PreferredSize.Height);
             m_canvas.SetBounds(0, m_canvasToolbar.Bottom, ClientSize.Width, Math.Max(0, ClientSize.Height - m_canvasToolbar.Bottom));
         }
 
