@@ -46,9 +46,9 @@ namespace GHChinese
             
             // 设置默认值
             txtOutputName.Text = "GHChinese.Core";
-            string assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            txtSourceDir.Text = Path.Combine(assemblyPath, "Core");
-            txtOutputDir.Text = assemblyPath;
+            string assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            txtSourceDir.Text = Path.Combine(assemblyDir, "Core");
+            txtOutputDir.Text = assemblyDir;
         }
 
         private void InitializeComponent()
