@@ -164,8 +164,7 @@ namespace GHChinese.Core
 
             TranslateRibbonTabs(ribbon, bilingual);
             
-            var panels = GetRibbonPanels(ribbon);
-            foreach (var panel in panels)
+            foreach (var panel in GetRibbonPanels(ribbon))
             {
                 TranslateRibbonPanel(panel);
             }
@@ -188,9 +187,7 @@ namespace GHChinese.Core
             
             try
             {
-                var ribbonType = ribbon.GetType();
-                
-                var panelsField = ribbonType.GetField("m_panels", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                var panelsField = ribbon.GetType().GetField("m_panels", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (panelsField != null)
                 {
                     var panelsCollection = panelsField.GetValue(ribbon) as System.Collections.IEnumerable;
@@ -214,9 +211,7 @@ namespace GHChinese.Core
         {
             try
             {
-                var ribbonType = ribbon.GetType();
-                
-                var tabsField = ribbonType.GetField("m_tabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                var tabsField = ribbon.GetType().GetField("m_tabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 if (tabsField != null)
                 {
                     var tabsCollection = tabsField.GetValue(ribbon) as System.Collections.IEnumerable;
@@ -371,12 +366,12 @@ namespace GHChinese.Core
             
             try
             {
-                var fieldInfo = grid.GetType().GetField("categories", 
+                var categoriesField = grid.GetType().GetField("categories", 
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 
-                if (fieldInfo != null)
+                if (categoriesField != null)
                 {
-                    var categories = fieldInfo.GetValue(grid);
+                    var categories = categoriesField.GetValue(grid);
                     if (categories != null)
                     {
                         var nameField = categories.GetType().GetField("name", 
