@@ -217,7 +217,6 @@ namespace GHChinese.Patches
                 if (ribbon != null && ribbon.Visible)
                 {
                     bool isChinese = GHChineseMenu.IsChinese;
-                    bool isBilingual = GHChineseMenu.IsBilingual;
                     
                     if (isChinese)
                     {
