@@ -712,8 +712,7 @@ namespace GHChinese.Patches
                             originalRibbonTexts[tab] = currentTabName;
                         }
                         
-                        string translatedTabName = GetFinalTranslatedText(currentTabName, isBilingual);
-                        NameFullField.SetValue(tab, translatedTabName);
+                        NameFullField.SetValue(tab, GetFinalTranslatedText(currentTabName, isBilingual));
                     }
                     
                     foreach (GH_RibbonPanel panel in tab.Panels)
@@ -724,8 +723,7 @@ namespace GHChinese.Patches
                             originalRibbonTexts[panel] = currentPanelName;
                         }
                         
-                        string translatedPanelName = GetFinalTranslatedText(currentPanelName, isBilingual);
-                        panel.Name = translatedPanelName;
+                        panel.Name = GetFinalTranslatedText(currentPanelName, isBilingual);
                         
                         foreach (GH_RibbonItem item in panel.AllItems)
                         {
@@ -739,8 +737,7 @@ namespace GHChinese.Patches
                                     originalRibbonTexts[itemKey] = originalName;
                                 }
                                 
-                                string translatedName = GetFinalTranslatedText(originalName, isBilingual);
-                                item.Proxy.Desc.Name = translatedName;
+                                item.Proxy.Desc.Name = GetFinalTranslatedText(originalName, isBilingual);
                                 
                                 string originalDescription = item.Proxy.Desc.Description;
                                 string descKey = $"Desc_{item.GetHashCode()}";
@@ -749,8 +746,7 @@ namespace GHChinese.Patches
                                     originalRibbonTexts[descKey] = originalDescription;
                                 }
                                 
-                                string translatedDescription = GetFinalTranslatedText(originalDescription, isBilingual);
-                                item.Proxy.Desc.Description = translatedDescription;
+                                item.Proxy.Desc.Description = GetFinalTranslatedText(originalDescription, isBilingual);
                             }
                         }
                     }
