@@ -290,7 +290,7 @@ namespace GHChinese.Patches
         /// </summary>
         private static Dictionary<string, string> GetHardcodedTooltipTranslations()
         {
-            var translations = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 // 基础类型翻译
                 {"Circle", "圆"},
@@ -326,8 +326,6 @@ namespace GHChinese.Patches
                 {"Contains a collection of boolean values", "包含一组布尔值的集合"},
                 {"Contains a collection of geometry", "包含一组几何体的集合"}
             };
-            
-            return translations;
         }
         
         /// <summary>
