@@ -161,7 +161,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         {
             WriteLog("=== 开始强制拦截下拉菜单工具提示 ===");
 
-            // 1. 先查找并处理所有工具提示窗体
+            // 先查找并处理所有工具提示窗体
             var tooltipForms = new List<Form>();
             foreach (Form openForm in Application.OpenForms)
             {
@@ -172,25 +172,25 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
 
-            // 2. 处理每个工具提示窗体
+            // 处理每个工具提示窗体
             foreach (var tooltipForm in tooltipForms)
             {
                 ForceTranslateTooltipForm(tooltipForm);
             }
 
-            // 3. 直接拦截Grasshopper的工具提示显示
+            // 直接拦截Grasshopper的工具提示显示
             InterceptDropdownTooltipTexts();
 
-            // 4. 强制拦截Windows窗口层级
+            // 强制拦截Windows窗口层级
             ForceInterceptWindowsTooltips();
 
-            // 5. 强制拦截工具提示控件
+            // 强制拦截工具提示控件
             ForceRefreshAllTooltipControls();
 
-            // 6. 尝试直接拦截工具提示显示事件
+            // 尝试直接拦截工具提示显示事件
             ForceInterceptTooltipDisplayEvents();
 
-            // 7. 强制覆盖所有可见的工具提示
+            // 强制覆盖所有可见的工具提示
             ForceOverrideAllVisibleTooltips();
 
             WriteLog($"=== 强制拦截下拉菜单工具提示完成，共处理 {tooltipForms.Count} 个窗体 ===");
@@ -649,7 +649,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     }
 
     /// <summary>
-    /// 强制拦截工具提示显示事件（更彻底的方法）
+    /// 强制拦截工具提示显示事件
     /// </summary>
     private static void ForceInterceptTooltipDisplayEvents()
     {
@@ -789,7 +789,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         {
             WriteLog("=== 开始强制覆盖所有可见的工具提示 ===");
             
-            // 1. 处理所有可见的工具提示窗体
+            // 处理所有可见的工具提示窗体
             foreach (Form openForm in Application.OpenForms)
             {
                 if (openForm != null && openForm.Visible && IsTooltipForm(openForm))
@@ -798,7 +798,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
             
-            // 2. 使用Windows API强制覆盖所有工具提示窗口
+            // 使用Windows API强制覆盖所有工具提示窗口
             var hwndList = GetTopLevelWindows();
             foreach (var hwnd in hwndList)
             {
@@ -818,7 +818,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
             
-            // 3. 强制刷新并覆盖Grasshopper的工具提示
+            // 强制刷新并覆盖Grasshopper的工具提示
             var editor = Instances.DocumentEditor;
             if (editor != null)
             {

@@ -345,7 +345,7 @@ namespace GHChinese.Patches
         }
 
         /// <summary>
-        /// 主动拦截tooltip方法 - 简化版本，先不应用补丁
+        /// 主动拦截tooltip方法 - 先不应用补丁
         /// </summary>
         public static void InterceptTooltipMethods()
         {
