@@ -1085,8 +1085,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 var ribbons = editor.Controls.OfType<Grasshopper.GUI.Ribbon.GH_Ribbon>().ToList();
                 foreach (var ribbon in ribbons)
                 {
-                    var ribType = ribbon.GetType();
-                    var panelField = ribType.GetField("m_panel", BindingFlags.NonPublic | BindingFlags.Instance);
+                    var panelField = ribbon.GetType().GetField("m_panel", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (panelField == null) continue;
                     var panel = panelField.GetValue(ribbon);
                     if (panel == null) continue;
@@ -1104,9 +1103,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                                 var parts = val.Split(new[] { BilingualSeparator }, StringSplitOptions.None);
                                 if (parts.Length > 2)
                                 {
-                                    var left = parts[0];
-                                    var right = parts[1];
-                                    var newVal = left + BilingualSeparator + right; // 保留前两段，移除后续段
+                                    var newVal = parts[0] + BilingualSeparator + parts[1]; // 保留前两段，移除后续段
                                     p.SetValue(panel, newVal);
                                     WriteLog($"已修复TabPanel属性 {p.Name} 双重英文: {val} -> {newVal}");
                                 }
