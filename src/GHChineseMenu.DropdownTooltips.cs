@@ -1093,19 +1093,19 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     var panelType = panel.GetType();
                     // 字符串属性中以 " | " 分隔超过两段时，只保留前两段
                     var panelProps = panelType.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    foreach (var p in panelProps)
+                    foreach (var property in panelProps)
                     {
-                        if (p.PropertyType == typeof(string) && p.CanRead && p.CanWrite)
+                        if (property.PropertyType == typeof(string) && property.CanRead && property.CanWrite)
                         {
-                            var val = p.GetValue(panel) as string;
+                            var val = property.GetValue(panel) as string;
                             if (!string.IsNullOrEmpty(val) && val.Contains(BilingualSeparator))
                             {
                                 var parts = val.Split(new[] { BilingualSeparator }, StringSplitOptions.None);
                                 if (parts.Length > 2)
                                 {
                                     var newVal = parts[0] + BilingualSeparator + parts[1]; // 保留前两段，移除后续段
-                                    p.SetValue(panel, newVal);
-                                    WriteLog($"已修复TabPanel属性 {p.Name} 双重英文: {val} -> {newVal}");
+                                    property.SetValue(panel, newVal);
+                                    WriteLog($"已修复TabPanel属性 {property.Name} 双重英文: {val} -> {newVal}");
                                 }
                             }
                         }
