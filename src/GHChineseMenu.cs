@@ -83,8 +83,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             // 直接设置控件文本
             if (!string.IsNullOrEmpty(tooltip.Text))
             {
-                string originalText = tooltip.Text;
-                if (translations.TryGetValue(originalText, out string translatedText))
+                if (translations.TryGetValue(tooltip.Text, out string translatedText))
                 {
                     tooltip.Text = translatedText;
                     tooltip.Invalidate();
@@ -226,8 +225,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             // 直接设置控件文本
             if (!string.IsNullOrEmpty(control.Text))
             {
-                string originalText = control.Text;
-                if (translations.TryGetValue(originalText, out string translatedText))
+                if (translations.TryGetValue(control.Text, out string translatedText))
                 {
                     control.Text = translatedText;
                     control.Invalidate();
@@ -259,8 +257,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
             // 特殊处理按钮控件
             if (control is Button button && !string.IsNullOrEmpty(button.Text))
             {
-                string originalText = button.Text;
-                if (translations.TryGetValue(originalText, out string translatedText))
+                if (translations.TryGetValue(button.Text, out string translatedText))
                 {
                     button.Text = translatedText;
                     button.Invalidate();
