@@ -170,8 +170,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 {
                     if (toChinese)
                     {
-                        string key = item.Replace("&", "");
-                        if (translations.TryGetValue(key, out string translatedText))
+                        if (translations.TryGetValue(item.Replace("&", ""), out string translatedText))
                         {
                             listBox.Items[i] = translatedText;
                             WriteLog($"已汉化ListBox项: {item} -> {translatedText}");
