@@ -517,14 +517,14 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     private static List<object> FindComponentLibraries(GH_DocumentEditor editor)
     {
         List<object> libraries = new List<object>();
-        SafeExecute(new Action(() =>
+        SafeExecute(() =>
         {
             GH_Ribbon ribbon = editor.Controls.OfType<GH_Ribbon>().FirstOrDefault();
             if (ribbon != null)
             {
                 FindComponentLibrariesInRibbon(ribbon, libraries);
             }
-        }), "FindComponentLibraries", true);
+        }, "FindComponentLibraries", true);
         return libraries;
     }
 
