@@ -759,16 +759,16 @@ namespace GHChinese.Patches
                     if (doc != null)
                     {
                         // 强制重新计算所有组件
-                        foreach (var obj in doc.Objects)
+                        foreach (var docObj in doc.Objects)
                         {
-                            if (obj is Grasshopper.Kernel.IGH_ActiveObject activeObj)
+                            if (docObj is Grasshopper.Kernel.IGH_ActiveObject activeObj)
                             {
                                 // 使组件失效，强制重新获取Name属性
                                 activeObj.ExpireSolution(true);
                             }
                             
                             // 强制重新获取组件的Name和Description属性
-                            if (obj is Grasshopper.Kernel.IGH_DocumentObject docObj)
+                            if (docObj != null)
                             {
                                 // 通过反射把缓存的名称和描述还原为英文
                                 try
