@@ -589,11 +589,11 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
                 
                 // 解析键值格式
-                var translations = DictionaryFormatConverter.ParseKeyValueFormat(responseText);
-                if (translations != null && translations.Count > 0)
+                var serverTranslations = DictionaryFormatConverter.ParseKeyValueFormat(responseText);
+                if (serverTranslations != null && serverTranslations.Count > 0)
                 {
-                    WriteLog($"成功从{serverName}解析词库，共 {translations.Count} 条翻译");
-                    return translations;
+                    WriteLog($"成功从{serverName}解析词库，共 {serverTranslations.Count} 条翻译");
+                    return serverTranslations;
                 }
                 else
                 {
