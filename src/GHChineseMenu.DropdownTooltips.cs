@@ -161,7 +161,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         {
             WriteLog("=== 开始强制拦截下拉菜单工具提示 ===");
 
-            // 1. 先查找并处理所有工具提示窗体
+            // 先查找并处理所有工具提示窗体
             var tooltipForms = new List<Form>();
             foreach (Form openForm in Application.OpenForms)
             {
@@ -172,25 +172,25 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
 
-            // 2. 处理每个工具提示窗体
+            // 处理每个工具提示窗体
             foreach (var tooltipForm in tooltipForms)
             {
                 ForceTranslateTooltipForm(tooltipForm);
             }
 
-            // 3. 直接拦截Grasshopper的工具提示显示
+            // 直接拦截Grasshopper的工具提示显示
             InterceptDropdownTooltipTexts();
 
-            // 4. 强制拦截Windows窗口层级
+            // 强制拦截Windows窗口层级
             ForceInterceptWindowsTooltips();
 
-            // 5. 强制拦截工具提示控件
+            // 强制拦截工具提示控件
             ForceRefreshAllTooltipControls();
 
-            // 6. 尝试直接拦截工具提示显示事件
+            // 尝试直接拦截工具提示显示事件
             ForceInterceptTooltipDisplayEvents();
 
-            // 7. 强制覆盖所有可见的工具提示
+            // 强制覆盖所有可见的工具提示
             ForceOverrideAllVisibleTooltips();
 
             WriteLog($"=== 强制拦截下拉菜单工具提示完成，共处理 {tooltipForms.Count} 个窗体 ===");
@@ -649,7 +649,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
     }
 
     /// <summary>
-    /// 强制拦截工具提示显示事件（更彻底的方法）
+    /// 强制拦截工具提示显示事件
     /// </summary>
     private static void ForceInterceptTooltipDisplayEvents()
     {
@@ -789,7 +789,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
         {
             WriteLog("=== 开始强制覆盖所有可见的工具提示 ===");
             
-            // 1. 处理所有可见的工具提示窗体
+            // 处理所有可见的工具提示窗体
             foreach (Form openForm in Application.OpenForms)
             {
                 if (openForm != null && openForm.Visible && IsTooltipForm(openForm))
@@ -798,7 +798,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
             
-            // 2. 使用Windows API强制覆盖所有工具提示窗口
+            // 使用Windows API强制覆盖所有工具提示窗口
             var hwndList = GetTopLevelWindows();
             foreach (var hwnd in hwndList)
             {
@@ -818,7 +818,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 }
             }
             
-            // 3. 强制刷新并覆盖Grasshopper的工具提示
+            // 强制刷新并覆盖Grasshopper的工具提示
             var editor = Instances.DocumentEditor;
             if (editor != null)
             {
@@ -1085,8 +1085,7 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                 var ribbons = editor.Controls.OfType<Grasshopper.GUI.Ribbon.GH_Ribbon>().ToList();
                 foreach (var ribbon in ribbons)
                 {
-                    var ribType = ribbon.GetType();
-                    var panelField = ribType.GetField("m_panel", BindingFlags.NonPublic | BindingFlags.Instance);
+                    var panelField = ribbon.GetType().GetField("m_panel", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (panelField == null) continue;
                     var panel = panelField.GetValue(ribbon);
                     if (panel == null) continue;
@@ -1094,21 +1093,19 @@ public partial class GHChineseMenu : GH_AssemblyPriority
                     var panelType = panel.GetType();
                     // 字符串属性中以 " | " 分隔超过两段时，只保留前两段
                     var panelProps = panelType.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                    foreach (var p in panelProps)
+                    foreach (var property in panelProps)
                     {
-                        if (p.PropertyType == typeof(string) && p.CanRead && p.CanWrite)
+                        if (property.PropertyType == typeof(string) && property.CanRead && property.CanWrite)
                         {
-                            var val = p.GetValue(panel) as string;
+                            var val = property.GetValue(panel) as string;
                             if (!string.IsNullOrEmpty(val) && val.Contains(BilingualSeparator))
                             {
                                 var parts = val.Split(new[] { BilingualSeparator }, StringSplitOptions.None);
                                 if (parts.Length > 2)
                                 {
-                                    var left = parts[0];
-                                    var right = parts[1];
-                                    var newVal = left + BilingualSeparator + right; // 保留前两段，移除后续段
-                                    p.SetValue(panel, newVal);
-                                    WriteLog($"已修复TabPanel属性 {p.Name} 双重英文: {val} -> {newVal}");
+                                    var newVal = parts[0] + BilingualSeparator + parts[1]; // 保留前两段，移除后续段
+                                    property.SetValue(panel, newVal);
+                                    WriteLog($"已修复TabPanel属性 {property.Name} 双重英文: {val} -> {newVal}");
                                 }
                             }
                         }

@@ -290,7 +290,7 @@ namespace GHChinese.Patches
         /// </summary>
         private static Dictionary<string, string> GetHardcodedTooltipTranslations()
         {
-            var translations = new Dictionary<string, string>
+            return new Dictionary<string, string>
             {
                 // 基础类型翻译
                 {"Circle", "圆"},
@@ -326,8 +326,6 @@ namespace GHChinese.Patches
                 {"Contains a collection of boolean values", "包含一组布尔值的集合"},
                 {"Contains a collection of geometry", "包含一组几何体的集合"}
             };
-            
-            return translations;
         }
         
         /// <summary>
@@ -347,7 +345,7 @@ namespace GHChinese.Patches
         }
 
         /// <summary>
-        /// 主动拦截tooltip方法 - 简化版本，先不应用补丁
+        /// 主动拦截tooltip方法 - 先不应用补丁
         /// </summary>
         public static void InterceptTooltipMethods()
         {
@@ -761,16 +759,16 @@ namespace GHChinese.Patches
                     if (doc != null)
                     {
                         // 强制重新计算所有组件
-                        foreach (var obj in doc.Objects)
+                        foreach (var docObj in doc.Objects)
                         {
-                            if (obj is Grasshopper.Kernel.IGH_ActiveObject activeObj)
+                            if (docObj is Grasshopper.Kernel.IGH_ActiveObject activeObj)
                             {
                                 // 使组件失效，强制重新获取Name属性
                                 activeObj.ExpireSolution(true);
                             }
                             
                             // 强制重新获取组件的Name和Description属性
-                            if (obj is Grasshopper.Kernel.IGH_DocumentObject docObj)
+                            if (docObj != null)
                             {
                                 // 通过反射把缓存的名称和描述还原为英文
                                 try
